@@ -34,3 +34,46 @@ public class ElementNotFoundException : Exception
 /// </summary>
 public record CommandInfo(string Name, bool Schrijft, bool DryRun, string Uitleg,
     Func<CommandRequest, CommandResponse> Handler);
+
+/// <summary>
+/// De opdrachtentabel: naam → CommandInfo. De server zoekt hier elke opdracht op.
+/// </summary>
+public static class CommandDispatcher
+{
+    private static readonly List<CommandInfo> Commands = new()
+    {
+        // --- ingebouwd
+        new("status", false, false, "Versie van Revit en de toestand van de wachtrij naar het hoofdthread", Status),
+        new("get_log", false, false, "De laatste regels van het logboek", _ => Ok(new { log = MainThreadDispatcher.GetLog() })),
+        new("reset_counters", false, false, "Zet de tellers van de wachtrij terug", _ => { MainThreadDispatcher.ResetCounters(); return Ok(new { reset = true }); }),
+        new("set_log_file", false, false, "Logboek naar een ander bestand {path}", SetLogFile),
+        new("list_commands", false, false, "Alle opdrachten met Schrijft/DryRun/Uitleg", _ => Ok(Commands.Select(c => new { name = c.Name, schrijft = c.Schrijft, dry_run = c.DryRun, uitleg = c.Uitleg }).ToList())),
+
+        // --- modellen lezen
+        new("get_levels", false, false, "Niveaus van een open model, gesorteerd op hoogte {target_document?}", LevelHandlers.GetLevels),
+    };
+
+    public static CommandInfo? Find(string name) => Commands.FirstOrDefault(c => c.Name == name);
+
+    private static CommandResponse Ok(object data) => new() { Success = true, Data = data };
+    private static CommandResponse Err(string msg) => new() { Success = false, Error = msg };
+
+    private static CommandResponse Status(CommandRequest request) => Ok(new
+    {
+        version = RevitBridge.GetVersion(),
+        has_app = MainThreadDispatcher.HasApp,
+        last_queue_status = MainThreadDispatcher.LastQueueStatus,
+        total_enqueued = MainThreadDispatcher.TotalEnqueued,
+        total_dequeued = MainThreadDispatcher.TotalDequeued,
+        queue_count = MainThreadDispatcher.QueueCount,
+        last_timeout_ms = MainThreadDispatcher.LastTimeoutMs,
+    });
+
+    private static CommandResponse SetLogFile(CommandRequest request)
+    {
+        var path = HandlerUtil.Str(request.Params!, "path");
+        if (path is null) return Err("'path' is verplicht");
+        MainThreadDispatcher.SetLogFile(path);
+        return Ok(new { log_file = path });
+    }
+}
