@@ -51,6 +51,24 @@ public static class CommandDispatcher
 
         // --- modellen lezen
         new("get_levels", false, false, "Niveaus van een open model, gesorteerd op hoogte {target_document?}", LevelHandlers.GetLevels),
+
+        // --- documenten en elementen
+
+        // --- typecatalogus
+
+        // --- viewfilters
+
+        // --- gedeelde parameters
+
+        // --- views
+
+        // --- materialen en grafiek
+
+        // --- families en IFC
+
+        // --- MEP-model
+
+        // --- leidingen
     };
 
     public static CommandInfo? Find(string name) => Commands.FirstOrDefault(c => c.Name == name);

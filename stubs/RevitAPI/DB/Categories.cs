@@ -18,7 +18,7 @@ internal sealed class CAttribute : Attribute
 }
 
 /// <summary>Built-in categories; a category's Id.Value equals its value. Numbers the add-in
-/// names are kept; the rest count up from -2100000.</summary>
+/// names are kept; the rest count up from -2100000, each part of the stand-in in a block of its own.</summary>
 public enum BuiltInCategory
 {
     INVALID = -1,
@@ -34,6 +34,24 @@ public enum BuiltInCategory
     [C("Generic Models")] OST_GenericModel,
     [C("Views", CategoryType.Annotation, true)] OST_Views,
     [C("Materials", CategoryType.Internal, true)] OST_Materials,
+
+    // ---- documents: its first member is -2110000, the rest count up
+
+    // ---- type catalog: its first member is -2120000, the rest count up
+
+    // ---- view filters: its first member is -2130000, the rest count up
+
+    // ---- shared parameters: its first member is -2140000, the rest count up
+
+    // ---- views: its first member is -2150000, the rest count up
+
+    // ---- materials and graphics: its first member is -2160000, the rest count up
+
+    // ---- families and IFC: its first member is -2170000, the rest count up
+
+    // ---- MEP model: its first member is -2180000, the rest count up
+
+    // ---- piping: its first member is -2190000, the rest count up
 }
 
 public partial class Category

@@ -16,6 +16,8 @@ public partial class Element
     internal long levelId = -1;
     internal long ownerViewId = -1;
     internal string uniqueId;
+    /// <summary>Where the element stands (a LocationPoint or LocationCurve), or null.</summary>
+    internal Location location;
 
     public Document Document => doc;
     public ElementId Id => new(id);
@@ -34,6 +36,9 @@ public partial class Element
     public ElementId OwnerViewId => new(ownerViewId);
     public bool ViewSpecific => ownerViewId != -1;
     public ElementId GetTypeId() => new(typeId);
+    public Location Location { get { if (location != null) location.owner = this; return location; } }
+    /// <summary>Called after the location's point or curve changed (stand-in hook).</summary>
+    internal virtual void OnLocationChanged() { }
 
     // ---- parameters ----
     /// <summary>Adds a built-in parameter with its stand-in metadata (stand-in helper).</summary>
@@ -84,4 +89,25 @@ public partial class Element
 public partial class ElementType : Element
 {
     public virtual string FamilyName => GetType().Name;
+}
+
+public abstract partial class Location
+{
+    [NonSerialized] internal Element owner;
+    protected void Changing() => owner?.doc?.AssertModifiable();
+    protected void Changed() => owner?.OnLocationChanged();
+}
+
+public partial class LocationPoint : Location
+{
+    internal XYZ point = XYZ.Zero;
+    internal double rotation;
+    public XYZ Point { get => point; set { Changing(); point = value; Changed(); } }
+    public double Rotation => rotation;
+}
+
+public partial class LocationCurve : Location
+{
+    internal Curve curve;
+    public Curve Curve { get => curve; set { Changing(); curve = value; Changed(); } }
 }

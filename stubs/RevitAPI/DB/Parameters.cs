@@ -19,7 +19,7 @@ internal sealed class PAttribute : Attribute
 }
 
 /// <summary>Built-in parameters. Numbers the add-in casts are kept; the rest count up from
-/// -1200000.</summary>
+/// -1200000, each part of the stand-in in a block of its own.</summary>
 public enum BuiltInParameter
 {
     INVALID = -1,
@@ -42,6 +42,24 @@ public enum BuiltInParameter
     [P("URL", "text")] ALL_MODEL_URL,
     [P("View Name", "text")] VIEW_NAME,
     [P("Level", "id", true)] LEVEL_PARAM,
+
+    // ---- documents: its first member is -1210000, the rest count up
+
+    // ---- type catalog: its first member is -1220000, the rest count up
+
+    // ---- view filters: its first member is -1230000, the rest count up
+
+    // ---- shared parameters: its first member is -1240000, the rest count up
+
+    // ---- views: its first member is -1250000, the rest count up
+
+    // ---- materials and graphics: its first member is -1260000, the rest count up
+
+    // ---- families and IFC: its first member is -1270000, the rest count up
+
+    // ---- MEP model: its first member is -1280000, the rest count up
+
+    // ---- piping: its first member is -1290000, the rest count up
 }
 
 internal static class BipInfo
