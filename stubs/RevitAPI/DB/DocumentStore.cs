@@ -122,7 +122,9 @@ internal static class DocumentStore
             for (var k = t; k != null && k != typeof(object); k = k.BaseType)
                 foreach (var f in k.GetFields(All))
                 {
+#pragma warning disable SYSLIB0050 // [NonSerialized] marks fields the model file leaves out
                     if (f.IsNotSerialized || f.IsLiteral || typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
+#pragma warning restore SYSLIB0050
                     var key = f.Name.StartsWith('<') ? f.Name[1..f.Name.IndexOf('>')] : f.Name;
                     if (list.All(x => x.key != key)) list.Add((key, f));
                 }
