@@ -57,6 +57,10 @@ public static class CommandDispatcher
         // --- typecatalogus
 
         // --- viewfilters
+        new("get_filter_rules", false, false, "View filters met categorieën en platte regels {target_document?, name_contains?, param_name?}", FilterHandlers.GetFilterRules),
+        new("create_filter", true, true, "Maakt view filters (and/or, categorieën of \"All\", regels) {target_document, filters, dry_run?, save_first?}", FilterHandlers.CreateFilter),
+        new("repoint_filter_parameter", true, true, "Zet filterregels om van een bron- naar een doel-shared parameter {target_document, mappings, delete_source?, dry_run?}", FilterHandlers.RepointFilterParameter),
+        new("assign_view_filter", true, true, "Wijst filters toe aan views met zichtbaarheid en overrides {target_document, assignments, dry_run?, save_first?}", ViewFilterHandlers.AssignViewFilter),
 
         // --- gedeelde parameters
 

@@ -61,8 +61,10 @@ public static class FilterHandlers
                         try
                         {
                             // AND and OR children go into the same flat list, so grouping is lost
-                            // here. The grouping is reported separately through "logic".
-                            FlattenRules(pfe.GetElementFilter(), doc, rules, false);
+                            // here. The grouping is reported separately through "logic". A filter
+                            // of categories only has no element filter, and so no rules.
+                            if (pfe.GetElementFilter() is { } ef)
+                                FlattenRules(ef, doc, rules, false);
                         }
                         catch (Exception ex)
                         {
@@ -722,7 +724,7 @@ public static class FilterHandlers
         }
     }
 
-    private static Dictionary<string, object?> BuiltResult(string name, string status, string? reason, string? elementId)
+    private static Dictionary<string, object?> BuiltResult(string name, string status, string? reason, int? elementId)
     {
         return new Dictionary<string, object?>
         {

@@ -34,8 +34,8 @@ public static class ViewFilterHandlers
     {
         var p = request.Params;
         var target = HandlerUtil.Str(p, "target_document");
-        var dryRun = HandlerUtil.Bool(p, "dry_run", defaultValue: true);
-        var saveFirst = HandlerUtil.Bool(p, "save_first", defaultValue: false);
+        var dryRun = HandlerUtil.Bool(p, "dry_run", dflt: true);
+        var saveFirst = HandlerUtil.Bool(p, "save_first", dflt: false);
 
         if (target is null)
             return new CommandResponse { Success = false, Error = "Parameter 'target_document' is required" };

@@ -23,8 +23,8 @@ public static class ViewPropertyHandlers
     {
         var p = request.Params;
         var target = HandlerUtil.Str(p, "target_document");
-        var dryRun = HandlerUtil.Bool(p, "dry_run", defaultValue: true);
-        var saveFirst = HandlerUtil.Bool(p, "save_first", defaultValue: false);
+        var dryRun = HandlerUtil.Bool(p, "dry_run", dflt: true);
+        var saveFirst = HandlerUtil.Bool(p, "save_first", dflt: false);
         if (target is null)
             return new CommandResponse { Success = false, Error = "Parameter 'target_document' is required" };
         var edits = HandlerUtil.Arr(p, "edits");
