@@ -55,6 +55,9 @@ public static class CommandDispatcher
         // --- documenten en elementen
 
         // --- typecatalogus
+        new("list_types", false, false, "Typecatalogus: alle type_ids met hun patroon en Revit-klasse, of die van één patroon {pattern?}", ListTypes),
+        new("query_elements", false, false, "Elementen van één catalogustype, via het patroon van het type {target_document, type_id, ...}", QueryElements),
+        new("element_detail", false, false, "Detail (stub, metadata, eigenschappen, relaties) van één element {target_document, type_id, element_id}", ElementDetail),
 
         // --- viewfilters
 
@@ -93,5 +96,62 @@ public static class CommandDispatcher
         if (path is null) return Err("'path' is verplicht");
         MainThreadDispatcher.SetLogFile(path);
         return Ok(new { log_file = path });
+    }
+
+    // Zuivere referentiedata: buiten het hoofdthread.
+    private static CommandResponse ListTypes(CommandRequest request)
+    {
+        var pattern = HandlerUtil.Str(request.Params!, "pattern");
+        var types = (pattern is null ? TypeCatalog.All.Values : TypeCatalog.ByPattern(pattern)).ToList();
+        return Ok(new { pattern, count = types.Count, type_ids = TypeCatalog.ListTypes(pattern).ToList(), types });
+    }
+
+    private static CommandResponse QueryElements(CommandRequest request) => OpCatalogusType(request, (entry, doc) =>
+    {
+        var p = request.Params;
+        var rows = entry.Pattern switch
+        {
+            "A" => PatternA_Handlers.Query(entry.TypeId, doc, p),
+            "B" => PatternB_Handlers.Query(entry.TypeId, doc, p),
+            "C" => PatternC_Handlers.Query(entry.TypeId, doc, p),
+            "D" => PatternD_Handlers.Query(entry.TypeId, doc, p),
+            "E" => PatternE_Handlers.Query(entry.TypeId, doc, p),
+            "F" => PatternF_Handlers.Query(entry.TypeId, doc, p),
+            "G" => PatternG_Handlers.Query(entry.TypeId, doc, p),
+            _ => throw new NotSupportedException($"Geen handlers voor patroon '{entry.Pattern}'"),
+        };
+        return new { document = doc.Title, type_id = entry.TypeId, pattern = entry.Pattern, count = rows.Count, elements = rows };
+    });
+
+    private static CommandResponse ElementDetail(CommandRequest request)
+    {
+        var id = HandlerUtil.Int(request.Params, "element_id");
+        if (id is null) return Err("'element_id' is verplicht (een getal)");
+        return OpCatalogusType(request, (entry, doc) => entry.Pattern switch
+        {
+            "A" => PatternA_Handlers.Detail(entry.TypeId, doc, id.Value),
+            "B" => PatternB_Handlers.Detail(entry.TypeId, doc, id.Value),
+            "C" => PatternC_Handlers.Detail(entry.TypeId, doc, id.Value),
+            "D" => PatternD_Handlers.Detail(entry.TypeId, doc, id.Value),
+            "E" => PatternE_Handlers.Detail(entry.TypeId, doc, id.Value),
+            "F" => PatternF_Handlers.Detail(entry.TypeId, doc, id.Value),
+            "G" => PatternG_Handlers.Detail(entry.TypeId, doc, id.Value),
+            _ => throw new NotSupportedException($"Geen handlers voor patroon '{entry.Pattern}'"),
+        });
+    }
+
+    /// <summary>type_id in de catalogus en target_document opzoeken, dan run op het hoofdthread.</summary>
+    private static CommandResponse OpCatalogusType(CommandRequest request, Func<TypeCatalogEntry, Autodesk.Revit.DB.Document, object> run)
+    {
+        var typeId = HandlerUtil.Str(request.Params!, "type_id");
+        var entry = typeId is null ? null : TypeCatalog.Get(typeId);
+        if (entry is null) return Err($"Onbekend type_id '{typeId}' (zie list_types)");
+        var title = HandlerUtil.Str(request.Params!, "target_document");
+        if (title is null) return Err("'target_document' is verplicht");
+        return MainThreadDispatcher.GetResult(app =>
+        {
+            var doc = HandlerUtil.FindDoc(app, title);
+            return doc is null ? Err($"Geen open model '{title}'") : Ok(run(entry, doc));
+        });
     }
 }

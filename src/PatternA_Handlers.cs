@@ -206,10 +206,10 @@ namespace RevitAgent.Addin
             var owner = ResolveDocumentOwner(doc);
             var fid = new Autodesk.Revit.DB.ElementId(elementId);
             Category? cat = null;
-            foreach (Category c in doc.Settings.Categories)
+            foreach (Category c in doc.Settings.Categories.Cast<Category>().SelectMany(p => p.SubCategories.Cast<Category>().Prepend(p)))
                 if (c.Id.Value == fid.Value) { cat = c; break; }
-            // The id must belong to a category in the document's category set; otherwise
-            // ElementNotFoundException is thrown.
+            // The id must belong to a category or subcategory in the document's category set;
+            // otherwise ElementNotFoundException is thrown.
             if (cat == null) throw new ElementNotFoundException($"Category {elementId} not found");
 
             var subCnt = 0;
@@ -222,7 +222,7 @@ namespace RevitAgent.Addin
             try
             {
                 var c = cat.LineColor;
-                if (c != null && c.IsValid) colorRgb = new[] { c.Red, c.Green, c.Blue };
+                if (c != null && c.IsValid) colorRgb = new[] { (int)c.Red, (int)c.Green, (int)c.Blue };
             } catch { }
 
             int? patId = null;

@@ -120,11 +120,11 @@ public static class PatternB_Handlers
             if (!(elem is TextNoteType tnt)) continue;
             if (!tnt.IsValidObject) continue;
             var stub = BasePatternHandlers.ToStub(RevitIdUtil.Fid(tnt.Id), "TextNoteType",
-                name: tnt.Name, ownerViewId: owner,
+                null, tnt.Name, null, owner, "B",
                 categoryName: BasePatternHandlers.SafeCategoryName(tnt),
                 familyName: tnt.FamilyName,
                 assemblyCode: BasePatternHandlers.SafeAssemblyCode(tnt),
-                supplierName: BasePatternHandlers.SafeSupplier(tnt));
+                supplier: BasePatternHandlers.SafeSupplier(tnt));
 
             // Extract text params via BuiltInParameters
             string? font = null;
@@ -228,15 +228,13 @@ public static class PatternB_Handlers
     public static List<Dictionary<string, object?>> GetViewTemplates(Document doc)
     {
         var owner = Owner(doc);
-        // Only template views are included. The view type stands in as the category name, and
-        // templates are marked as types.
+        // Only template views are included. The view type stands in as the category name.
         return new FilteredElementCollector(doc).OfClass(typeof(View))
             .Cast<View>()
             .Where(v => v.IsValidObject && v.IsTemplate)
             .Select(v => BasePatternHandlers.ToStub(RevitIdUtil.Fid(v.Id), "View",
-                name: v.Name, ownerViewId: owner,
-                categoryName: v.ViewType.ToString(),
-                isType: true))
+                null, v.Name, null, owner, "B",
+                categoryName: v.ViewType.ToString()))
             .ToList();
     }
 
@@ -292,11 +290,11 @@ public static class PatternB_Handlers
         {
             if (!dt.IsValidObject) continue;
             var stub = BasePatternHandlers.ToStub(RevitIdUtil.Fid(dt.Id), "DimensionType",
-                name: dt.Name, ownerViewId: owner,
+                null, dt.Name, null, owner, "B",
                 categoryName: BasePatternHandlers.SafeCategoryName(dt),
                 familyName: dt.FamilyName,
                 assemblyCode: BasePatternHandlers.SafeAssemblyCode(dt),
-                supplierName: BasePatternHandlers.SafeSupplier(dt));
+                supplier: BasePatternHandlers.SafeSupplier(dt));
             string? styleType = null;
             // StyleType can throw for some dimension types. In that case style_type is sent as
             // null.
@@ -392,7 +390,7 @@ public static class PatternB_Handlers
         return new Dictionary<string, object?>
         {
             ["stub"] = BasePatternHandlers.ToStub(RevitIdUtil.Fid(mat.Id), "Material",
-                name: mat.Name, ownerViewId: owner, isType: true),
+                null, mat.Name, null, owner, "B"),
             ["metadata"] = BasePatternHandlers.MetadataEnvelope(),
             ["properties"] = new Dictionary<string, object?>
             {

@@ -27,7 +27,7 @@ namespace RevitAgent.Addin
         /// <summary>
         /// The constraint to HostObjAttributes is what allows the element to be read for its
         /// compound structure. The element is looked up before Detail is built because its layers
-        /// feed the materialRelationships argument.
+        /// feed the relationships argument.
         /// </summary>
         private static Dictionary<string, object> CompoundDetail<T>(Document doc, long elementId, string owner)
             where T : HostObjAttributes
@@ -36,7 +36,7 @@ namespace RevitAgent.Addin
             return BasePatternHandlers.Detail<T>(doc, elementId, owner,
                 el => BasePatternHandlers.DumpParameters(el),
                 pattern: "D",
-                materialRelationships: CompoundMaterialRels((HostObjAttributes)(object)point));
+                relationships: CompoundMaterialRels((HostObjAttributes)(object)point));
         }
 
         /// <summary>

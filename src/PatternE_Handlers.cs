@@ -11,7 +11,7 @@ namespace RevitAgent.Addin
 {
     /// <summary>
     /// Handlers for groups, assemblies, parts and MEP systems, all tagged pattern "E". Every detail
-    /// carries a metadata envelope with singleSheetOnly and hostScoped both false.
+    /// carries a metadata envelope of a system family that is not in-place.
     /// </summary>
     public static class PatternE_Handlers
     {
@@ -22,7 +22,7 @@ namespace RevitAgent.Addin
             => BasePatternHandlers.Detail<T>(doc, elementId, owner,
                 el => BasePatternHandlers.DumpParameters(el),
                 pattern: "E",
-                metadata: BasePatternHandlers.MetadataEnvelope(singleSheetOnly: false, hostScoped: false));
+                metadata: BasePatternHandlers.MetadataEnvelope(isSystemFamily: true, isInPlace: false));
 
         /// <summary>
         /// Lists group instances, not group types. Model and detail groups are both of class Group,
@@ -45,7 +45,7 @@ namespace RevitAgent.Addin
                     builtinCategory: builtinCatName,
                     name: g.Name,
                     parentId: null,
-                    documentOwner: owner,
+                    owner: owner,
                     pattern: "E"))
                 .ToList();
         }

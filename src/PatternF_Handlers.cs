@@ -66,7 +66,7 @@ namespace RevitAgent.Addin
                     builtinCategory: null,
                     name: el.Name,
                     parentId: null,
-                    documentOwner: owner,
+                    owner: owner,
                     pattern: "F");
                 // If reading the GUID fails, the entry is still added with guid null, so every
                 // entry has the key. In Detail, a failure leaves the key absent instead.
@@ -113,12 +113,12 @@ namespace RevitAgent.Addin
                             return paramData;
                         },
                         pattern: "F",
-                        metadata: BasePatternHandlers.MetadataEnvelope(singleSheetOnly: false, hostScoped: false));
+                        metadata: BasePatternHandlers.MetadataEnvelope(isSystemFamily: true, isInPlace: false));
                 case "project_information":
                     return BasePatternHandlers.Detail<ProjectInfo>(doc, elementId, owner,
                         el => BasePatternHandlers.DumpParameters(el),
                         pattern: "F",
-                        metadata: BasePatternHandlers.MetadataEnvelope(singleSheetOnly: false, hostScoped: false));
+                        metadata: BasePatternHandlers.MetadataEnvelope(isSystemFamily: true, isInPlace: false));
                 // The project_parameter stubs carry a null element_id, so there is no id a detail
                 // call could take.
                 case "project_parameter":

@@ -69,15 +69,13 @@ namespace RevitAgent.Addin
                         builtinCategory: null,
                         name: e.Name,
                         parentId: null,
-                        documentOwner: owner,
+                        owner: owner,
                         pattern: "G",
-                        category: BasePatternHandlers.SafeCategoryName(e),
-                        family: family != null ? family.FamilyName : null,
+                        categoryName: BasePatternHandlers.SafeCategoryName(e),
+                        familyName: family != null ? family.FamilyName : null,
                         assemblyCode: BasePatternHandlers.SafeAssemblyCode(e),
-                        assemblyName: null,
-                        classificationNlsfbType: null,
                         supplier: BasePatternHandlers.SafeSupplier(e),
-                        includeUnnamed: false);
+                        includeDescriptionModel: false);
                 })
                 .ToList();
         }

@@ -38,6 +38,20 @@ public enum BuiltInCategory
     // ---- documents: its first member is -2110000, the rest count up
 
     // ---- type catalog: its first member is -2120000, the rest count up
+    [C("Lines")] OST_Lines = -2120000,
+    [C("Project Base Point")] OST_ProjectBasePoint,
+    [C("Survey Point")] OST_SharedBasePoint,
+    [C("Text Notes", CategoryType.Annotation)] OST_TextNotes,
+    [C("Dimensions", CategoryType.Annotation, false)] OST_Dimensions,
+    [C("Project Information", CategoryType.Model)] OST_ProjectInformation,
+    [C("Supports")] OST_StairsStringerCarriage,
+    [C("Roof Soffits")] OST_RoofSoffit,
+    [C("Structural Foundations")] OST_StructuralFoundation,
+    [C("Ramps")] OST_Ramps,
+    [C("Profiles")] OST_ProfileFamilies,
+    [C("Generic Annotations", CategoryType.Annotation)] OST_GenericAnnotation,
+    [C("Detail Items")] OST_DetailComponents,
+    [C("Door Tags", CategoryType.Annotation)] OST_DoorTags,
 
     // ---- view filters: its first member is -2130000, the rest count up
 

@@ -46,6 +46,25 @@ public enum BuiltInParameter
     // ---- documents: its first member is -1210000, the rest count up
 
     // ---- type catalog: its first member is -1220000, the rest count up
+    [P("Elev", "length")] BASEPOINT_ELEVATION_PARAM = -1220000,
+    [P("E/W", "length")] BASEPOINT_EASTWEST_PARAM,
+    [P("N/S", "length")] BASEPOINT_NORTHSOUTH_PARAM,
+    [P("Angle to True North", "angle")] BASEPOINT_ANGLETON_PARAM,
+    [P("Phase Created", "id")] PHASE_CREATED,
+    [P("Phase Demolished", "id")] PHASE_DEMOLISHED,
+    [P("Phase", "id")] VIEW_PHASE,
+    [P("Phase Filter", "id")] VIEW_PHASE_FILTER,
+    [P("Discipline", "int")] VIEW_DISCIPLINE,
+    [P("Family", "text", true)] VIEW_FAMILY,
+    [P("Text Font", "text")] TEXT_FONT,
+    [P("Text Size", "length")] TEXT_SIZE,
+    [P("Width Factor", "number")] TEXT_WIDTH_SCALE,
+    [P("Bold", "yesno")] TEXT_STYLE_BOLD,
+    [P("Italic", "yesno")] TEXT_STYLE_ITALIC,
+    [P("Underline", "yesno")] TEXT_STYLE_UNDERLINE,
+    [P("Color", "int")] LINE_COLOR,
+    [P("Line Weight", "int")] LINE_PEN,
+    [P("Tick Mark", "id")] DIM_LEADER_ARROWHEAD,
 
     // ---- view filters: its first member is -1230000, the rest count up
 

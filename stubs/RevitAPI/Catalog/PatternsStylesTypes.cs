@@ -1,0 +1,123 @@
+// Stand-in for Revit's API, written from the add-in's calls: what the type catalog's pattern B
+// reads (line and fill patterns, text note and dimension types, view family types, the filters
+// of a view, a filter's categories, material graphics).
+namespace Autodesk.Revit.DB;
+
+// ---- line and fill patterns ----
+public enum LinePatternSegmentType { Dash = 0, Space = 1, Dot = 2 }
+
+public partial class LinePatternSegment
+{
+    public LinePatternSegmentType Type { get; set; }
+    /// <summary>In feet.</summary>
+    public double Length { get; set; }
+}
+
+public partial class LinePattern
+{
+    internal List<LinePatternSegment> segments = new();
+    public IList<LinePatternSegment> GetSegments() => segments.ToList();
+}
+
+public partial class LinePatternElement
+{
+    internal LinePattern pattern = new();
+    public LinePattern GetLinePattern() => pattern;
+}
+
+public partial class FillPattern
+{
+    internal bool solid;
+    public bool IsSolidFill => solid;
+}
+
+public partial class FillPatternElement
+{
+    internal FillPattern pattern = new();
+    public FillPattern GetFillPattern() => pattern;
+}
+
+// ---- text note and dimension types ----
+public partial class TextNoteType
+{
+    internal TextNoteType()
+    {
+        cat = (long)BuiltInCategory.OST_TextNotes;
+        AddParam(BuiltInParameter.TEXT_FONT, "Arial");
+        AddParam(BuiltInParameter.TEXT_SIZE, 2.5 / 304.8);
+        AddParam(BuiltInParameter.TEXT_WIDTH_SCALE, 1.0);
+        AddParam(BuiltInParameter.TEXT_STYLE_BOLD, 0);
+        AddParam(BuiltInParameter.TEXT_STYLE_ITALIC, 0);
+        AddParam(BuiltInParameter.TEXT_STYLE_UNDERLINE, 0);
+        AddParam(BuiltInParameter.LINE_COLOR, 0);
+    }
+}
+
+public enum DimensionStyleType { Linear = 0, Angular = 1, Radial = 2, ArcLength = 3, SpotElevation = 4, SpotCoordinate = 5, SpotSlope = 6, Diameter = 7, LinearFixed = 8 }
+
+public partial class DimensionType
+{
+    internal DimensionStyleType styleType;
+    internal DimensionType()
+    {
+        cat = (long)BuiltInCategory.OST_Dimensions;
+        AddParam(BuiltInParameter.DIM_LEADER_ARROWHEAD);
+        AddParam(BuiltInParameter.LINE_PEN, 1);
+        AddParam(BuiltInParameter.LINE_COLOR, 0);
+        AddParam(BuiltInParameter.TEXT_SIZE, 2.5 / 304.8);
+        AddParam(BuiltInParameter.TEXT_FONT, "Arial");
+    }
+    public DimensionStyleType StyleType => styleType;
+}
+
+// ---- views and filters ----
+public enum ViewFamily
+{
+    Invalid = 0, ThreeDimensional = 1, Walkthrough = 2, ImageView = 3, Schedule = 4, CostReport = 5,
+    Sheet = 6, Legend = 7, FloorPlan = 8, CeilingPlan = 9, AreaPlan = 10, StructuralPlan = 11,
+    Section = 12, Elevation = 13, Detail = 14, Drafting = 15,
+}
+
+public partial class ViewFamilyType
+{
+    internal ViewFamily viewFamily;
+    public ViewFamily ViewFamily => viewFamily;
+}
+
+public partial class View
+{
+    /// <summary>Ids of the filters applied to the view.</summary>
+    internal List<long> filterIds = new();
+    /// <summary>Parameters a template leaves to the views that use it.</summary>
+    internal List<long> nonControlledIds = new();
+    public ICollection<ElementId> GetFilters() => filterIds.Select(i => new ElementId(i)).ToList();
+    public ICollection<ElementId> GetNonControlledTemplateParameterIds() => nonControlledIds.Select(i => new ElementId(i)).ToList();
+}
+
+public partial class ParameterFilterElement
+{
+    internal List<long> categoryIds = new();
+    public ICollection<ElementId> GetCategories() => categoryIds.Select(i => new ElementId(i)).ToList();
+}
+
+// ---- material graphics ----
+public partial class Material
+{
+    internal Color color = new(127, 127, 127);
+    internal int transparency;
+    internal int shininess = 64;
+    internal int smoothness = 50;
+    internal string materialClass = "";
+    internal string materialCategory = "";
+    internal long surfaceForegroundPatternId = -1, surfaceBackgroundPatternId = -1, cutForegroundPatternId = -1, cutBackgroundPatternId = -1;
+    public Color Color => color;
+    public int Transparency => transparency;
+    public int Shininess => shininess;
+    public int Smoothness => smoothness;
+    public string MaterialClass => materialClass;
+    public string MaterialCategory => materialCategory;
+    public ElementId SurfaceForegroundPatternId => new(surfaceForegroundPatternId);
+    public ElementId SurfaceBackgroundPatternId => new(surfaceBackgroundPatternId);
+    public ElementId CutForegroundPatternId => new(cutForegroundPatternId);
+    public ElementId CutBackgroundPatternId => new(cutBackgroundPatternId);
+}
