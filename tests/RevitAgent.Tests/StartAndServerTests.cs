@@ -12,7 +12,7 @@ public class StartAndServerTests(RevitFixture f)
     [Fact]
     public void Start_gets_the_application_by_reflection_and_opens_an_empty_project()
     {
-        var log = string.Join("\n", MainThreadDispatcher.GetLog());
+        var log = File.ReadAllText(Path.Combine(f.TempDir, "revit-agent-debug.log"));
         Assert.Contains("Got App via reflection", log);
         Assert.Contains("Default document opened: Project1", log);
         Assert.Equal("Project1", Session.UIApplication.ActiveUIDocument.Document.Title);

@@ -86,18 +86,9 @@ public partial class ViewFamilyType
 
 public partial class View
 {
-    /// <summary>Ids of the filters applied to the view.</summary>
-    internal List<long> filterIds = new();
     /// <summary>Parameters a template leaves to the views that use it.</summary>
     internal List<long> nonControlledIds = new();
-    public ICollection<ElementId> GetFilters() => filterIds.Select(i => new ElementId(i)).ToList();
     public ICollection<ElementId> GetNonControlledTemplateParameterIds() => nonControlledIds.Select(i => new ElementId(i)).ToList();
-}
-
-public partial class ParameterFilterElement
-{
-    internal List<long> categoryIds = new();
-    public ICollection<ElementId> GetCategories() => categoryIds.Select(i => new ElementId(i)).ToList();
 }
 
 // ---- material graphics ----

@@ -15,7 +15,6 @@ public partial class ParameterElement
 
 public partial class SharedParameterElement
 {
-    internal Guid guid;
     public Guid GuidValue => guid;
 }
 
