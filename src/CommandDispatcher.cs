@@ -53,6 +53,16 @@ public static class CommandDispatcher
         new("get_levels", false, false, "Niveaus van een open model, gesorteerd op hoogte {target_document?}", LevelHandlers.GetLevels),
 
         // --- documenten en elementen
+        new("open_document", false, false, "Opent een .rvt op pad {path, worksets? (alle|geen|laatste), detach? (nee|behoud|weggooien), audit?}", DocumentHandlers.OpenDocument),
+        new("open_document_ui", false, false, "Opent een .rvt en toont het in het venster {path, worksets?, detach?, audit?}", DocumentHandlers.OpenDocumentUi),
+        new("save_document", true, false, "Bewaart een open model in place {target_document}", DocumentHandlers.SaveDocument),
+        new("save_document_as", true, false, "Bewaart een open model onder een nieuw pad {target_document, path}", DocumentHandlers.SaveDocumentAs),
+        new("load_links", true, true, "Linkt .rvt-bestanden die nog niet gelinkt zijn {target_document, paths | folder + name_contains?, placement?, dry_run?}", DocumentHandlers.LoadLinks),
+        new("change_element_type", true, true, "Wisselt het type van elementen {target_document, element_ids, new_type_id | new_type_name + family_name?, dry_run?}", DocumentHandlers.ChangeElementType),
+        new("get_sheet_detail", false, false, "Viewports (met filters), schedules en titelblokken van één blad {target_document, sheet_name}", DocumentHandlers.GetSheetDetail),
+        new("export_views_image", false, false, "Exporteert views naar PNG {target_document, output_dir, view_names? | view_types?, name_contains?, pixel_size?}", DocumentHandlers.ExportViewsImage),
+        new("rename_elements", true, true, "Hernoemt elementen {target_document?, renames:[{element_id, new_name, expected_name?}] | element_id + new_name, save_first?, dry_run?}", WriteHandlers.RenameElements),
+        new("delete_elements", true, true, "Verwijdert elementen met hun afhankelijke {target_document?, deletes:[{element_id, expected_name?}] | element_ids | element_id, save_first?, dry_run?}", WriteHandlers.DeleteElements),
 
         // --- typecatalogus
 

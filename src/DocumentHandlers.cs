@@ -182,6 +182,39 @@ namespace RevitAgent.Addin
             }
         }
 
+        // ── save_document_as ────────────────────────────────────────────────────
+        // Bewaart een open document onder een nieuw pad (SaveAs, geen dialoog);
+        // het document heet daarna naar dat bestand. Een bestaand bestand wordt
+        // niet overschreven.
+        public static CommandResponse SaveDocumentAs(CommandRequest request)
+        {
+            var p = request.Params;
+            var target = HandlerUtil.Str(p, "target_document");
+            var path = HandlerUtil.Str(p, "path");
+            if (target == null || path == null) return Err("Parameters 'target_document' en 'path' zijn vereist");
+
+            try
+            {
+                var data = MainThreadDispatcher.GetResult(app =>
+                {
+                    var doc = HandlerUtil.FindDoc(app, target);
+                    if (doc == null) return Fail($"target_document '{target}' is niet open");
+                    doc.SaveAs(path);
+                    return (object)new Dictionary<string, object?>
+                    {
+                        ["saved"] = true,
+                        ["document"] = doc.Title,
+                        ["path"] = doc.PathName
+                    };
+                }, timeoutMs: 600000);
+                return Ok(data);
+            }
+            catch (Exception ex)
+            {
+                return Err($"Failed: {Unwrap(ex)}");
+            }
+        }
+
         // ── load_links ──────────────────────────────────────────────────────────
         // Voegt Revit-links toe als een .rvt-pad ontbreekt in het target:
         // RevitLinkType.Create + RevitLinkInstance.Create, eigen transactie per
@@ -568,7 +601,7 @@ namespace RevitAgent.Addin
                     {
                         ["document"] = doc.Title,
                         ["output_dir"] = outDir,
-                        ["exported"] = items.Count(r => r.ContainsKey("ok")),
+                        ["exported"] = items.Count(r => r.TryGetValue("ok", out var ok) && ok is true),
                         ["views"] = items
                     };
                 }, timeoutMs: 1800000);

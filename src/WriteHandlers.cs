@@ -318,6 +318,10 @@ public static class WriteHandlers
                     foreach (var h in hits)
                     {
                         handled.Add(h.spec.ElementId);
+                        // An element an earlier id of this request already removed (cascade) is
+                        // gone: its name can no longer be read, so its row says so.
+                        if (!h.el.IsValidObject)
+                        { results.Add(DRow(h.spec.ElementId, null, "already_deleted", "removed by the cascade of an earlier delete", doc.Title)); continue; }
                         var current = h.el.Name;
                         if (h.spec.ExpectedName != null && current != h.spec.ExpectedName)
                         {

@@ -33,12 +33,15 @@ public partial class Application
     {
         if (!File.Exists(fileName)) throw new Autodesk.Revit.Exceptions.FileNotFoundException($"The file '{fileName}' does not exist.");
         var full = Path.GetFullPath(fileName);
-        var open = documents.FirstOrDefault(d => string.Equals(d.pathName, full, StringComparison.OrdinalIgnoreCase));
+        var open = documents.FirstOrDefault(d => !d.isLinked && string.Equals(d.pathName, full, StringComparison.OrdinalIgnoreCase));
         if (open != null) return open;
         var doc = DocumentStore.Read(this, full);
         documents.Add(doc);
+        OnOpened(doc);
         return doc;
     }
+    /// <summary>Hook for parts of the stand-in that do more when a model is opened (its links).</summary>
+    partial void OnOpened(Document doc);
 }
 
 public partial class ControlledApplication

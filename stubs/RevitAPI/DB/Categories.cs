@@ -36,6 +36,9 @@ public enum BuiltInCategory
     [C("Materials", CategoryType.Internal, true)] OST_Materials,
 
     // ---- documents: its first member is -2110000, the rest count up
+    [C("Title Blocks", CategoryType.Annotation)] OST_TitleBlocks = -2110000,
+    [C("Viewports", CategoryType.Annotation, false)] OST_Viewports,
+    [C("Schedule Graphics", CategoryType.Annotation, false)] OST_ScheduleGraphics,
 
     // ---- type catalog: its first member is -2120000, the rest count up
 

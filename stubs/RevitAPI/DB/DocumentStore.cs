@@ -47,7 +47,8 @@ internal static class DocumentStore
     // ---- snapshots ----
     public static JsonObject Snapshot(Document doc)
     {
-        return (JsonObject)ObjectToNode(doc, typeof(Document));
+        // Read back from text, so that its values convert as a model file's do (a rollback reads them).
+        return JsonNode.Parse(ObjectToNode(doc, typeof(Document))!.ToJsonString())!.AsObject();
     }
 
     /// <summary>Puts the document back to a snapshot, reusing the element objects it already has.</summary>

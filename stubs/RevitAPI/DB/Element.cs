@@ -25,7 +25,7 @@ public partial class Element
     public bool IsValidObject => doc != null && !deleted;
     public virtual string Name
     {
-        get => name;
+        get => deleted ? throw new Autodesk.Revit.Exceptions.InvalidObjectException("The referenced object is not valid, possibly because it has been deleted.") : name;
         set { doc?.AssertModifiable(); SetName(value); }
     }
     /// <summary>Renames without the transaction check; subclasses refuse taken names here.</summary>

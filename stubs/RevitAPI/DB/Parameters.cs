@@ -44,6 +44,7 @@ public enum BuiltInParameter
     [P("Level", "id", true)] LEVEL_PARAM,
 
     // ---- documents: its first member is -1210000, the rest count up
+    [P("Sheet Number", "text")] SHEET_NUMBER = -1210000,
 
     // ---- type catalog: its first member is -1220000, the rest count up
 

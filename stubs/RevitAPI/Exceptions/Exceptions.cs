@@ -29,3 +29,7 @@ public class FileNotFoundException : ArgumentException
 {
     public FileNotFoundException(string message) : base(message) { }
 }
+public class InvalidObjectException : InvalidOperationException
+{
+    public InvalidObjectException(string message) : base(message) { }
+}
