@@ -1,5 +1,5 @@
 // Stand-in for Revit's API, written from the add-in's calls: model paths, opening a model with
-// its options (worksets, detach, audit), the workshared flag of a file and a document's worksets.
+// its options (worksets, detach, audit), the workshared flag of a file and of a document.
 using System.Text.Json.Nodes;
 using Autodesk.Revit.DB;
 
@@ -18,7 +18,6 @@ namespace Autodesk.Revit.DB
 
     public enum WorksetConfigurationOption { OpenAllWorksets = 0, CloseAllWorksets = 1, OpenLastViewed = 2 }
     public enum DetachFromCentralOption { DoNotDetach = 0, DetachAndPreserveWorksets = 1, ClearTransmittedSaveAsNewCentral = 2, DetachAndDiscardWorksets = 3 }
-    public enum WorksetKind { OtherWorkset = 0, UserWorkset = 1, FamilyWorkset = 2, StandardWorkset = 3, ViewWorkset = 4 }
 
     public partial class WorksetConfiguration
     {
@@ -55,28 +54,15 @@ namespace Autodesk.Revit.DB
             => new() { IsWorkshared = JsonNode.Parse(File.ReadAllText(file))?["worksets"] is JsonArray { Count: > 0 } };
     }
 
-    /// <summary>A workset of a workshared model; saved with the document.</summary>
     public partial class Workset
     {
-        internal int id;
-        internal string name;
-        internal WorksetKind kind = WorksetKind.UserWorkset;
+        /// <summary>Open in this session; saved, so "last viewed" opens it as it was.</summary>
         internal bool isOpen = true;
         public bool IsOpen => isOpen;
     }
 
-    public partial class FilteredWorksetCollector : IEnumerable<Workset>
-    {
-        private IEnumerable<Workset> items;
-        public FilteredWorksetCollector(Document document) { items = document.worksets.ToList(); }
-        public FilteredWorksetCollector OfKind(WorksetKind worksetKind) { items = items.Where(w => w.kind == worksetKind).ToList(); return this; }
-        public IEnumerator<Workset> GetEnumerator() => items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-
     public partial class Document
     {
-        internal List<Workset> worksets = new();
         public bool IsWorkshared => worksets.Count > 0;
     }
 }
