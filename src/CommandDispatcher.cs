@@ -29,6 +29,12 @@ public class ElementNotFoundException : Exception
     public ElementNotFoundException(string message) : base(message) { }
 }
 
+public class HandlerException : Exception
+{
+    public string Code { get; }
+    public HandlerException(string code, string message) : base(message) { Code = code; }
+}
+
 /// <summary>
 /// Handler maps one request to its response.
 /// </summary>

@@ -272,18 +272,18 @@ public static partial class MepModelHandlers
         {
             // The actual value is read back because Revit can snap to a size from the type's size
             // list. The requested value sits next to it for comparison.
-            r["diameter_mm"] = Param(mc, BuiltInParameter.RBS_PIPE_DIAMETER_PARAM);
+            r["diameter_mm"] = ParamMm(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, mc);
             r["gevraagd_mm"] = R(s.Diameter!.Value * MM);
         }
         else if (s.Diameter is not null)
         {
-            r["diameter_mm"] = Param(mc, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM);
+            r["diameter_mm"] = ParamMm(BuiltInParameter.RBS_CURVE_DIAMETER_PARAM, mc);
             r["gevraagd_mm"] = R(s.Diameter.Value * MM);
         }
         else
         {
-            r["width_mm"] = Param(mc, BuiltInParameter.RBS_CURVE_WIDTH_PARAM);
-            r["height_mm"] = Param(mc, BuiltInParameter.RBS_CURVE_HEIGHT_PARAM);
+            r["width_mm"] = ParamMm(BuiltInParameter.RBS_CURVE_WIDTH_PARAM, mc);
+            r["height_mm"] = ParamMm(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM, mc);
             r["gevraagd_mm"] = new[] { R(s.Width!.Value * MM), R(s.Height!.Value * MM) };
         }
         return r;

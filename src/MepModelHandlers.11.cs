@@ -118,18 +118,19 @@ namespace RevitAgent.Addin
             XYZ u = (terminal - other).Normalize();
             var plan = PlanConnect(doc, terminal, u, targetId, s.Domain, hasElbow);
             if (plan.Method == null) return (null, plan.Reason);
+            var stap = new VerbindStap { doc = doc, targetId = targetId, plan = plan, segId = segId, atStart = atStart, other = other };
             // Only pipes pass a diameter. Ducts create segments with null.
             double? diam = (s.Kind == "pipe" && seg is Pipe pp) ? (double?)pp.Diameter : null;
             switch (plan.Method)
             {
                 case "direct":
-                    SegmentEnd(doc, segId, terminal).ConnectTo(ConnectorAt(doc, targetId));
+                    stap.SegmentConnector(segId, terminal).ConnectTo(stap.DoelConnector());
                     break;
                 case "verlengen":
-                    MoveEndpoint(doc.GetElement(segId) as MEPCurve, plan.Origin);
+                    stap.ZetEindpunt(plan.Origin);
                     // Regenerate after moving the end, so the segment end is found at plan.Origin.
                     doc.Regenerate();
-                    SegmentEnd(doc, segId, plan.Origin).ConnectTo(ConnectorAt(doc, targetId));
+                    stap.SegmentConnector(segId, plan.Origin).ConnectTo(stap.DoelConnector());
                     break;
                 case "stub":
                 {
@@ -138,22 +139,22 @@ namespace RevitAgent.Addin
                     // created segments when a later step fails.
                     extraSeg.Add(stub.Id);
                     doc.Regenerate();
-                    SegmentEnd(doc, stub.Id, plan.Origin).ConnectTo(ConnectorAt(doc, targetId));
-                    extraFit.Add(Plumb(doc, SegmentEnd(doc, stub.Id, terminal),
-                        SegmentEnd(doc, segId, terminal), "stub-run").Id);
+                    stap.SegmentConnector(stub.Id, plan.Origin).ConnectTo(stap.DoelConnector());
+                    extraFit.Add(stap.Bocht(stap.SegmentConnector(stub.Id, terminal),
+                        stap.SegmentConnector(segId, terminal), "stub-run").Id);
                     break;
                 }
                 case "stub_verlengen":
                 {
                     // Moving the run end to P and creating the stub share one Regenerate. Both
                     // ends must lie at P before the fitting at P is placed.
-                    MoveEndpoint(doc.GetElement(segId) as MEPCurve, plan.P);
+                    stap.ZetEindpunt(plan.P);
                     var stub = CreateSegment(doc, s, plan.Origin, plan.P, diam);
                     extraSeg.Add(stub.Id);
                     doc.Regenerate();
-                    SegmentEnd(doc, stub.Id, plan.Origin).ConnectTo(ConnectorAt(doc, targetId));
-                    extraFit.Add(Plumb(doc, SegmentEnd(doc, stub.Id, plan.P),
-                        SegmentEnd(doc, segId, plan.P), "stub-run").Id);
+                    stap.SegmentConnector(stub.Id, plan.Origin).ConnectTo(stap.DoelConnector());
+                    extraFit.Add(stap.Bocht(stap.SegmentConnector(stub.Id, plan.P),
+                        stap.SegmentConnector(segId, plan.P), "stub-run").Id);
                     break;
                 }
                 case "stub_tussenstuk":
@@ -162,11 +163,11 @@ namespace RevitAgent.Addin
                     var tas = CreateSegment(doc, s, plan.P, terminal, diam);
                     extraSeg.Add(stub.Id); extraSeg.Add(tas.Id);
                     doc.Regenerate();
-                    SegmentEnd(doc, stub.Id, plan.Origin).ConnectTo(ConnectorAt(doc, targetId));
-                    extraFit.Add(Plumb(doc, SegmentEnd(doc, stub.Id, plan.P),
-                        SegmentEnd(doc, tas.Id, plan.P), "stub-tussenstuk").Id);
-                    extraFit.Add(Plumb(doc, SegmentEnd(doc, tas.Id, terminal),
-                        SegmentEnd(doc, segId, terminal), "tussenstuk-run").Id);
+                    stap.SegmentConnector(stub.Id, plan.Origin).ConnectTo(stap.DoelConnector());
+                    extraFit.Add(stap.Bocht(stap.SegmentConnector(stub.Id, plan.P),
+                        stap.SegmentConnector(tas.Id, plan.P), "stub-tussenstuk").Id);
+                    extraFit.Add(stap.Bocht(stap.SegmentConnector(tas.Id, terminal),
+                        stap.SegmentConnector(segId, terminal), "tussenstuk-run").Id);
                     break;
                 }
                 default:

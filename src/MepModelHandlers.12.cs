@@ -25,9 +25,8 @@ public static partial class MepModelHandlers
     /// betreffende document (zonder link-transformatie). Alleen lezen.
     /// </para>
     /// </summary>
-    public static object GetRoomsAndDoors(UIApplication app, JsonElement p)
+    public static object RoomGeometry(UIApplication app, string target, List<string> levelFilter)
     {
-        string target = Str(p, "target_document");
         if (string.IsNullOrWhiteSpace(target))
             return Fail("parameter 'target_document' ontbreekt (bestandsnaam/-pad van een gelinkt model of het host-document)");
         Document doc = HandlerUtil.FindDoc(app, target);
@@ -37,7 +36,6 @@ public static partial class MepModelHandlers
             return Fail("target_document is een familiedocument");
 
         var notes = new List<string>();
-        var levelFilter = StrList(p, "levels");
         HashSet<long>? levelIds = null;
         if (levelFilter.Count > 0)
         {

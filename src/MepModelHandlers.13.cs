@@ -18,10 +18,8 @@ public static partial class MepModelHandlers
     /// per link naam, type, status, geladen/pinned, pad en de transformatie
     /// <c>GetTotalTransform()</c> (origin in mm, basisvectoren en xy-rotatie in graden).
     /// </summary>
-    public static void LinkedDocuments(JsonElement root, JsonElement response)
+    public static object LinkInstanceRows(UIApplication app, string target)
     {
-        var target = HandlerUtil.Str(root, "target_document");
-        HandlerUtil.ProgramAction(app =>
         {
             var doc = HandlerUtil.FindDoc(app, target);
             if (doc is null)
@@ -157,7 +155,7 @@ public static partial class MepModelHandlers
                 ["links"] = links,
                 ["notes"] = meldingen
             };
-        }, response);
+        }
     }
 
     /// <summary>
@@ -174,13 +172,8 @@ public static partial class MepModelHandlers
     /// <para>Een bestaande wand (op Opmerkingen, anders op type + level + lijn)
     /// wordt niet opnieuw gemaakt. Na het maken volgt een read-back van de
     /// wandlijn, base offset, top constraint en top offset.</para></summary>
-    public static void CreateWalls(JsonElement root, JsonElement response)
+    public static object CreateWallsOnMain(UIApplication app, string target, bool dryRun, List<JsonElement> items)
     {
-        var target = HandlerUtil.Str(root, "target_document");
-        // Only an explicit true makes a dry run; a missing or false value creates walls.
-        var dryRun = HandlerUtil.Bool(root, "dry_run") == true;
-        var items = JsonUtil.Arr(root, "items");
-        HandlerUtil.ProgramAction(app =>
         {
             var doc = HandlerUtil.FindDoc(app, target);
             var docCheck = DocCheck(doc, target, dryRun);
@@ -242,8 +235,8 @@ public static partial class MepModelHandlers
                         fouten.Add("level ontbreekt");
                     }
 
-                    var a2 = Xy(it, "start_mm", fouten, required: true);
-                    var b2 = Xy(it, "end_mm", fouten, required: true);
+                    var a2 = Xy(it, "start_mm", fouten);
+                    var b2 = Xy(it, "end_mm", fouten);
                     // Either top_level or a positive height_mm is required. Giving both is an
                     // error, even when height_mm is zero or negative.
                     if (topRef is null && (hMm is null || hMm <= 0))
@@ -601,6 +594,6 @@ public static partial class MepModelHandlers
             // Captured dialogs are added to the envelope before it is returned.
             schermutsen.WriteTo(envelope);
             return envelope;
-        }, response);
+        }
     }
 }

@@ -15,7 +15,7 @@ public static partial class MepModelHandlers
     /// identieke `comments` of, zonder comments, identieke begrenzing op hetzelfde
     /// base_level; dubbel bestaan leidt tot geen schrijven maar tot "niet uniek".
     /// </summary>
-    public static object CreateShaftOpening(UIApplication uiapp, string target, bool dryRun,
+    public static object CreateShaftOpeningOnMain(UIApplication uiapp, string target, bool dryRun,
         List<JsonElement> items)
     {
         var doc = HandlerUtil.FindDoc(uiapp, target);

@@ -17,22 +17,11 @@ namespace RevitAgent.Addin
         /// Plaats gehoste family-instanties in een host. Per item: family, type,
         /// point_mm, level, host_id of host (+ face, flip_facing/flip_hand).
         /// </summary>
-        public static Dictionary<string, object?> PlaceHostedFamilies(UIApplication app, JsonElement p)
+        public static Dictionary<string, object?> PlaceHostedFamilyOnMain(UIApplication app, string target, bool dryRun, List<JsonElement> items)
         {
-            string? target = HandlerUtil.Str(p, "target");
-            bool dryRun = HandlerUtil.Bool(p, "dry_run") ?? false;
             Document? doc = HandlerUtil.FindDoc(app, target);
             string? err = DocCheck(doc, target, dryRun);
             if (err != null) return Fail(err);
-
-            var items = new List<JsonElement>();
-            if (!p.TryGetProperty("items", out var arr))
-                return Fail("items ontbreekt");
-            if (arr.ValueKind != JsonValueKind.Array) return Fail("items is geen lijst");
-            foreach (var it in arr.EnumerateArray()) items.Add(it);
-            // An empty list fails the whole request, whereas a bad single item fails only that
-            // item.
-            if (items.Count == 0) return Fail("items is leeg");
 
             using var scope = new DialogSwallowScope(app) { Context = "place_hosted_family" };
 
@@ -80,7 +69,7 @@ namespace RevitAgent.Addin
                         fouten.Add($"face '{face}' onbekend (auto|exterior|interior)");
 
                     // pt is not read until the fouten check below has passed.
-                    double[] pt = Xy(it, "point_mm", fouten, required: true)!;
+                    double[] pt = Xy(it, "point_mm", fouten)!;
                     var prms = ItemParams(it, fouten);
 
                     Element? host = null;

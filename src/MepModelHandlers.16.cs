@@ -10,6 +10,33 @@ namespace RevitAgent.Addin;
 
 public static partial class MepModelHandlers
 {
+    // --- reload_links: links[] op linknaam of documenttitel; zonder links alle links
+    public static CommandResponse ReloadLinks(CommandRequest request)
+    {
+        var p = request.Params;
+        string target = HandlerUtil.Str(p, "target_document");
+        bool dryRun = HandlerUtil.Bool(p, "dry_run", true);
+        if (target == null) return Err("target_document is verplicht");
+        var wanted = HandlerUtil.StrList(p, "links");
+        try
+        {
+            var data = MainThreadDispatcher.GetResult<object>(app =>
+                new ReloadLinksCall { target = target, dryRun = dryRun, wanted = wanted }.Run(app), 590000);
+            return new CommandResponse { Success = true, Data = data };
+        }
+        catch (Exception e)
+        {
+            return new CommandResponse { Success = false, Error = "Failed: " + (e.InnerException?.Message ?? e.Message) };
+        }
+    }
+
+    private sealed partial class ReloadLinksCall
+    {
+        public string target = "";
+        public bool dryRun = true;
+        public List<string> wanted = new();
+    }
+
     private sealed partial class ReloadLinksCall
     {
         internal object Run(Autodesk.Revit.UI.UIApplication app)
@@ -44,8 +71,8 @@ public static partial class MepModelHandlers
                 ldOpenPerType.TryGetValue(t.Id.Value, out var ldTitle);
                 // Filter op linknaam EN documenttitel.
                 var match = wanted.Count == 0 ? naam : wanted.FirstOrDefault(w =>
-                    string.Equals(uc(w), uc(naam), StringComparison.OrdinalIgnoreCase) ||
-                    (ldTitle != null && string.Equals(uc(w), uc(ldTitle), StringComparison.OrdinalIgnoreCase)));
+                    string.Equals(WithoutRvt(w), WithoutRvt(naam), StringComparison.OrdinalIgnoreCase) ||
+                    (ldTitle != null && string.Equals(WithoutRvt(w), WithoutRvt(ldTitle), StringComparison.OrdinalIgnoreCase)));
                 if (match == null) continue;
                 gevonden.Add(match);
                 var isNested = false;

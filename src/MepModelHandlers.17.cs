@@ -12,39 +12,15 @@ public static partial class MepModelHandlers
 {
     // ------------------------------------------------------ CapOpenEnds
 
-    public static JsonElement CapOpenEnds(UIApplication app, JsonElement args)
+    public static object CapOpenEndsInDocument(UIApplication app, string target, bool dryRun, bool inclFit,
+        List<long?> ids, string sysName, string capTypeName, XYZ bmin, XYZ bmax)
     {
-        var target = Str(args, "target");
-        var dryRun = Bool(args, "dry_run");
-        var capTypeName = Str(args, "cap_pipe_type");
-        var ids = ElementIdList(args, "element_ids");
-        var inclFit = Bool(args, "include_fittings");
-        var sysName = Str(args, "system_name");
-        var bbox = args.TryGetProperty("within_bbox", out var bb) && bb.ValueKind == JsonValueKind.Object ? bb : default;
-        XYZ? bmin = null, bmax = null;
-        if (bbox.ValueKind == JsonValueKind.Object)
-        {
-            try
-            {
-                bmin = Pt3(bbox.GetProperty("min"), false);
-                bmax = Pt3(bbox.GetProperty("max"), false);
-            }
-            catch
-            {
-                // Resetting bmin on any parse failure keeps the rule that bmax is set whenever
-                // bmin is, which InBox relies on. A malformed box therefore disables the box
-                // filter rather than failing the call.
-                bmin = null;
-            }
-        }
-
         // With no box every point counts as inside. Otherwise each bound is widened by Tol, so an
         // end lying exactly on a face is still inside.
         bool InBox(XYZ q) => bmin == null
             || (q.X >= bmin.X - Tol && q.Y >= bmin.Y - Tol && q.Z >= bmin.Z - Tol
                 && q.X <= bmax!.X + Tol && q.Y <= bmax.Y + Tol && q.Z <= bmax.Z + Tol);
 
-        return Base.Run(app, target, dryRun, app =>
         {
             var doc = HandlerUtil.FindDoc(app, target);
             var err = DocCheck(doc, target, dryRun);
@@ -331,6 +307,6 @@ public static partial class MepModelHandlers
                 .SelectMany(g => (IEnumerable<long>?)g["cap_ids"] ?? new List<long>()).ToList();
             ds.WriteTo(env);
             return env;
-        });
+        }
     }
 }

@@ -8,21 +8,12 @@ namespace RevitAgent.Addin;
 public static partial class MepModelHandlers
 {
     /// <summary>insert_pipe_accessory: appendage(s) in een leiding plaatsen (leiding knippen, appendage aansluiten); dry_run geeft eerst het plan.</summary>
-    public static object InsertPipeAccessory(UIApplication app, JsonElement args)
+    public static object InsertPipeAccessoryInDocument(UIApplication app, string target, bool dryRun, List<JsonElement> items, double minFit)
     {
-        var target = HandlerUtil.Str(args, "doc_title");
-        // dry_run defaults to true, so the model only changes when the caller passes false
-        // explicitly.
-        var dryRun = HandlerUtil.Bool(args, "dry_run") ?? true;
-        if (!args.TryGetProperty("items", out var itemsEl) || itemsEl.ValueKind != JsonValueKind.Array || itemsEl.GetArrayLength() == 0)
+        if (items.Count == 0)
         {
             throw new HandlerException("missing_argument", "items is verplicht (een niet-lege lijst)");
         }
-
-        var items = itemsEl.EnumerateArray().ToList();
-        // Minimum clearance of 10 mm in internal units. The point must be at least this far from
-        // both pipe ends and from every fitting or accessory on the pipe.
-        var minFit = 10d / MM;
 
         var doc = HandlerUtil.FindDoc(app, target);
         var fout = DocCheck(doc, target, dryRun);

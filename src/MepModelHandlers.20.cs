@@ -23,7 +23,7 @@ public static partial class MepModelHandlers
     sealed class RunState
     {
         public Document doc { get; set; } = null!;
-        public ConcurrentQueue<Dictionary<string, object?>> meldingen { get; set; } = null!;
+        public List<string> meldingen { get; set; } = null!;
         public int runNr { get; set; }
         public RunSpec spec { get; set; } = null!;
         public int nSeg { get; set; }

@@ -173,6 +173,7 @@ public static partial class MepModelHandlers
         List<ElementId> nieuweSeg, List<ElementId> nieuweFit)
     {
         var branchId = new ElementId(pl.BranchId);
+        var bouw = new BranchBuildScope { doc = doc, bid = branchId, pl = pl };
         ElementId verlengEnd;
         switch (pl.Method)
         {
@@ -181,7 +182,7 @@ public static partial class MepModelHandlers
                 // branch gets a new straight piece; the block below runs only then.
                 if (pl.BranchIsPipe) { ZetEinde(doc, branchId, pl.E, pl.Q); return branchId; }
                 {
-                    var rechtStuk = RechtStuk(doc, pl, branchId, pl.Q);
+                    var rechtStuk = bouw.PipeFromBranch(pl.Q);
                     nieuweSeg.Add(rechtStuk.Id);
                     return rechtStuk.Id;
                 }
@@ -195,7 +196,7 @@ public static partial class MepModelHandlers
                 }
                 else
                 {
-                    var recht = RechtStuk(doc, pl, branchId, pl.P);
+                    var recht = bouw.PipeFromBranch(pl.P);
                     nieuweSeg.Add(recht.Id);
                     verlengEnd = recht.Id;
                 }
@@ -204,12 +205,12 @@ public static partial class MepModelHandlers
             {
                 // Nieuw stuk van E naar Q met de diameter van de aftakking, met een bocht op E.
                 var tak = (Pipe)doc.GetElement(branchId);
-                var valRecht = NieuwePijp(doc, pl, pl.E, pl.Q, pl.SystemTypeId, tak.Diameter);
+                var valRecht = bouw.NewPipe(pl.E, pl.Q, pl.SystemTypeId, tak.Diameter);
                 nieuweSeg.Add(valRecht.Id);
                 // Regenerate so the new pipe's connectors exist at E before they are looked up for
                 // the elbow.
                 doc.Regenerate();
-                nieuweFit.Add(NieuweBocht(doc, ConnectorOp(doc, branchId, pl.E), ConnectorOp(doc, valRecht.Id, pl.E)).Id);
+                nieuweFit.Add(bouw.Elbow(bouw.ConnectorOf(branchId, pl.E), bouw.ConnectorOf(valRecht.Id, pl.E)).Id);
                 return valRecht.Id;
             }
             default:
@@ -222,10 +223,10 @@ public static partial class MepModelHandlers
         // none was given.
         var nieuweDoorsnede = pl.SystemTypeId != ElementId.InvalidElementId
             ? pl.SystemTypeId : ParamId(rechtP, BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM);
-        var bochtStuk = NieuwePijp(doc, pl, pl.P, pl.Q, nieuweDoorsnede, rechtP.Diameter);
+        var bochtStuk = bouw.NewPipe(pl.P, pl.Q, nieuweDoorsnede, rechtP.Diameter);
         nieuweSeg.Add(bochtStuk.Id);
         doc.Regenerate();
-        nieuweFit.Add(NieuweBocht(doc, ConnectorOp(doc, verlengEnd, pl.P), ConnectorOp(doc, bochtStuk.Id, pl.P)).Id);
+        nieuweFit.Add(bouw.Elbow(bouw.ConnectorOf(verlengEnd, pl.P), bouw.ConnectorOf(bochtStuk.Id, pl.P)).Id);
         return bochtStuk.Id;
     }
 
@@ -320,13 +321,14 @@ public static partial class MepModelHandlers
         var result = new Dictionary<long, double>();
         var d = ml.Direction.Normalize();
         var m0 = ml.GetEndPoint(0);
+        var as_ = new MainAxisScope { m0 = m0, d = d, main = main };
         foreach (Connector conn in AllConnectors(main))
         {
             if (!conn.IsConnected) continue;
             foreach (Connector r in conn.AllRefs)
             {
                 // Refs whose owner or origin cannot be read are skipped.
-                try { if (r.Owner is FamilyInstance fi && fi.Id != main.Id) result[fi.Id.Value] = Station(m0, d, r.Origin); }
+                try { if (r.Owner is FamilyInstance fi && fi.Id != main.Id) result[fi.Id.Value] = as_.Along(r.Origin); }
                 catch { }
             }
         }
@@ -348,7 +350,7 @@ public static partial class MepModelHandlers
                 // the LocationPoint station.
                 if (result.ContainsKey(fi.Id.Value)) continue;
                 if (fi.Location is not LocationPoint lp) continue;
-                var px = Station(m0, d, lp.Point);
+                var px = as_.Along(lp.Point);
                 // Filters on position along the axis, not the bbox. Example: Length 10 ft and
                 // outer 0.5 ft accept px from -0.5 to 10.5.
                 if (px < -outer || px > ml.Length + outer) continue;   // langs de pijp, niet de bbox

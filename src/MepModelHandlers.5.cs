@@ -111,7 +111,7 @@ public static partial class MepModelHandlers
     /// TapParts) and cap parts. junction stays null when the manager is missing or its property
     /// throws.
     /// </summary>
-    private static (string junction, List<string> takeoffs, List<string> caps) JunctionInfo(Document doc, PipeType t)
+    private static (string Preference, List<string> Taps, List<string> Tees) JunctionInfo(Document doc, PipeType t)
     {
         var takeoffs = new List<string>();
         var caps = new List<string>();
@@ -227,41 +227,41 @@ public static partial class MepModelHandlers
         }
     }
 
-    /// <summary>Eén connector als rij, met `ud` voor de eigenschappen waarvan de lezer kan gooien.</summary>
+    /// <summary>Eén connector als rij, met `SafeGet` voor de eigenschappen waarvan de lezer kan gooien.</summary>
     private static Dictionary<string, object> ConnectorRow(Document doc, Connector c)
     {
         var row = new Dictionary<string, object> { ["index"] = c.Id };
-        row["connector_type"] = ud(() => c.ConnectorType.ToString());
-        var dom = ud(() => c.Domain);
+        row["connector_type"] = SafeGet(() => c.ConnectorType.ToString());
+        var dom = SafeGet(() => c.Domain);
         row["domein"] = dom.ToString();
-        var shape = ud(() => c.Shape);
+        var shape = SafeGet(() => c.Shape);
         row["vorm"] = shape.ToString();
-        var origin = ud(() => c.Origin);
+        var origin = SafeGet(() => c.Origin);
         row["origin_mm"] = origin == null ? null : Mm3(origin);
-        var basisZ = ud(() => c.CoordinateSystem?.BasisZ);
+        var basisZ = SafeGet(() => c.CoordinateSystem?.BasisZ);
         row["richting"] = basisZ == null ? null : Vec(basisZ);
         // Size keys depend on the shape. Round gives diameter_mm from twice the radius,
         // rectangular and oval give width and height, and any other shape gives no size key.
         if (shape == ConnectorProfileType.Round)
-            row["diameter_mm"] = ud(() => (double?)R(c.Radius * 2 * MM));
+            row["diameter_mm"] = SafeGet(() => (double?)R(c.Radius * 2 * MM));
         else if (shape is ConnectorProfileType.Rectangular or ConnectorProfileType.Oval)
         {
-            row["breedte_mm"] = ud(() => (double?)R(c.Width * MM));
-            row["hoogte_mm"] = ud(() => (double?)R(c.Height * MM));
+            row["breedte_mm"] = SafeGet(() => (double?)R(c.Width * MM));
+            row["hoogte_mm"] = SafeGet(() => (double?)R(c.Height * MM));
         }
         // The classification is read from the property that matches the domain. Connectors of
         // other domains get no systeemclassificatie key.
-        if (dom == Domain.DomainPiping) row["systeemclassificatie"] = ud(() => c.PipeSystemType.ToString());
-        else if (dom == Domain.DomainHvac) row["systeemclassificatie"] = ud(() => c.DuctSystemType.ToString());
-        else if (dom == Domain.DomainElectrical) row["systeemclassificatie"] = ud(() => c.ElectricalSystemType.ToString());
+        if (dom == Domain.DomainPiping) row["systeemclassificatie"] = SafeGet(() => c.PipeSystemType.ToString());
+        else if (dom == Domain.DomainHvac) row["systeemclassificatie"] = SafeGet(() => c.DuctSystemType.ToString());
+        else if (dom == Domain.DomainElectrical) row["systeemclassificatie"] = SafeGet(() => c.ElectricalSystemType.ToString());
         if (dom is Domain.DomainHvac or Domain.DomainPiping)
-            row["flow_direction"] = ud(() => c.Direction.ToString());
-        var sys = ud(() => c.MEPSystem);
+            row["flow_direction"] = SafeGet(() => c.Direction.ToString());
+        var sys = SafeGet(() => c.MEPSystem);
         row["systeem"] = sys?.Name;
         // The type name is looked up only when the connector belongs to a system.
-        row["systeemtype"] = sys == null ? null : ud(() => doc.GetElement(sys.GetTypeId())?.Name);
-        row["beschrijving"] = ud(() => c.Description);
-        bool connected = ud(() => c.IsConnected);
+        row["systeemtype"] = sys == null ? null : SafeGet(() => doc.GetElement(sys.GetTypeId())?.Name);
+        row["beschrijving"] = SafeGet(() => c.Description);
+        bool connected = SafeGet(() => c.IsConnected);
         row["is_connected"] = connected;
         var owners = new List<long>();
         var owners2 = new List<Dictionary<string, object>>();
@@ -331,7 +331,7 @@ public static partial class MepModelHandlers
         // within_bbox is read only when it is a JSON object; a value of any other kind is ignored.
         if (p != null && p.TryGetValue("within_bbox", out var bb) && bb.ValueKind == JsonValueKind.Object)
         {
-            var bmnm = R1(bb, "min_mm"); var bmm = R1(bb, "max_mm");
+            var bmnm = new CapEndsScope { args = bb }.NumArray("min_mm"); var bmm = new CapEndsScope { args = bb }.NumArray("max_mm");
             // Both corners must have exactly three numbers, or the request is refused.
             if (bmnm == null || bmnm.Length != 3 || bmm == null || bmm.Length != 3) return Err("within_bbox:{min_mm:[x,y,z], max_mm:[x,y,z]}");
             // Min and max are taken per axis, so the corners may be given in any order. For

@@ -21,12 +21,12 @@ public static partial class MepModelHandlers
     {
         note = null;
         var plans = Collect<ViewPlan>(doc)
-            .Where(v => !v.IsTemplate && PlanPriority(v) < 9)
+            .Where(v => !v.IsTemplate && ViewRank(v) < 9)
             .ToList();
-        var same = plans.Where(v => PlanLevelId(v) == level.Id.Value)
-                        .OrderBy(PlanPriority).ThenBy(v => v.Id.Value).FirstOrDefault();
+        var same = plans.Where(v => GenLevelId(v) == level.Id.Value)
+                        .OrderBy(ViewRank).ThenBy(v => v.Id.Value).FirstOrDefault();
         if (same != null) return same;
-        var any = plans.OrderBy(PlanPriority).ThenBy(v => v.Id.Value).FirstOrDefault();
+        var any = plans.OrderBy(ViewRank).ThenBy(v => v.Id.Value).FirstOrDefault();
         if (any != null) note = $"geen plattegrond van level '{level.Name}'; referentievlak aangemaakt in '{any.Name}' (de hoogte komt uit de punten, niet uit de view)";
         return any;
     }
@@ -271,7 +271,7 @@ public static partial class MepModelHandlers
         try
         {
             // Waits up to 590000 ms for the main thread.
-            var data = MainThreadDispatcher.GetResult<object>(app => BuildMepRuns(app, target, dryRun, runsIn), 590000);
+            var data = MainThreadDispatcher.GetResult<object>(app => new ja { target = target, dryRun = dryRun, runsIn = runsIn }.bbp(app), 590000);
             return new CommandResponse { Success = true, Data = data };
         }
         catch (Exception e)

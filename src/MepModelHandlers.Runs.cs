@@ -361,7 +361,7 @@ namespace RevitAgent.Addin
                         List<ElementId> fits = run.fitIds.Where(ctx.bcc).ToList();
                         ((List<long>)row["segment_ids"]).AddRange(segs.Select(c => c.Id.Value));
                         ((List<long>)row["fitting_ids"]).AddRange(fits.Select(id => id.Value));
-                        double totaal = segs.Sum(gm.alp.auc);
+                        double totaal = segs.Sum(m => ((LocationCurve)m.Location).Curve.Length);
                         row["lengte_totaal_mm"] = R(totaal * MM);
                         if (segs.Count > 0)
                             row["maat"] = ReadSize(segs[0], run.spec);
@@ -480,6 +480,26 @@ namespace RevitAgent.Addin
             public bool hasElbow;
             public jc bcf;
             public Action bcg;
+
+            public RunState bcj;
+
+            /// <summary>Bouwt de run via RunState.Bouw met de filters van jb; de ids komen terug in segIds/fitIds.</summary>
+            internal bool bci()
+            {
+                var b = bcf.bce;
+                bcj = new RunState
+                {
+                    doc = b.doc, meldingen = b.meldingen, runNr = bcf.i, spec = spec, nSeg = nSeg, hasElbow = hasElbow,
+                    verloopBij = verloopBij, conns = conns, fouten = fouten, rnotes = rnotes,
+                    segOntbreekt = b.bbx, fitOntbreekt = b.bby, segBehouden = b.bbz, fitBehouden = b.bca,
+                };
+                bool ok = bcj.Bouw();
+                segIds = bcj.segIds;
+                fitIds = bcj.fitIds;
+                return ok;
+            }
+
+            internal long? bck(int k) => bcj.FitId(k);
 
             internal double[] PuntMm(XYZ q)
             {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using RevitAgent.Core;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitAgent.Addin;

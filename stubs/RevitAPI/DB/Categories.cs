@@ -50,6 +50,11 @@ public enum BuiltInCategory
     // ---- families and IFC: its first member is -2170000, the rest count up
 
     // ---- MEP model: its first member is -2180000, the rest count up
+    [C("Shaft Openings")] OST_ShaftOpening = -2180000,
+    [C("Rooms")] OST_Rooms,
+    [C("Reference Planes", CategoryType.Annotation, false)] OST_CLines,
+    [C("Pipe Fittings")] OST_PipeFitting,
+    [C("Pipe Accessories")] OST_PipeAccessory,
 
     // ---- piping: its first member is -2190000, the rest count up
 }

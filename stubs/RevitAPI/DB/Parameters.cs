@@ -58,6 +58,26 @@ public enum BuiltInParameter
     // ---- families and IFC: its first member is -1270000, the rest count up
 
     // ---- MEP model: its first member is -1280000, the rest count up
+    [P("Base Offset", "length")] WALL_BASE_OFFSET = -1280000,
+    [P("Top Constraint", "id")] WALL_HEIGHT_TYPE,
+    [P("Top Offset", "length")] WALL_TOP_OFFSET,
+    [P("Unconnected Height", "length")] WALL_USER_HEIGHT_PARAM,
+    [P("Location Line", "int")] WALL_KEY_REF_PARAM,
+    [P("Room Bounding", "yesno")] WALL_ATTR_ROOM_BOUNDING,
+    [P("Base Constraint", "id")] WALL_BASE_CONSTRAINT,
+    [P("Name", "text")] ROOM_NAME,
+    [P("Number", "text")] ROOM_NUMBER,
+    [P("Phase", "id", true)] ROOM_PHASE,
+    [P("Upper Limit", "id")] ROOM_UPPER_LEVEL,
+    [P("Limit Offset", "length")] ROOM_UPPER_OFFSET,
+    [P("Base Offset", "length")] ROOM_LOWER_OFFSET,
+    [P("Part Type", "int", true)] FAMILY_CONTENT_PART_TYPE,
+    [P("System Type", "id")] RBS_PIPING_SYSTEM_TYPE_PARAM,
+    [P("Outside Diameter", "length", true)] RBS_PIPE_OUTER_DIAMETER,
+    [P("Diameter", "length")] RBS_PIPE_DIAMETER_PARAM,
+    [P("Diameter", "length")] RBS_CURVE_DIAMETER_PARAM,
+    [P("Width", "length")] RBS_CURVE_WIDTH_PARAM,
+    [P("Height", "length")] RBS_CURVE_HEIGHT_PARAM,
 
     // ---- piping: its first member is -1290000, the rest count up
 }
