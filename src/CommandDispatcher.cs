@@ -73,6 +73,15 @@ public static class CommandDispatcher
         // --- families en IFC
 
         // --- MEP-model
+        new("create_walls_bulk", true, true, "Wanden maken, bestaande herkend op Comments of geometrie {target_document, walls:[...], dry_run?}", MepModelHandlers.CreateWalls),
+        new("create_shaft_opening_bulk", true, true, "Schachtsparingen tussen twee levels {target_document, openings:[...], dry_run?}", MepModelHandlers.CreateShaftOpening),
+        new("create_doors_windows_openings_bulk", true, true, "Gehoste families (deuren, ramen) in een wand plaatsen {target_document, items:[...], dry_run?}", MepModelHandlers.PlaceHostedFamily),
+        new("list_mep_types", false, false, "Leiding-, kanaal-, systeem- en kabelgoottypes, levels en plaatsbare families {target_document}", MepModelHandlers.ListMepTypes),
+        new("place_family_instances", true, true, "Family-instanties op een level of op een referentievlak {target_document, items:[...], dry_run?}", MepModelHandlers.PlaceFamilyInstances),
+        new("get_room_geometry", false, false, "Ruimtegrenzen en deuren per ruimte {target_document, levels?}", MepModelHandlers.GetRoomGeometry),
+        new("list_link_instances", false, false, "Gekoppelde modellen met status, pad en transformatie {target_document}", MepModelHandlers.ListLinkInstances),
+        new("reload_links", true, true, "Links laden of herladen {target_document, links?, dry_run?}", MepModelHandlers.ReloadLinks),
+        new("create_room", true, true, "Room plaatsen in het omsloten gebied rond een punt {target_document, level, number, name, point_mm, phase?, dry_run?}", RoomHandlers.CreateRoom),
 
         // --- leidingen
     };

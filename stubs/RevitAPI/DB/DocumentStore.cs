@@ -95,9 +95,9 @@ internal static class DocumentStore
             p.val = node == null ? Parameter.Default(p.StorageType) : p.StorageType switch
             {
                 StorageType.String => node.GetValue<object>()?.ToString(),
-                StorageType.Integer => node.GetValueKind() == JsonValueKind.True ? 1 : node.GetValueKind() == JsonValueKind.False ? 0 : (int)node.GetValue<double>(),
+                StorageType.Integer => node.GetValueKind() == JsonValueKind.True ? 1 : node.GetValueKind() == JsonValueKind.False ? 0 : (int)Num(node),
                 StorageType.Double => node.GetValue<double>(),
-                StorageType.ElementId => (long)node.GetValue<double>(),
+                StorageType.ElementId => (long)Num(node),
                 _ => null,
             };
             var dflt = p.def is InternalDefinition { BuiltInParameter: var b } && b != BuiltInParameter.INVALID && BipInfo.Get(b) is { } a && a.ReadOnly;
@@ -214,6 +214,9 @@ internal static class DocumentStore
         }
     }
 
+    /// <summary>A number, whether read from text or put in a snapshot as an integer.</summary>
+    private static double Num(JsonNode n) => n.AsValue().TryGetValue<double>(out var d) ? d : n.AsValue().TryGetValue<long>(out var l) ? l : n.GetValue<int>();
+
     public static object NodeToObject(JsonNode n, Type t, object existing = null)
     {
         var u = Nullable.GetUnderlyingType(t);
@@ -221,13 +224,13 @@ internal static class DocumentStore
         t = u ?? t;
         if (t == typeof(string)) return n.GetValueKind() == JsonValueKind.String ? n.GetValue<string>() : n.ToJsonString();
         if (t == typeof(bool)) return n.GetValue<bool>();
-        if (t.IsEnum) return n.GetValueKind() == JsonValueKind.String ? Enum.Parse(t, n.GetValue<string>()) : Enum.ToObject(t, (long)n.GetValue<double>());
+        if (t.IsEnum) return n.GetValueKind() == JsonValueKind.String ? Enum.Parse(t, n.GetValue<string>()) : Enum.ToObject(t, (long)Num(n));
         if (t == typeof(Guid)) return Guid.Parse(n.GetValue<string>());
         if (t == typeof(DateTime)) return DateTime.Parse(n.GetValue<string>(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-        if (t == typeof(ElementId)) return new ElementId((long)n.GetValue<double>());
+        if (t == typeof(ElementId)) return new ElementId((long)Num(n));
         if (t == typeof(ForgeTypeId)) return new ForgeTypeId(n.GetValue<string>());
         if (t == typeof(XYZ)) { var a = n.AsArray(); return new XYZ(a[0]!.GetValue<double>(), a[1]!.GetValue<double>(), a[2]!.GetValue<double>()); }
-        if (t.IsPrimitive || t == typeof(decimal)) return Convert.ChangeType(n.GetValue<double>(), t, CultureInfo.InvariantCulture);
+        if (t.IsPrimitive || t == typeof(decimal)) return Convert.ChangeType(Num(n), t, CultureInfo.InvariantCulture);
         if (t == typeof(object)) return n.GetValueKind() switch { JsonValueKind.String => n.GetValue<string>(), JsonValueKind.True => true, JsonValueKind.False => false, JsonValueKind.Number => n.GetValue<double>(), _ => n.ToJsonString() };
         if (t.IsArray)
         {

@@ -59,6 +59,8 @@ namespace Autodesk.Revit.DB
         }
 
         public WallType WallType => doc?.GetElement(GetTypeId()) as WallType;
+        /// <summary>A wall is named after its type.</summary>
+        public override string Name { get => WallType?.Name ?? name; set => base.Name = value; }
         public double Width => WallType?.Width ?? 0;
         public bool Flipped => flipped;
         public StructuralWallUsage StructuralUsage => usage;
