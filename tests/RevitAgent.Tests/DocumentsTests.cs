@@ -57,14 +57,14 @@ public class DocumentsTests(RevitFixture f)
     public void Saved_and_saved_as_models_open_again_with_the_change_and_unsaved_or_taken_paths_are_refused()
     {
         var title = f.OpenCopy("documents-gebouw.rvt");
-        f.Ok("rename_elements", new { target_document = title, element_id = 120, new_name = "Bewaard", dry_run = false });
+        f.Ok("rename_elements", new { target_document = title, element_id = 110, new_name = "Bewaard", dry_run = false });
         var path = f.Ok("save_document", new { target_document = title })["path"]!.GetValue<string>();
         var asPath = Path.Combine(f.TempDir, "als-" + title + ".rvt");
         Assert.Equal("als-" + title, f.Ok("save_document_as", new { target_document = title, path = asPath })["document"]!.GetValue<string>());
         // The model now lives at asPath, so opening the first path reads the saved file.
         var reopened = f.Ok("open_document", new { path })["title"]!.GetValue<string>();
-        Assert.Equal("unchanged", Statuses(f.Ok("rename_elements", new { target_document = reopened, element_id = 120, new_name = "Bewaard" }))[0]);
-        Assert.Equal("unchanged", Statuses(f.Ok("rename_elements", new { target_document = "als-" + title, element_id = 120, new_name = "Bewaard" }))[0]);
+        Assert.Equal("unchanged", Statuses(f.Ok("rename_elements", new { target_document = reopened, element_id = 110, new_name = "Bewaard" }))[0]);
+        Assert.Equal("unchanged", Statuses(f.Ok("rename_elements", new { target_document = "als-" + title, element_id = 110, new_name = "Bewaard" }))[0]);
 
         Assert.Contains("save_document_as", f.Ok("save_document", new { target_document = "Project1" })["error"]!.GetValue<string>());
         Assert.Contains("already exists", f.Send("save_document_as", new { target_document = reopened, path = asPath })["error"]!.GetValue<string>());
@@ -140,7 +140,7 @@ public class DocumentsTests(RevitFixture f)
         var title = f.OpenCopy("documents-gebouw.rvt");
         var renames = new object[]
         {
-            new { element_id = 120, new_name = "Wand A1" }, new { element_id = 121, new_name = "X", expected_name = "Oud" },
+            new { element_id = 110, new_name = "Wand 100 A1" }, new { element_id = 121, new_name = "X", expected_name = "Oud" },
             new { element_id = 163, new_name = "Detail deur" }, new { element_id = 9999, new_name = "Y" },
         };
         Assert.Equal(new[] { "would_rename", "stale_id", "unchanged", "not_found" }, Statuses(f.Ok("rename_elements", new { target_document = title, renames })));

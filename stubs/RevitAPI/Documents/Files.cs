@@ -85,7 +85,7 @@ namespace Autodesk.Revit.ApplicationServices
         {
             var missing = new List<string>();
             foreach (var lt in doc.elements.Values.OfType<RevitLinkType>())
-                if ((lt.linkDoc = RevitLinkType.ReadLinked(this, lt.path)) == null) missing.Add(lt.path);
+                if ((lt.linkDoc = RevitLinkType.ReadLinked(this, lt.FullPath)) == null) missing.Add(lt.FullPath);
             if (missing.Count > 0)
                 RevitStandIn.Session.ShowDialog("TaskDialog_Unresolved_References",
                     $"Revit could not find or read {missing.Count} reference(s) of '{doc.Title}': {string.Join(", ", missing)}");
