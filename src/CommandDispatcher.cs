@@ -63,6 +63,14 @@ public static class CommandDispatcher
         new("assign_view_filter", true, true, "Wijst filters toe aan views met zichtbaarheid en overrides {target_document, assignments, dry_run?, save_first?}", ViewFilterHandlers.AssignViewFilter),
 
         // --- gedeelde parameters
+        new("bind_shared_parameters", true, true, "Bindt shared parameters uit een shared-parameterbestand aan categorieën (nieuw of uitbreiden) {target_document, shared_param_file, bindings, dry_run?}", ModelDataHandlers.BindSharedParameters),
+        new("set_parameter_values_bulk", true, true, "Schrijft parameterwaarden op instance of type, unit-bewust, in batches met read-back {target_document, edits, only_if_empty?, batch_size?, dry_run?}", ModelDataHandlers.SetParameterValuesBulk),
+        new("read_parameter_values", false, false, "Leest parameterwaarden van elementen met samenvatting {target_document, element_ids|categories, params|include_all, limit?, offset?}", ModelDataHandlers.ReadParameterValues),
+        new("list_parameter_bindings", false, false, "Alle parameterbindingen met soort, groep, datatype en categorieën {target_document}", ModelDataHandlers.ListParameterBindings),
+        new("mirror_parameter_binding", true, true, "Geeft een doelparameter de vereniging van categorieën van een bron {target_document, mappings, category_source?, dry_run?, save_first?}", BindingHandlers.MirrorParameterBinding),
+        new("set_parameter_binding", true, true, "Bindt of herbindt parameters op guid of naam, eventueel uit een shared-parameterbestand {target_document?, bindings, shared_param_file?, dry_run?, save_first?}", BindingHandlers.SetParameterBinding),
+        new("report_parameter_usage", false, false, "Per shared parameter: binding en de types (en instances) die hem gebruiken {target_document?, guids?, scan_instances?}", ParameterUsageHandlers.ReportParameterUsage),
+        new("swap_parameter", true, true, "Vervangt een shared parameter door een opvolger: binden, waarden kopiëren, bron verwijderen {source_guid|source_builtin, target_guid, target_document?, categories?, shared_param_file?, dry_run?, save_first?}", SwapHandlers.SwapParameter),
 
         // --- views
 

@@ -159,7 +159,7 @@ public static class ModelDataHandlers
                                 // The new binding keeps the kind of the existing one (type or
                                 // instance). A different requested kind only produces a note, as
                                 // added above.
-                                var nb = existingIsType ? creApp.NewTypeBinding(set) : creApp.NewInstanceBinding(set);
+                                Binding nb = existingIsType ? creApp.NewTypeBinding(set) : creApp.NewInstanceBinding(set);
                                 var def = spe.GetDefinition();
                                 var (ok, fail) = RunTx(doc, "Bind " + ed.Name + " (uitbreiden)", () =>
                                 {
@@ -187,7 +187,7 @@ public static class ModelDataHandlers
                                 if (dryRun) { row["status"] = "nieuw"; toegevoegd.AddRange(catList.Select(CatLabel)); continue; }
                                 var set = creApp.NewCategorySet();
                                 foreach (var c in catList) set.Insert(c);
-                                var nb = spec.Instance ? creApp.NewInstanceBinding(set) : creApp.NewTypeBinding(set);
+                                Binding nb = spec.Instance ? creApp.NewInstanceBinding(set) : creApp.NewTypeBinding(set);
                                 var (ok, fail) = RunTx(doc, "Bind " + ed.Name, () =>
                                 {
                                     if (!bindings.Insert(ed, nb, group)) throw new InvalidOperationException("Insert gaf false");
@@ -971,6 +971,12 @@ public static class ModelDataHandlers
     {
         if (el is FamilyInstance fi) { try { return fi.Symbol?.FamilyName; } catch { } }
         return (ty as ElementType)?.FamilyName;
+    }
+
+    private static string? LevelName(Document doc, Element el)
+    {
+        try { return el.LevelId != ElementId.InvalidElementId ? (doc.GetElement(el.LevelId) as Level)?.Name : null; }
+        catch { return null; }
     }
 
     private static string? IfcGuid(Element el)

@@ -64,6 +64,8 @@ public partial class Document
     }
     /// <summary>Hook for parts of the stand-in that give new elements more (bound parameters).</summary>
     partial void OnElementAdded(Element e);
+    /// <summary>Hook for parts of the stand-in that clean up after deleted elements (their parameters).</summary>
+    partial void OnElementsDeleted(HashSet<long> gone);
 
     public ICollection<ElementId> Delete(ElementId elementId) => Delete(new[] { elementId });
     public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
@@ -85,6 +87,7 @@ public partial class Document
                 if (!gone.Contains(e.id) && e.DependsOn().Any(gone.Contains)) { gone.Add(e.id); grew = true; }
         }
         foreach (var id in gone) { elements[id].deleted = true; elements.Remove(id); }
+        OnElementsDeleted(gone);
         return gone.OrderBy(x => x).Select(x => new ElementId(x)).ToList();
     }
 

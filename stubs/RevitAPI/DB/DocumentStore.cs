@@ -82,6 +82,8 @@ internal static class DocumentStore
     {
         var roKeys = ro?.Select(n => n!.GetValue<string>()).ToHashSet() ?? new HashSet<string>();
         if (prm == null) return;
+        // A shared or project parameter the snapshot lacks was given after it (by a binding).
+        e.prms.RemoveAll(x => x.def is InternalDefinition { BuiltInParameter: BuiltInParameter.INVALID } && !prm.ContainsKey(x.def.Key));
         foreach (var (key, node) in prm)
         {
             var p = e.prms.FirstOrDefault(x => x.def.Key == key);
@@ -92,7 +94,8 @@ internal static class DocumentStore
                 p = e.prms.FirstOrDefault(x => x.def == def);
                 if (p == null) { p = new Parameter(e, def, null, false); e.prms.Add(p); }
             }
-            p.val = node == null ? Parameter.Default(p.StorageType) : p.StorageType switch
+            // A shared or project parameter without a value stays empty.
+            p.val = node == null ? (p.def is InternalDefinition { BuiltInParameter: BuiltInParameter.INVALID } ? null : Parameter.Default(p.StorageType)) : p.StorageType switch
             {
                 StorageType.String => node.GetValue<object>()?.ToString(),
                 StorageType.Integer => node.GetValueKind() == JsonValueKind.True ? 1 : node.GetValueKind() == JsonValueKind.False ? 0 : (int)node.GetValue<double>(),

@@ -50,6 +50,7 @@ public enum BuiltInParameter
     // ---- view filters: its first member is -1230000, the rest count up
 
     // ---- shared parameters: its first member is -1240000, the rest count up
+    [P("IfcGUID", "text")] IFC_GUID = -1240000,
 
     // ---- views: its first member is -1250000, the rest count up
 

@@ -35,8 +35,9 @@ public partial class ParameterElement
     internal ParameterElement() { }
     public InternalDefinition GetDefinition()
     {
-        def ??= new InternalDefinition(name, spec) { elementId = id, guid = (this as SharedParameterElement)?.guid };
+        def ??= new InternalDefinition(name, spec) { elementId = id, guid = (this as SharedParameterElement)?.guid, element = this };
         def.Name = name;
+        def.group = group;
         return def;
     }
 }
