@@ -138,7 +138,7 @@ public static class ModelDataHandlers
                             if (existing is not null)
                             {
                                 var existingIsType = existing is TypeBinding;
-                                if (existingIsType != spec.Instance)
+                                if (existingIsType == spec.Instance)
                                     notes.Add($"bestaande binding is {(existingIsType ? "type" : "instance")}, gevraagd {(spec.Instance ? "instance" : "type")}: soort niet omgezet");
                                 var existingGroup = spe!.GetDefinition().GetGroupTypeId();
                                 // The existing group is kept, and only an explicitly requested

@@ -233,6 +233,9 @@ public static class SwapHandlers
                             return Fail("could not determine any categories to bind/copy (source not project-bound? pass 'categories')");
                         }
 
+                        // A built-in source has no definition of its own: its spec is that of the
+                        // parameter on the elements in scope.
+                        if (builtinSource) sourceSpecId = SafeSpec(CollectBound(doc, sourceCats, sourceWantsInstance).Select(e => e.get_Parameter(bip)).FirstOrDefault(sp => sp is not null)?.Definition);
                         // A null spec on either side never matches, so a definition whose spec
                         // cannot be read blocks the value copy.
                         bool specMatch = sourceSpecId is not null && sourceSpecId == targetSpecId;

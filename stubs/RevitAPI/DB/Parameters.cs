@@ -171,6 +171,7 @@ public partial class Parameter
 
     public string AsValueString()
     {
+        if (val == null) return null;
         switch (StorageType)
         {
             case StorageType.String: return (string)val;
