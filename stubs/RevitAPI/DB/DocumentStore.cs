@@ -47,7 +47,8 @@ internal static class DocumentStore
     // ---- snapshots ----
     public static JsonObject Snapshot(Document doc)
     {
-        return (JsonObject)ObjectToNode(doc, typeof(Document));
+        // Read back from its text, as a file is: numbers built from longs and ints can't be read as doubles.
+        return JsonNode.Parse(ObjectToNode(doc, typeof(Document))!.ToJsonString())!.AsObject();
     }
 
     /// <summary>Puts the document back to a snapshot, reusing the element objects it already has.</summary>
