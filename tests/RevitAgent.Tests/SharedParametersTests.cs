@@ -7,13 +7,13 @@ namespace RevitAgent.Tests;
 /// <summary>Shared parameters on sharedparams-model.rvt: walls 10, 11 (type 5) and 12 (type 6), door 13, floor 14;
 /// NLRS_Fase (20, instance: Walls, Doors), NLRS_Dikte (21, length, type: Walls), NLRS_Oud (22, instance: Walls),
 /// NLRS_Code (23, unbound, another GUID than the file's) and project parameter Projectcode (24, Floors).
-/// sharedparams.txt holds NLRS_Fase, NLRS_Fase_v2, NLRS_Dikte, NLRS_Dragend (yes/no), NLRS_Brandwerendheid
+/// sharedparams-nlrs.txt holds NLRS_Fase, NLRS_Fase_v2, NLRS_Dikte, NLRS_Dragend (yes/no), NLRS_Brandwerendheid
 /// (integer), NLRS_Code and Projectcode; their GUIDs end in 1 to 6 and 8.</summary>
 [Collection("revit")]
 public class SharedParametersTests(RevitFixture f)
 {
     private const string G = "6b2e1d40-0000-4000-8000-00000000000";
-    private string Spf => Path.Combine(f.DataDir, "sharedparams.txt");
+    private string Spf => Path.Combine(f.DataDir, "sharedparams-nlrs.txt");
     private static string[] Strs(JsonNode? a) => a!.AsArray().Select(x => x!.ToString()).ToArray();
     private static string Status(JsonNode rows, int i) => rows[i]!["status"]!.ToString();
     private Dictionary<string, JsonNode> Bindings(string title)
