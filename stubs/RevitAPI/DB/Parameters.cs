@@ -70,6 +70,7 @@ public enum BuiltInParameter
     // ---- view filters: its first member is -1230000, the rest count up
 
     // ---- shared parameters: its first member is -1240000, the rest count up
+    [P("IfcGUID", "text")] IFC_GUID = -1240000,
 
     // ---- views: its first member is -1250000, the rest count up
 
@@ -210,6 +211,7 @@ public partial class Parameter
 
     public string AsValueString()
     {
+        if (val == null) return null;
         switch (StorageType)
         {
             case StorageType.String: return (string)val;

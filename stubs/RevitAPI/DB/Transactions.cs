@@ -139,8 +139,11 @@ public partial class FailureHandlingOptions
 {
     internal IFailuresPreprocessor preprocessor;
     internal bool clearAfterRollback;
+    /// <summary>Kept only: the stand-in shows no failure dialogs.</summary>
+    internal bool forcedModalHandling = true;
     public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { this.preprocessor = preprocessor; return this; }
     public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) { this.clearAfterRollback = clearAfterRollback; return this; }
+    public FailureHandlingOptions SetForcedModalHandling(bool value) { forcedModalHandling = value; return this; }
 }
 
 public interface IFailuresPreprocessor
