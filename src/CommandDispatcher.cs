@@ -86,6 +86,19 @@ public static class CommandDispatcher
         // --- views
 
         // --- materialen en grafiek
+        new("get_materials", false, false, "Materialen met klasse, kleur, patronen en assets {target_document, name_contains?}", MaterialHandlers.GetMaterials),
+        new("create_material", true, true, "Maakt een materiaal {target_document, name, material_class?, color?, transparency?, surface_pattern?, surface_pattern_color?, cut_pattern?, cut_pattern_color?, dry_run?}", MaterialHandlers.CreateMaterial),
+        new("duplicate_material", true, true, "Dupliceert een materiaal {target_document, source, name, duplicate_assets?, material_class?, color?, transparency?, ..., dry_run?}", MaterialHandlers.DuplicateMaterial),
+        new("set_material_class", true, true, "Lijst van materiaalklassen, of zet klasse/categorie {target_document?, filter?, edits?:[{name | element_id, material_class?, material_category?}], dry_run?}", MaterialClassHandlers.SetMaterialClass),
+        new("enum_material_parameters", false, false, "Alle parameters van elk materiaal met spec, GUID, waarde en assets {target_document?}", MaterialParamsHandlers.EnumMaterialParameters),
+        new("enum_material_usage", false, false, "Per materiaal de typen die het gebruiken (lagen, parameters, geometrie) {target_document?}", MaterialParamsHandlers.EnumMaterialUsage),
+        new("set_material_fill_pattern", true, true, "Zet oppervlak- en doorsnedepatronen en -kleuren van materialen {target_document, edits:[{material_name, surface_fg_pattern?, ..., cut_bg_color?}], dry_run?, save_first?}", MaterialPatternHandlers.SetMaterialFillPattern),
+        new("replace_material", true, true, "Hangt lagen en materiaalparameters om van bron naar doel en verwijdert de bron als niets onbereikbaars overblijft {target_document?, replacements:[{source_id | source_name, target_name, expected_name?}], dry_run?, save_first?}", ReplaceMaterialHandlers.ReplaceMaterial),
+        new("asset_rename", true, true, "Hernoemt appearance-, thermal- en structural-assets {target_document?, edits:[{kind, current_name, new_name}], dry_run?, save_first?}", AssetHandlers.AssetRename),
+        new("asset_swap", true, true, "Wisselt de asset van materialen {target_document?, edits:[{material_id | material_name, kind, target_asset}], dry_run?, save_first?}", AssetHandlers.AssetSwap),
+        new("query_filled_region_types", false, false, "Filled region types met patronen en kleur {target_document?}", FilledRegionHandlers.QueryFilledRegionTypes),
+        new("create_filled_region_type", true, true, "Maakt filled region types uit de eerste bestaande {target_document, types:[{name, fg_pattern?, bg_pattern?, fg_color?, is_masking?}], dry_run?, save_first?}", FilledRegionHandlers.CreateFilledRegionType),
+        new("set_line_style_graphics", true, true, "Zet dikte, kleur en lijnpatroon van lijnstijlen (OST_Lines-subcategorieën) {target_document?, edits:[{category_id, expected_name?, line_weight?, line_color?, line_pattern?}], dry_run?, save_first?}", SetLineStyleHandlers.SetLineStyleGraphics),
 
         // --- families en IFC
 

@@ -172,7 +172,7 @@ public static class ReplaceMaterialHandlers
                                     {
                                         // Only the local structure changes here. It reaches the
                                         // type only through SetCompoundStructure below.
-                                        cs.SetMaterialId(layers[i].LayerId, tgt);
+                                        cs.SetMaterialId(i, tgt);
                                         rowBySource[mid.Value]["reassigned_compound"] =
                                             (int)rowBySource[mid.Value]["reassigned_compound"] + 1;
                                         changed = true;

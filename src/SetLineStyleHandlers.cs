@@ -1,7 +1,6 @@
 namespace RevitAgent.Addin;
 
 using Autodesk.Revit.DB;
-using RevitAgent.Shared;
 using System.Text.Json;
 
 /// <summary>

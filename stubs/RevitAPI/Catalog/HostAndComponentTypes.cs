@@ -9,6 +9,8 @@ namespace Autodesk.Revit.DB
     {
         public MaterialFunctionAssignment Function { get; set; }
         public ElementId MaterialId { get; set; } = ElementId.InvalidElementId;
+        /// <summary>Unique within its structure; not always the layer's index.</summary>
+        public int LayerId { get; internal set; }
     }
 
     public partial class CompoundStructure
@@ -21,7 +23,8 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>Null for a type without layers.</summary>
         internal CompoundStructure structure;
-        public CompoundStructure GetCompoundStructure() => structure;
+        /// <summary>A copy: changes reach the type through SetCompoundStructure.</summary>
+        public CompoundStructure GetCompoundStructure() => structure?.Copy();
     }
 
     public partial class CurtainSystemType : HostObjAttributes { }

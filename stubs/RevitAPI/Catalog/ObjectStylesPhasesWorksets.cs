@@ -18,7 +18,7 @@ public partial class Category
 {
     public int? GetLineWeight(GraphicsStyleType graphicsStyleType)
         => graphicsStyleType == GraphicsStyleType.Cut ? data.lineWeightCut : data.lineWeightProjection;
-    public Color LineColor => data.lineColor;
+    public Color LineColor { get => data.lineColor; set { doc.AssertModifiable(); data.lineColor = value; } }
     /// <summary>InvalidElementId means solid.</summary>
     public ElementId GetLinePatternId(GraphicsStyleType graphicsStyleType) => new(data.linePatternId);
     public Material Material => doc.GetElement(new ElementId(data.materialId)) as Material;

@@ -101,14 +101,19 @@ public partial class Material
     internal string materialClass = "";
     internal string materialCategory = "";
     internal long surfaceForegroundPatternId = -1, surfaceBackgroundPatternId = -1, cutForegroundPatternId = -1, cutBackgroundPatternId = -1;
-    public Color Color => color;
-    public int Transparency => transparency;
+    public Color Color { get => color; set { Changing(); color = value; } }
+    /// <summary>0 to 100.</summary>
+    public int Transparency
+    {
+        get => transparency;
+        set { if (value < 0 || value > 100) throw new Autodesk.Revit.Exceptions.ArgumentException("The transparency must be between 0 and 100."); Changing(); transparency = value; }
+    }
     public int Shininess => shininess;
     public int Smoothness => smoothness;
-    public string MaterialClass => materialClass;
-    public string MaterialCategory => materialCategory;
-    public ElementId SurfaceForegroundPatternId => new(surfaceForegroundPatternId);
-    public ElementId SurfaceBackgroundPatternId => new(surfaceBackgroundPatternId);
-    public ElementId CutForegroundPatternId => new(cutForegroundPatternId);
-    public ElementId CutBackgroundPatternId => new(cutBackgroundPatternId);
+    public string MaterialClass { get => materialClass; set { Changing(); materialClass = value; } }
+    public string MaterialCategory { get => materialCategory; set { Changing(); materialCategory = value; } }
+    public ElementId SurfaceForegroundPatternId { get => new(surfaceForegroundPatternId); set => surfaceForegroundPatternId = PatternId(value); }
+    public ElementId SurfaceBackgroundPatternId { get => new(surfaceBackgroundPatternId); set => surfaceBackgroundPatternId = PatternId(value); }
+    public ElementId CutForegroundPatternId { get => new(cutForegroundPatternId); set => cutForegroundPatternId = PatternId(value); }
+    public ElementId CutBackgroundPatternId { get => new(cutBackgroundPatternId); set => cutBackgroundPatternId = PatternId(value); }
 }

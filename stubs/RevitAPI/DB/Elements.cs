@@ -35,7 +35,12 @@ public partial class View : Element
 
 public partial class Material : Element
 {
-    internal Material() { cat = (long)BuiltInCategory.OST_Materials; }
+    internal Material()
+    {
+        cat = (long)BuiltInCategory.OST_Materials;
+        foreach (var bip in new[] { BuiltInParameter.ALL_MODEL_DESCRIPTION, BuiltInParameter.ALL_MODEL_MANUFACTURER, BuiltInParameter.ALL_MODEL_MODEL,
+                     BuiltInParameter.ALL_MODEL_COST, BuiltInParameter.ALL_MODEL_URL, BuiltInParameter.ALL_MODEL_MARK }) AddParam(bip);
+    }
 }
 
 public partial class FillPatternElement : Element

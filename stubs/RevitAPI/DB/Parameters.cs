@@ -74,6 +74,7 @@ public enum BuiltInParameter
     // ---- views: its first member is -1250000, the rest count up
 
     // ---- materials and graphics: its first member is -1260000, the rest count up
+    [P("Material", "id")] MATERIAL_ID_PARAM = -1260000,
 
     // ---- families and IFC: its first member is -1270000, the rest count up
 

@@ -76,7 +76,7 @@ namespace Autodesk.Revit.DB
 
     public partial class ElementType
     {
-        public ElementType Duplicate(string name) => throw PipingStandIn.NotWritten("ElementType.Duplicate");
+        public ElementType Duplicate(string name) => CopyAs(name);
     }
 
     public partial class Line
