@@ -88,6 +88,14 @@ public static class CommandDispatcher
         // --- materialen en grafiek
 
         // --- families en IFC
+        new("export_ifc", true, true, "Exporteert het model als IFC, met configbestand of parameters {target_document?, folder, file_name, ifc_version?, config_file?, mapping_file?, user_pset_file?, view_name?, export_base_quantities?, keep_guids?, dry_run?}", ExportIfcHandlers.ExportIfc),
+        new("get_ifc_export_setups", false, false, "IFC-exportconfiguraties uit de extensible storage van het model {target_document, raw?}", IfcSetupHandlers.GetIfcExportSetups),
+        new("export_families_to_folder", false, true, "Bewaart bewerkbare families als .rfa in een map {target_document?, folder, families?, prefix?, subfolders?, file_names?, overwrite?, dialog_ok?, dry_run?}", ExportFamiliesHandlers.ExportFamiliesToFolder),
+        new("enum_family_parameters", false, false, "Parameters van families: formules, verwijzingen, shared GUIDs, waarden van het huidige type {target_document?, families | scan_all}", EnumFamilyParamsHandlers.EnumFamilyParameters),
+        new("enum_nested_families", false, false, "Geneste families, diepte-eerst tot max_depth {target_document?, families | family_ids | scan_all, max_depth?}", EnumNestedFamiliesHandlers.EnumNestedFamilies),
+        new("rename_nested_families_rfa", true, true, "Hernoemt geneste families in een .rfa via een lijst of regex en bewaart {rfa_path, renames? | regex_from + regex_to?, dry_run?}", NestedFamilyHandlers.RenameNestedFamilies),
+        new("enum_system_family_parameters", false, false, "Systeemfamilietypes van modelcategorieën met hun parameters {target_document?, ignore_params?}", SystemParamsHandlers.EnumSystemFamilyParameters),
+        new("place_family_grid", true, true, "Plaatst een rooster van family-instanties op een level {target_document, family_symbol, family_name?, family_path?, origin_mm?, spacing_mm?, count?, level_name?, instance_params?, save_first?, dry_run?}", PlaceFamilyHandlers.PlaceFamilyGrid),
 
         // --- MEP-model
         new("create_walls_bulk", true, true, "Wanden maken, bestaande herkend op Comments of geometrie {target_document, walls:[...], dry_run?}", MepModelHandlers.CreateWalls),

@@ -76,6 +76,8 @@ public enum BuiltInParameter
     // ---- materials and graphics: its first member is -1260000, the rest count up
 
     // ---- families and IFC: its first member is -1270000, the rest count up
+    [P("Shared", "yesno")] FAMILY_SHARED = -1270000,
+    [P("IfcGUID", "text")] IFC_GUID,
 
     // ---- MEP model: its first member is -1280000, the rest count up
     [P("Base Offset", "length")] WALL_BASE_OFFSET = -1280000,
