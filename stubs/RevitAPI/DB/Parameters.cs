@@ -70,6 +70,7 @@ public enum BuiltInParameter
     // ---- view filters: its first member is -1230000, the rest count up
 
     // ---- shared parameters: its first member is -1240000, the rest count up
+    [P("IfcGUID", "text")] IFC_GUID = -1240000,
 
     // ---- views: its first member is -1250000, the rest count up
 
@@ -77,7 +78,6 @@ public enum BuiltInParameter
 
     // ---- families and IFC: its first member is -1270000, the rest count up
     [P("Shared", "yesno")] FAMILY_SHARED = -1270000,
-    [P("IfcGUID", "text")] IFC_GUID,
 
     // ---- MEP model: its first member is -1280000, the rest count up
     [P("Base Offset", "length")] WALL_BASE_OFFSET = -1280000,
