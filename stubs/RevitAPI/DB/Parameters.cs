@@ -78,6 +78,7 @@ public enum BuiltInParameter
     [P("Material", "id")] MATERIAL_ID_PARAM = -1260000,
 
     // ---- families and IFC: its first member is -1270000, the rest count up
+    [P("Shared", "yesno")] FAMILY_SHARED = -1270000,
 
     // ---- MEP model: its first member is -1280000, the rest count up
     [P("Base Offset", "length")] WALL_BASE_OFFSET = -1280000,
