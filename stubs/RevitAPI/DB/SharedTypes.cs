@@ -31,6 +31,8 @@ namespace Autodesk.Revit.DB
     {
         internal long hostId = -1;
         public FamilySymbol Symbol => doc?.GetElement(new ElementId(typeId)) as FamilySymbol;
+        /// <summary>An instance is named after its type.</summary>
+        public override string Name { get => Symbol?.Name ?? name; set => base.Name = value; }
         public Element Host => hostId == -1 ? null : doc?.GetElement(new ElementId(hostId));
         internal override IEnumerable<long> DependsOn() => base.DependsOn().Append(hostId);
     }
