@@ -68,6 +68,12 @@ public static class CommandDispatcher
         // --- gedeelde parameters
 
         // --- views
+        new("relink_type_templates", true, true, "Zet per view family type de standaardtemplate volgens het bronmodel (op naam) {source_document, target_document, dry_run?, save_first?}", ViewTypeHandlers.RelinkTypeTemplates),
+        new("assign_view_template", true, true, "Wijst templates toe aan views: mirror_from_source of expliciet {target_document, mode?, source_document?, assignments?, view_types?, only_unset?, dry_run?, save_first?}", ViewTypeHandlers.AssignViewTemplate),
+        new("get_view_structure", false, false, "Templates, view family types, area schemes en views met hun eigenschappen {target_document?, include_views?}", ViewTypeHandlers.GetViewStructure),
+        new("set_view_property", true, true, "Zet schaal, detailniveau, discipline, transparantie, crop, far clip, fase en fasefilter van views {target_document, edits, dry_run?, save_first?}", ViewPropertyHandlers.SetViewProperty),
+        new("create_views", true, true, "Maakt plattegronden, 3D, area plans, doorsneden, details, drafting views en aanzichten; bestaande namen blijven {target_document, source_document?, plans?, threed?, area_plans?, sections?, details?, drafting?, elevations?, copy_params?, dry_run?, save_first?, save_after?}", CreateViewHandlers.CreateViews),
+        new("create_ifc_export_views", true, true, "Eén 3D-view per verdieping met section box, categoriezichtbaarheid en verborgen families {target_document?, categories?, mode?, prefix?, skip_levels?, margin_mm?, exclude_families?, include_families?, dry_run?}", IfcExportViewHandlers.CreateIfcExportViews),
 
         // --- materialen en grafiek
 

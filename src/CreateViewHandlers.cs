@@ -209,7 +209,6 @@ public static class CreateViewHandlers
                         string? vftName = Str(it, "view_type_name");
                         int id = IntOf(it, "source_element_id");
                         if (string.IsNullOrWhiteSpace(srcName)) continue;
-                        fragmentNames.Add(targetName);
                         if (existingViews.Contains(targetName))
                         { rows.Add(Row(srcName, "exists", null, "view-naam '" + targetName + "' bestaat al in target")); continue; }
                         // Placement comes from the source view's crop box, so the source document
@@ -226,6 +225,7 @@ public static class CreateViewHandlers
                         ViewFamilyType? vft = PickVft(vfFamily, vftName);
                         if (vft is null) { rows.Add(Row(srcName, "error", null, $"geen ViewFamilyType voor {vfFamily}")); continue; }
                         crossItems.Add((srcName, targetName, vft, box, id, isDetail));
+                        fragmentNames.Add(targetName);
                         any = true;
                     }
 
@@ -276,7 +276,6 @@ public static class CreateViewHandlers
                     string? vftName = Str(it, "view_type_name");
                     int id = IntOf(it, "source_element_id");
                     if (string.IsNullOrWhiteSpace(srcName)) continue;
-                    fragmentNames.Add(targetName);
                     if (existingViews.Contains(targetName))
                     { rows.Add(Row(srcName, "exists", null, "view-naam '" + targetName + "' bestaat al in target")); continue; }
                     if (elevHostViewId == ElementId.InvalidElementId)
@@ -294,6 +293,7 @@ public static class CreateViewHandlers
                     // items, so skipped rows leave no gaps.
                     XYZ elevOrigin = new(elevIndex * 10.0, 0, 0);
                     elevItems.Add((srcName, targetName, vft, elevOrigin, srcScale, srcDir, id));
+                    fragmentNames.Add(targetName);
                     elevIndex++;
                     any = true;
                 }

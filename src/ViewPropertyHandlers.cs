@@ -110,7 +110,7 @@ public static class ViewPropertyHandlers
                         if (fc.HasValue)
                             Do($"far_clip_active={fc}", () =>
                             {
-                                var pm = view.get_Parameter(BuiltInParameter.VIEWER_BOUND_OFFSET_FAR)
+                                var pm = view.get_Parameter(BuiltInParameter.VIEWER_BOUND_FAR_CLIPPING)
                                          ?? throw new Exception("far-clip niet ondersteund");
                                 pm.Set(fc.Value ? 1 : 0);
                             });

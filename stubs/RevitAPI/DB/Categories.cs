@@ -58,6 +58,8 @@ public enum BuiltInCategory
     // ---- shared parameters: its first member is -2140000, the rest count up
 
     // ---- views: its first member is -2150000, the rest count up
+    [C("Pipes")] OST_PipeCurves = -2150000,
+    [C("Plumbing Fixtures")] OST_PlumbingFixtures,
 
     // ---- materials and graphics: its first member is -2160000, the rest count up
 

@@ -27,6 +27,7 @@ public partial class View : Element
     /// owns, and the model elements it doesn't hide.</summary>
     internal virtual bool Shows(Element e)
     {
+        if (Hides(e)) return false;
         if (e.ownerViewId == id) return true;
         if (e.ownerViewId != -1 || e is ElementType || isTemplate) return false;
         return e.Category?.CategoryType == CategoryType.Model;

@@ -71,6 +71,15 @@ public enum BuiltInParameter
     // ---- shared parameters: its first member is -1240000, the rest count up
 
     // ---- views: its first member is -1250000, the rest count up
+    [P("View Scale", "int")] VIEW_SCALE_PULLDOWN_METRIC = -1250000,
+    [P("Detail Level", "int")] VIEW_DETAIL_LEVEL,
+    [P("V/G Overrides Model", "int")] VIS_GRAPHICS_MODEL,
+    [P("V/G Overrides Annotation", "int")] VIS_GRAPHICS_ANNOTATION,
+    [P("V/G Overrides Import", "int")] VIS_GRAPHICS_IMPORT,
+    [P("V/G Overrides Filters", "int")] VIS_GRAPHICS_FILTERS,
+    [P("Model Display", "int")] MODEL_GRAPHICS_STYLE,
+    [P("Annotation Crop", "yesno")] VIEWER_ANNOTATION_CROP_ACTIVE,
+    [P("Far Clipping", "int")] VIEWER_BOUND_FAR_CLIPPING,
 
     // ---- materials and graphics: its first member is -1260000, the rest count up
 

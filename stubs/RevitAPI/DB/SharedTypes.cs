@@ -69,8 +69,11 @@ namespace Autodesk.Revit.DB
         public ElementId ViewTemplateId
         {
             get => new(templateId);
-            set { doc?.AssertModifiable(); templateId = value?.Value ?? -1; }
+            set { doc?.AssertModifiable(); CheckTemplate(value?.Value ?? -1); templateId = value?.Value ?? -1; TemplateSet(); }
         }
+        /// <summary>Hooks of the views part: refuse a template that doesn't fit, take what it controls.</summary>
+        partial void CheckTemplate(long template);
+        partial void TemplateSet();
     }
     public partial class ViewPlan : View { }
     public partial class View3D : View { }
