@@ -4,15 +4,8 @@
 // (one blank PNG placeholder per view; nothing is rendered).
 namespace Autodesk.Revit.DB;
 
-public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
-
 public partial class View
 {
-    internal int scale = 100;
-    internal ViewDetailLevel detailLevel = ViewDetailLevel.Coarse;
-
-    public int Scale => scale;
-    public ViewDetailLevel DetailLevel => detailLevel;
     public bool CanBePrinted => !isTemplate && viewType is not (ViewType.Undefined or ViewType.ProjectBrowser or ViewType.SystemBrowser or ViewType.Internal);
 }
 

@@ -90,26 +90,6 @@ namespace Autodesk.Revit.DB
 
     public static partial class ElementTransformUtils
     {
-        public static void RotateElement(Document document, ElementId elementId, Line axis, double angle)
-        {
-            document.AssertModifiable();
-            var e = document.GetElement(elementId) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element does not exist.");
-            var t = Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin);
-            switch (e.Location)
-            {
-                case LocationPoint lp:
-                    lp.Point = t.OfPoint(lp.point);
-                    // Turning about a vertical axis turns the instance itself.
-                    if (Math.Abs(Math.Abs(axis.Direction.Z) - 1) < 1e-9) lp.rotation += angle * Math.Sign(axis.Direction.Z);
-                    break;
-                case LocationCurve lc:
-                    lc.Curve = lc.curve.CreateTransformed(t);
-                    break;
-                default:
-                    throw new Autodesk.Revit.Exceptions.InvalidOperationException("The element cannot be rotated.");
-            }
-        }
-
         public static void MoveElement(Document document, ElementId elementId, XYZ translation)
         {
             document.AssertModifiable();

@@ -74,8 +74,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Element
     {
-        public BoundingBoxXYZ get_BoundingBox(View view) => Box();
-        internal virtual BoundingBoxXYZ Box() => null;
     }
 
     /// <summary>Closed areas of a level from its room-bounding walls (stand-in helper).</summary>
