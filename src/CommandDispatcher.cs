@@ -101,6 +101,12 @@ public static class CommandDispatcher
         new("create_room", true, true, "Room plaatsen in het omsloten gebied rond een punt {target_document, level, number, name, point_mm, phase?, dry_run?}", RoomHandlers.CreateRoom),
 
         // --- leidingen
+        new("get_connectors", false, false, "Connectors van elementen: positie, richting, maat, systeem en verbindingen {target_document, element_ids}", MepModelHandlers.GetConnectors),
+        new("connect_to_pipe", true, true, "Aftakkingen op een hoofdleiding aansluiten met tap, T- of Y-stuk {target_document, connections:[{branch_id, main_id, branch_end?, mode?, extend?}], min_fitting_distance_mm?, dry_run?}", MepModelHandlers.ConnectToPipe),
+        new("cap_open_ends", true, true, "Open leidingeinden afdoppen volgens de Caps-regel {target_document, element_ids? | system? | within_bbox?, cap_pipe_type?, include_fittings?, dry_run?}", MepModelHandlers.CapOpenEnds),
+        new("insert_pipe_accessory", true, true, "Appendage in een leiding of op een open einde plaatsen {target_document, items:[{pipe_id, family?, type, point_mm | at_end}], min_fitting_distance_mm?, dry_run?}", MepModelHandlers.InsertPipeAccessory),
+        new("duplicate_mep_type", true, true, "Leidingtype of leidingsysteemtype dupliceren met routing preferences en parameters {target_document, source_type, new_name, kind?, params?, dry_run?}", MepModelHandlers.DuplicateMepType),
+        new("create_mep_runs", true, true, "Leiding- en kanaalruns uit punten met bochten en verlopen, aansluiting op begin en eind {target_document, runs:[...], dry_run?}", MepModelHandlers.CreateMepRuns),
     };
 
     public static CommandInfo? Find(string name) => Commands.FirstOrDefault(c => c.Name == name);

@@ -107,17 +107,16 @@ public static partial class MepModelHandlers
     }
 
     /// <summary>
-    /// Returns the preferred junction type as text and the labels of take-off parts (PartType in
-    /// TapParts) and cap parts. junction stays null when the manager is missing or its property
-    /// throws.
+    /// Returns the preferred junction type as text and the labels of take-off parts (PartType Tap)
+    /// and tee parts. junction stays null when the manager is missing or its property throws.
     /// </summary>
     private static (string Preference, List<string> Taps, List<string> Tees) JunctionInfo(Document doc, PipeType t)
     {
         var takeoffs = new List<string>();
-        var caps = new List<string>();
+        var tees = new List<string>();
         string junction = null;
         var rpm = t?.RoutingPreferenceManager;
-        if (rpm == null) return (junction, takeoffs, caps);
+        if (rpm == null) return (junction, takeoffs, tees);
         try { junction = rpm.PreferredJunctionType.ToString(); } catch { }
         int n = 0;
         try { n = rpm.GetNumberOfRules(RoutingPreferenceRuleGroupType.Junctions); } catch { }
@@ -129,14 +128,14 @@ public static partial class MepModelHandlers
                 if (doc.GetElement(rule.MEPPartId) is not FamilySymbol fs) continue;
                 var pt = PartTypeOf(fs.Family);
                 string label = fs.Family.Name + " : " + fs.Name;
-                // A part lands in at most one list, with the TapParts check first. Parts of other
-                // kinds, or of unknown kind, are left out.
-                if (pt != null && TapParts.Contains(pt.Value)) takeoffs.Add(label);
-                else if (pt == PartType.Cap) caps.Add(label);
+                // A part lands in at most one list. Parts of other kinds, or of unknown kind, are
+                // left out.
+                if (pt == PartType.Tap) takeoffs.Add(label);
+                else if (pt == PartType.Tee) tees.Add(label);
             }
             catch { }
         }
-        return (junction, takeoffs, caps);
+        return (junction, takeoffs, tees);
     }
 
     // -------- get_connectors -----------------------------------------------------------

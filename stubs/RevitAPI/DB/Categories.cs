@@ -74,6 +74,9 @@ public enum BuiltInCategory
     [C("Pipe Accessories")] OST_PipeAccessory,
 
     // ---- piping: its first member is -2190000, the rest count up
+    [C("Pipes")] OST_PipeCurves = -2190000,
+    [C("Ducts")] OST_DuctCurves,
+    [C("Duct Fittings")] OST_DuctFitting,
 }
 
 public partial class Category
