@@ -76,6 +76,8 @@ public enum BuiltInCategory
     [C("Pipe Accessories")] OST_PipeAccessory,
 
     // ---- piping: its first member is -2190000, the rest count up
+    [C("Ducts")] OST_DuctCurves = -2190000,
+    [C("Duct Fittings")] OST_DuctFitting,
 }
 
 public partial class Category
