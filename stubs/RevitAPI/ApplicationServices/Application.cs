@@ -12,7 +12,6 @@ public partial class Application
     public string VersionNumber => "2026";
     public string SubVersionNumber => "2026.0";
     public string VersionBuild => "26.0.0.0-standin";
-    public string VersionName => "Autodesk Revit 2026 (stand-in)";
     /// <summary>Shortest curve Revit accepts, in feet (about 0.8 mm).</summary>
     public double ShortCurveTolerance => 0.00256026455729167;
     public DocumentSet Documents => new(documents);
@@ -52,7 +51,6 @@ public partial class ControlledApplication
     public string VersionNumber => m_application.VersionNumber;
     public string SubVersionNumber => m_application.SubVersionNumber;
     public string VersionBuild => m_application.VersionBuild;
-    public string VersionName => m_application.VersionName;
 }
 
 /// <summary>The open documents, in the order they were opened.</summary>

@@ -68,23 +68,13 @@ public partial class FilteredElementCollector : IEnumerable<Element>
     private FilteredElementCollector Where(Func<Element, bool> f) { steps.Add(f); return this; }
     public FilteredElementCollector OfClass(Type type) => Where(type.IsInstanceOfType);
     public FilteredElementCollector OfCategory(BuiltInCategory category) => Where(e => e.cat == (long)category);
-    public FilteredElementCollector OfCategoryId(ElementId categoryId) => Where(e => e.cat == categoryId.Value);
     public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
     public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
     public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.Passes);
-    public FilteredElementCollector OwnedByView(ElementId viewId) => Where(e => e.ownerViewId == viewId.Value);
-    public FilteredElementCollector Excluding(ICollection<ElementId> idsToExclude)
-    {
-        var set = idsToExclude.Select(i => i.Value).ToHashSet();
-        return Where(e => !set.Contains(e.id));
-    }
 
     private List<Element> Run() => doc.elements.Values.Where(e => steps.All(s => s(e))).ToList();
     public IList<Element> ToElements() => Run();
     public ICollection<ElementId> ToElementIds() => Run().Select(e => e.Id).ToList();
-    public Element FirstElement() => Run().FirstOrDefault();
-    public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
-    public int GetElementCount() => Run().Count;
     public IEnumerator<Element> GetEnumerator() => Run().GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }

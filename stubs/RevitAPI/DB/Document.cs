@@ -34,7 +34,6 @@ public partial class Document
     public bool IsFamilyDocument => isFamily;
     public bool IsLinked => isLinked;
     public bool IsReadOnly => isLinked;
-    public bool IsModified => modified;
     public bool IsModifiable => frames.Any(f => f.modifies);
     public Settings Settings => new(this);
     public Units GetUnits() => new();

@@ -75,7 +75,6 @@ public partial class Element
     public Parameter get_Parameter(Definition parameterDefinition)
         => prms.FirstOrDefault(p => p.def == parameterDefinition || (p.def.Key == parameterDefinition?.Key && p.def.Name == parameterDefinition?.Name));
     public Parameter LookupParameter(string name) => prms.FirstOrDefault(p => p.def.Name == name);
-    public IList<Parameter> GetParameters(string name) => prms.Where(p => p.def.Name == name).ToList();
 
     /// <summary>Ids this element depends on: deleting one of them deletes this element too.</summary>
     internal virtual IEnumerable<long> DependsOn()

@@ -206,7 +206,6 @@ public partial class Parameter
     public Element Element => owner;
     public StorageType StorageType => def.Storage;
     public bool IsReadOnly => readOnly;
-    public bool UserModifiable => !readOnly;
     public bool HasValue => val != null;
     public bool IsShared => def is InternalDefinition { guid: not null };
     public Guid GUID => def is InternalDefinition { guid: { } g } ? g : throw new InvalidOperationException("The parameter is not a shared parameter.");

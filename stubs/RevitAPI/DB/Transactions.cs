@@ -76,8 +76,6 @@ public partial class Transaction : TransactionBase
     private FailureHandlingOptions options = new();
     public Transaction(Document document) : base(document) { }
     public Transaction(Document document, string name) : base(document) { this.name = name; }
-    public string GetName() => name;
-    public void SetName(string name) => this.name = name;
     public FailureHandlingOptions GetFailureHandlingOptions() => options;
     public void SetFailureHandlingOptions(FailureHandlingOptions options) => this.options = options;
 
@@ -98,7 +96,7 @@ public partial class Transaction : TransactionBase
         CheckInnermost();
         if (doc.posted.Count > 0)
         {
-            var acc = new FailuresAccessor(doc, name, doc.posted.ToList());
+            var acc = new FailuresAccessor(doc.posted.ToList());
             var answer = options.preprocessor?.PreprocessFailures(acc) ?? FailureProcessingResult.Continue;
             var left = acc.messages;
             doc.posted.Clear();
@@ -153,13 +151,8 @@ public interface IFailuresPreprocessor
 
 public partial class FailuresAccessor
 {
-    private readonly Document doc;
-    private readonly string transactionName;
     internal readonly List<FailureMessageAccessor> messages;
-    internal FailuresAccessor(Document doc, string transactionName, List<FailureMessageAccessor> messages)
-    { this.doc = doc; this.transactionName = transactionName; this.messages = messages; }
-    public Document GetDocument() => doc;
-    public string GetTransactionName() => transactionName;
+    internal FailuresAccessor(List<FailureMessageAccessor> messages) { this.messages = messages; }
     public IList<FailureMessageAccessor> GetFailureMessages() => messages.ToList();
     public void DeleteWarning(FailureMessageAccessor failure)
     {

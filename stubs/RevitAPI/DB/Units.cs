@@ -85,7 +85,6 @@ public partial class Units
 public static partial class UnitUtils
 {
     public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value * UnitTypeId.Factor(unitTypeId).perUnit;
-    public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value / UnitTypeId.Factor(unitTypeId).perUnit;
     public static bool IsMeasurableSpec(ForgeTypeId specTypeId)
         => specTypeId == SpecTypeId.Length || specTypeId == SpecTypeId.Area || specTypeId == SpecTypeId.Volume
         || specTypeId == SpecTypeId.Angle || specTypeId == SpecTypeId.Number;
