@@ -63,6 +63,8 @@ public enum BuiltInCategory
     // ---- views: its first member is -2150000, the rest count up
     [C("Pipes")] OST_PipeCurves = -2150000,
     [C("Plumbing Fixtures")] OST_PlumbingFixtures,
+    [C("Flex Pipes")] OST_FlexPipeCurves,
+    [C("Mechanical Equipment")] OST_MechanicalEquipment,
 
     // ---- materials and graphics: its first member is -2160000, the rest count up
 

@@ -49,6 +49,7 @@ public partial class ElementType
 {
     /// <summary>Types are named within their family.</summary>
     internal override bool SameKind(Element other) => ((ElementType)other).FamilyName == FamilyName;
+    internal override void SetName(string value) { RefuseTaken(value); base.SetName(value); }
 }
 
 public partial class Material

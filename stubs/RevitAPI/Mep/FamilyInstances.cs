@@ -126,13 +126,13 @@ namespace Autodesk.Revit.Creation
             return Place(symbol, location, level.id, -1, 0);
         }
 
-        /// <summary>An instance in a host; in a wall the point goes onto the wall's centre line.</summary>
+        /// <summary>An instance in a host; in a wall the point goes onto the wall's location line.</summary>
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType)
         {
             CheckSymbol(symbol, FamilyPlacementType.OneLevelBasedHosted);
             if (host is not HostObject) throw new Autodesk.Revit.Exceptions.ArgumentException("The host cannot host the family instance.");
             double rotation = 0;
-            if (host is Wall w && w.Centerline() is Line c)
+            if (host is Wall w && (w.Location as LocationCurve)?.Curve is Line c)
             {
                 var d = c.Direction;
                 var a = new XYZ(c.GetEndPoint(0).X, c.GetEndPoint(0).Y, location.Z);

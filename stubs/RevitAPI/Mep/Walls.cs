@@ -14,6 +14,7 @@ namespace Autodesk.Revit.DB
         internal WallKind kind = WallKind.Basic;
         public double Width => width;
         public WallKind Kind => kind;
+        public override string FamilyName => kind == WallKind.Curtain ? "Curtain Wall" : "Basic Wall";
     }
 
     public partial class Wall
