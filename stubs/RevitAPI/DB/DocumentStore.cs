@@ -109,6 +109,16 @@ internal static class DocumentStore
         }
     }
 
+    /// <summary>A detached copy of an element (its fields and parameters, as a model file holds
+    /// them) with no unique id yet; Document.Add gives it an id.</summary>
+    public static T Clone<T>(T e) where T : Element
+    {
+        var copy = (T)NodeToObject(JsonNode.Parse(ObjectToNode(e, typeof(Element))!.ToJsonString()), typeof(Element));
+        copy.prms = e.prms.Select(p => new Parameter(copy, p.def, p.val, p.readOnly)).ToList();
+        copy.uniqueId = null;
+        return copy;
+    }
+
     // ---- generic object <-> JSON ----
     private static object New(Type t)
         => t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes) is { } c

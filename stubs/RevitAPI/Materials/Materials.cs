@@ -35,11 +35,8 @@ public partial class Element
     {
         doc.AssertModifiable();
         RefuseTaken(newName);
-        var text = DocumentStore.ObjectToNode(this, typeof(Element)).ToJsonString();
-        var copy = (T)DocumentStore.NodeToObject(System.Text.Json.Nodes.JsonNode.Parse(text), typeof(Element));
-        copy.prms = prms.Select(p => new Parameter(copy, p.def, p.val, p.readOnly)).ToList();
+        var copy = (T)DocumentStore.Clone(this);
         copy.name = newName;
-        copy.uniqueId = null;
         return doc.Add(copy);
     }
     internal ElementType CopyAs(string newName) => CopyAs<ElementType>(newName);

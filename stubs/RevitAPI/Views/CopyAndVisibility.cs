@@ -24,11 +24,7 @@ public partial class Element
     /// <summary>A copy in a document, owned by a view, of a type, moved by a transform (stand-in helper).</summary>
     internal Element CopyTo(Document dst, long ownerView, long type, Transform t)
     {
-        // Through the model file's text, so that every field is copied as a file would hold it.
-        var text = DocumentStore.ObjectToNode(this, typeof(Element)).ToJsonString();
-        var c = (Element)DocumentStore.NodeToObject(System.Text.Json.Nodes.JsonNode.Parse(text), typeof(Element));
-        c.prms = prms.Select(p => new Parameter(c, p.def, p.val, p.readOnly)).ToList();
-        c.uniqueId = null;
+        var c = DocumentStore.Clone(this);
         c.ownerViewId = ownerView;
         c.typeId = type;
         if (c.location is LocationPoint lp) lp.point = t.OfPoint(lp.point);
