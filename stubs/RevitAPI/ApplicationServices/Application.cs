@@ -32,13 +32,16 @@ public partial class Application
     {
         if (!File.Exists(fileName)) throw new Autodesk.Revit.Exceptions.FileNotFoundException($"The file '{fileName}' does not exist.");
         var full = Path.GetFullPath(fileName);
-        var open = documents.FirstOrDefault(d => !d.isLinked && string.Equals(d.pathName, full, StringComparison.OrdinalIgnoreCase));
+        var open = OpenModel(full);
         if (open != null) return open;
         var doc = DocumentStore.Read(this, full);
         documents.Add(doc);
         OnOpened(doc);
         return doc;
     }
+    /// <summary>The model (not a linked copy) open from this file, if any.</summary>
+    internal Document OpenModel(string fullPath)
+        => documents.FirstOrDefault(d => !d.isLinked && string.Equals(d.pathName, fullPath, StringComparison.OrdinalIgnoreCase));
     /// <summary>Hook for parts of the stand-in that do more when a model is opened (its links).</summary>
     partial void OnOpened(Document doc);
 }

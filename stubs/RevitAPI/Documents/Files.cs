@@ -74,7 +74,7 @@ namespace Autodesk.Revit.ApplicationServices
         public Document OpenDocumentFile(ModelPath modelPath, OpenOptions openOptions)
         {
             var full = Path.GetFullPath(modelPath.path);
-            bool wasOpen = documents.Any(d => !d.isLinked && string.Equals(d.pathName, full, StringComparison.OrdinalIgnoreCase));
+            bool wasOpen = OpenModel(full) != null;
             var doc = OpenDocumentFile(full);
             if (!wasOpen) openOptions.ApplyTo(doc);
             return doc;

@@ -74,7 +74,7 @@ public partial class RevitLinkType
         if (doc.frames.Count > 0) throw new Autodesk.Revit.Exceptions.InvalidOperationException("Links cannot be loaded while a transaction is open.");
         var full = FullPath;
         if (!File.Exists(full)) return new LinkLoadResult(Id, LinkLoadResultType.LinkNotFound);
-        if (doc.app.documents.Any(d => !d.isLinked && string.Equals(d.pathName, full, StringComparison.OrdinalIgnoreCase)))
+        if (doc.app.OpenModel(full) != null)
             return new LinkLoadResult(Id, LinkLoadResultType.LinkOpenAsHost);
         linkDoc = ReadLinked(doc.app, full);
         return new LinkLoadResult(Id, linkDoc == null ? LinkLoadResultType.LinkNotOpenable : LinkLoadResultType.LinkLoaded);
