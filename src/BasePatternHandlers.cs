@@ -296,9 +296,9 @@ public static class BasePatternHandlers
                 return null;
             }
 
-            var nonControlled = v.GetNonControlledTemplateParameterIds();
-            // GetNonControlledTemplateParameterIds lists the parameters the template leaves to the
-            // view, so a parameter missing from that set is locked and the result is negated.
+            var nonControlled = ((View)v.Document.GetElement(v.ViewTemplateId)).GetNonControlledTemplateParameterIds();
+            // The view's template lists the parameters it leaves to the view, so a parameter
+            // missing from that set is locked and the result is negated.
             return !nonControlled.Contains(p.Id);
         }
         catch

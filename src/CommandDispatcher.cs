@@ -155,9 +155,6 @@ public static class CommandDispatcher
         has_app = MainThreadDispatcher.HasApp,
         last_queue_status = MainThreadDispatcher.LastQueueStatus,
         total_enqueued = MainThreadDispatcher.TotalEnqueued,
-        total_dequeued = MainThreadDispatcher.TotalDequeued,
-        queue_count = MainThreadDispatcher.QueueCount,
-        last_timeout_ms = MainThreadDispatcher.LastTimeoutMs,
     });
 
     private static CommandResponse SetLogFile(CommandRequest request)

@@ -132,12 +132,14 @@ public class FamiliesTests(RevitFixture f)
     public void Family_grid_loads_the_family_when_missing_and_places_cols_by_rows_on_the_level()
     {
         var doc = f.OpenCopy("families-project.rvt");
-        object Req(bool dry, string symbol = "Tafel 1800") => new { target_document = doc, family_symbol = symbol, family_path = Path.Combine(f.DataDir, "families-tafel.rfa"), count = new[] { 3, 2 }, spacing_mm = new[] { 2000, 1500 }, level_name = "Level 1", instance_params = new { Comments = "rooster" }, dry_run = dry };
+        object Req(bool dry, string symbol = "Tafel 1800") => new { target_document = doc, family_symbol = symbol, family_path = Path.Combine(f.DataDir, "families-tafel.rfa"), count = new[] { 3, 2 }, spacing_mm = new[] { 2000, 1500 }, level_name = "Level 1", instance_params = new { Kleur = "rood", Comments = "rooster" }, dry_run = dry };
         var dry = f.Ok("place_family_grid", Req(true));
         Assert.Equal((false, 6), (dry["symbol_present"]!.GetValue<bool>(), dry["would_place"]!.GetValue<int>()));
         var run = f.Ok("place_family_grid", Req(false));
         Assert.Equal((6, "Level 1"), (run["placed"]!.GetValue<int>(), run["level"]!.GetValue<string>()));
-        Assert.Equal("Comments", run["results"]![5]!["params_set"]![0]!.GetValue<string>());
+        Assert.Equal(new[] { "Kleur", "Comments" }, run["results"]![5]!["params_set"]!.AsArray().Select(x => x!.GetValue<string>()));
+        var read = f.Ok("read_parameter_values", new { target_document = doc, element_ids = new[] { run["results"]![5]!["element_id"]!.GetValue<long>() }, @params = new[] { "Kleur", "Comments" } });
+        Assert.Equal(("rood", "rooster"), (read["rows"]![0]!["values"]!["Kleur"]!["value"]!.ToString(), read["rows"]![0]!["values"]!["Comments"]!["value"]!.ToString()));
         Assert.True(f.Ok("place_family_grid", Req(true))["symbol_present"]!.GetValue<bool>());
         Assert.Contains("niet gevonden", f.Send("place_family_grid", Req(false, "Onbekend"))["error"]!.GetValue<string>());
     }

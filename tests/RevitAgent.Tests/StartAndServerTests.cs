@@ -46,6 +46,7 @@ public class StartAndServerTests(RevitFixture f)
         f.Ok("get_levels");
         var status = f.Ok("status");
         Assert.Equal(1, status["total_enqueued"]!.GetValue<int>());
+        Assert.Equal(new[] { "version", "has_app", "last_queue_status", "total_enqueued" }, status.AsObject().Select(kv => kv.Key));
         Assert.Contains("2026", status["version"]!.GetValue<string>());
         Assert.Contains(f.Ok("get_log")["log"]!.AsArray(), l => l!.GetValue<string>().Contains("[reset] counters cleared"));
 

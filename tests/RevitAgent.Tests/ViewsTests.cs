@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RevitAgent.Tests;
 
-/// <summary>Views on views-bron.rvt (source: types with default templates, views with templates, a section,
+/// <summary>Views on views-bron.rvt (source: types with default templates, views with templates (3D one leaves the phase filter free), a section,
 /// detail, drafting view with two elements, an east elevation, area plan) and views-doel.rvt (target: three
 /// levels, template "Plattegrond 1:50" (20) that leaves discipline to its views, "3D Coördinatie" that is a
 /// floor plan template, views 40-45, a sheet with 40, pipes and fixtures on two levels, a wall).</summary>
@@ -85,6 +85,8 @@ public class ViewsTests(RevitFixture f)
             plan["view_type_name"]!.ToString(), plan["associated_level"]!.ToString(), plan["view_template"]!.ToString(), plan["phase"]!.ToString(), plan["on_sheet"]!.GetValue<bool>()));
         Assert.True(views[0]!["on_sheet"]!.GetValue<bool>());
         Assert.Equal("Bruto", views[3]!["area_scheme"]!.ToString());
+        var src = f.OpenCopy("views-bron.rvt");
+        Assert.Equal((false, true), (View(src, "3D Installaties")["phase_filter_controlled"]!.GetValue<bool>(), View(src, "01 Verdieping")["phase_filter_controlled"]!.GetValue<bool>()));
     }
 
     [Fact]
@@ -110,6 +112,7 @@ public class ViewsTests(RevitFixture f)
         Assert.Equal(new[] { "far_clip_active=True: far-clip niet ondersteund" }, done[0]!["failed"]!.AsArray().Select(x => x!.ToString()));
         Assert.Equal(new[] { "discipline=plumbing" }, done[1]!["applied"]!.AsArray().Select(x => x!.ToString()));
         Assert.Equal(2, done[1]!["failed"]!.AsArray().Count);
+        Assert.True(View(dst, "01 Verdieping")["phase_filter_controlled"]!.GetValue<bool>());
         var plan = View(dst, "00 Begane grond");
         Assert.Equal((20, "Fine", "4", "Bestaand", "Toon alles", true), (plan["scale"]!.GetValue<int>(), plan["detail_level"]!.ToString(),
             plan["discipline"]!.ToString(), plan["phase"]!.ToString(), plan["phase_filter"]!.ToString(), plan["crop_view"]!.GetValue<bool>()));

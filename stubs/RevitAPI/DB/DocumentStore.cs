@@ -90,7 +90,7 @@ internal static class DocumentStore
             var p = e.prms.FirstOrDefault(x => x.def.Key == key);
             if (p == null)
             {
-                var def = doc.ResolveDefinition(key) ?? e.prms.FirstOrDefault(x => x.def.Name == key)?.def;
+                var def = doc.ResolveDefinition(key) ?? e.prms.FirstOrDefault(x => x.def.Name == key)?.def ?? e.OwnDefinition(key);
                 if (def == null) continue;
                 p = e.prms.FirstOrDefault(x => x.def == def);
                 if (p == null) { p = new Parameter(e, def, null, false); e.prms.Add(p); }

@@ -64,6 +64,8 @@ public partial class Element
         AddParam(bip).val = value;
     }
     internal virtual void OnParameterChanged(Parameter p) { }
+    /// <summary>A parameter of the element's own kind that a model file names by key (stand-in hook).</summary>
+    internal virtual Definition OwnDefinition(string key) => null;
     /// <summary>Called after the element was read from a file or restored by a rollback.</summary>
     internal virtual void AfterLoad() { }
 

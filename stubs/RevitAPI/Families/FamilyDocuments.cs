@@ -35,6 +35,20 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>The family's own document, saved inside the element.</summary>
         internal Document familyDoc;
+
+        /// <summary>The family's instance parameters, valued as the named type has them (stand-in helper).</summary>
+        internal IEnumerable<Parameter> InstanceParameters(string typeName)
+        {
+            var c = familyDoc?.familyContent;
+            var t = c?.types.FirstOrDefault(x => x.name == typeName);
+            foreach (var fp in c?.parameters.Where(x => x.instance) ?? [])
+                yield return new Parameter(null, new FamilyParameter(fp).Definition, t?.values.GetValueOrDefault(fp.name), false);
+        }
+    }
+
+    public partial class FamilyInstance
+    {
+        internal override Definition OwnDefinition(string key) => Symbol?.Family?.InstanceParameters(null).FirstOrDefault(p => p.def.Key == key)?.def;
     }
 
     public partial class SaveAsOptions

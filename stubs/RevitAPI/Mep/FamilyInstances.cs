@@ -179,6 +179,7 @@ namespace Autodesk.Revit.Creation
             fi.AddParam(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
             fi.AddParam(BuiltInParameter.ALL_MODEL_MARK);
             fi.AddParam(BuiltInParameter.INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM, levelId);
+            fi.prms.AddRange(symbol.Family?.InstanceParameters(symbol.name) ?? []);
             return doc.Add(fi);
         }
 
