@@ -149,7 +149,7 @@ namespace RevitAgent.Addin
                     bool includeQuantities =
                         (configFile != null
                           && named.TryGetValue("ExportBaseQuantities", out var qv))
-                            ? qv == "True"
+                            ? string.Equals(qv, "True", StringComparison.OrdinalIgnoreCase)
                             : baseQty;
 
                     var options = new IFCExportOptions

@@ -114,14 +114,16 @@ namespace RevitAgent.Addin
                             if (fgName != null && fgId == ElementId.InvalidElementId)
                             { results.Add(new Dictionary<string, object> { ["name"] = name, ["status"] = "skipped", ["reason"] = "patroon '" + fgName + "' niet gevonden" }); continue; }
                             // A preview runs the same name and pattern checks as a real run, so
-                            // its skip reasons match. It stops before Duplicate, so nothing
-                            // changes in the document.
-                            if (!commit) { results.Add(new Dictionary<string, object> { ["name"] = name, ["status"] = "would_create", ["reason"] = null }); continue; }
-                            // A failure here is recorded for this style only. The loop goes on,
-                            // and the styles already made are still committed.
+                            // its skip reasons match (a name it would create counts as taken). It
+                            // stops before Duplicate, so nothing changes in the document.
+                            if (!commit) { existing.Add(name); results.Add(new Dictionary<string, object> { ["name"] = name, ["status"] = "would_create", ["reason"] = null }); continue; }
+                            // A failure here is recorded for this style only, and its half-made type
+                            // is removed again. The loop goes on, and the styles already made are
+                            // still committed.
+                            FilledRegionType frt = null;
                             try
                             {
-                                var frt = (FilledRegionType)template.Duplicate(name);
+                                frt = (FilledRegionType)template.Duplicate(name);
                                 if (fgId != ElementId.InvalidElementId) frt.ForegroundPatternId = fgId;
                                 string bgName = HandlerUtil.Str(s, "bg_pattern");
                                 if (bgName != null) { var bgId = HandlerUtil.FillPatternIdByName(doc, bgName); if (bgId != ElementId.InvalidElementId) frt.BackgroundPatternId = bgId; }
@@ -133,7 +135,7 @@ namespace RevitAgent.Addin
                                 created++;
                                 results.Add(new Dictionary<string, object> { ["name"] = name, ["status"] = "created", ["element_id"] = RevitIdUtil.Fid(frt.Id) });
                             }
-                            catch (Exception ex) { results.Add(new Dictionary<string, object> { ["name"] = name, ["status"] = "error", ["reason"] = ex.Message }); }
+                            catch (Exception ex) { if (frt != null) doc.Delete(frt.Id); results.Add(new Dictionary<string, object> { ["name"] = name, ["status"] = "error", ["reason"] = ex.Message }); }
                         }
                     }
 

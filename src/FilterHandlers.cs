@@ -212,6 +212,7 @@ public static class FilterHandlers
                 case FilterIntegerRule ir: d["value"] = ir.RuleValue; break;
                 case FilterElementIdRule er: d["value"] = er.RuleValue.Value; break;
             }
+            if (rule is FilterNumericValueRule nr) d["evaluator"] = nr.GetEvaluator()?.GetType().Name;
         }
         catch (Exception ex) { d["value_error"] = ex.Message; }
         return d;
@@ -444,8 +445,8 @@ public static class FilterHandlers
                 // Source-parameters opruimen indien gewenst
                 List<string> deleted = new();
                 // Deletion needs at least one filter to have been set in this call. It runs in its
-                // own transaction after the rewrite commit. It deletes every resolved source,
-                // including ones still used by skipped or failed filters.
+                // own transaction after the rewrite commit. A source that a skipped or failed
+                // filter still uses is kept.
                 if (!dryRun && deleteSource && anySet)
                 {
                     using Transaction del = new(doc, "delete repointed source params");
@@ -454,7 +455,13 @@ public static class FilterHandlers
                         try
                         {
                             // Ids that no longer point to a valid element are passed over.
-                            if (doc.GetElement(srcId)?.IsValidObject == true)
+                            if (new FilteredElementCollector(doc).OfClass(typeof(ParameterFilterElement)).Cast<ParameterFilterElement>()
+                                    .Any(f => FilterReferencesParam(f.GetElementFilter(), srcId)))
+                                results.Add(new Dictionary<string, object?>
+                                {
+                                    ["filter"] = $"(delete {nm})", ["status"] = "delete_skipped", ["reason"] = "still used by a skipped or failed filter"
+                                });
+                            else if (doc.GetElement(srcId)?.IsValidObject == true)
                             {
                                 doc.Delete(srcId);
                                 deleted.Add(nm);
@@ -782,7 +789,7 @@ public static class FilterHandlers
 
     /// <summary>
     /// Spec-regel → FilterRule. param_name mag zijn: shared parameter-naam, builtin-getal (-1010106) of BuiltInParameter-naam (‘ALL_MODEL_INSTANCE_COMMENTS’).
-    /// evaluator: bv. “FilterStringEquals”, “FilterStringContains”.
+    /// evaluator: bv. “FilterStringEquals”, “FilterStringContains”, “FilterNumericGreater”.
     /// </summary>
     private static FilterRule? BuildRuleFromSpec(JsonElement r, Dictionary<string, ElementId> spByName, out string? why)
     {
@@ -826,12 +833,25 @@ public static class FilterHandlers
             }
             else if (jv.ValueKind == JsonValueKind.Number)
             {
-                // 3 gives an integer rule. 3.5, or 3000000000 (too large for Int32), gives a
-                // double equals rule with tolerance 1e-6. The evaluator is ignored for numbers.
-                if (jv.TryGetInt32(out int i))
-                    rule = ParameterFilterRuleFactory.CreateEqualsRule(p, i);
+                // The evaluator and rule_type are read as get_filter_rules gives them
+                // (FilterNumericGreater, FilterElementIdRule, ...); an unknown or missing evaluator
+                // gives an equals rule. Without a rule_type, 3 gives an integer rule, and 3.5, or
+                // 3000000000 (too large for Int32), a double rule with tolerance 1e-6.
+                FilterNumericRuleEvaluator nev = ev switch
+                {
+                    "FilterNumericGreater" => new FilterNumericGreater(),
+                    "FilterNumericGreaterOrEqual" => new FilterNumericGreaterOrEqual(),
+                    "FilterNumericLess" => new FilterNumericLess(),
+                    "FilterNumericLessOrEqual" => new FilterNumericLessOrEqual(),
+                    _ => new FilterNumericEquals()
+                };
+                string rt = r.TryGetProperty("rule_type", out var jr) && jr.ValueKind == JsonValueKind.String ? jr.GetString() ?? "" : "";
+                if (rt == "FilterElementIdRule")
+                    rule = new FilterElementIdRule(new ParameterValueProvider(p), nev, new ElementId(jv.GetInt64()));
+                else if (rt != "FilterDoubleRule" && jv.TryGetInt32(out int i))
+                    rule = new FilterIntegerRule(new ParameterValueProvider(p), nev, i);
                 else
-                    rule = ParameterFilterRuleFactory.CreateEqualsRule(p, jv.GetDouble(), 1e-6);
+                    rule = new FilterDoubleRule(new ParameterValueProvider(p), nev, jv.GetDouble(), 1e-6);
             }
             else
             {
@@ -974,11 +994,11 @@ public static class FilterHandlers
                     FilterStringEndsWith => ParameterFilterRuleFactory.CreateEndsWithRule(newParam, s),
                     _ => throw new NotSupportedException("string evaluator " + stEv?.GetType().Name)
                 };
-            // Integer, double and id rules are always recreated as equals rules, because their
-            // evaluator is not read. A double rule keeps its original epsilon.
-            case FilterIntegerRule ir: return ParameterFilterRuleFactory.CreateEqualsRule(newParam, ir.RuleValue);
-            case FilterDoubleRule dr: return ParameterFilterRuleFactory.CreateEqualsRule(newParam, dr.RuleValue, dr.Epsilon);
-            case FilterElementIdRule er: return ParameterFilterRuleFactory.CreateEqualsRule(newParam, er.RuleValue);
+            // Integer, double and id rules are recreated with their own evaluator (equals,
+            // greater, less, ...). A double rule keeps its original epsilon.
+            case FilterIntegerRule ir: return new FilterIntegerRule(new ParameterValueProvider(newParam), ir.GetEvaluator(), ir.RuleValue);
+            case FilterDoubleRule dr: return new FilterDoubleRule(new ParameterValueProvider(newParam), dr.GetEvaluator(), dr.RuleValue, dr.Epsilon);
+            case FilterElementIdRule er: return new FilterElementIdRule(new ParameterValueProvider(newParam), er.GetEvaluator(), er.RuleValue);
             default: throw new NotSupportedException(rule.GetType().Name);
         }
     }

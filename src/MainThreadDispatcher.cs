@@ -75,11 +75,12 @@ namespace RevitAgent.Addin
             catch (Exception ex) { Log("ExternalEvent create failed: " + ex.Message); }
 
             // A second delivery path next to ExternalEvent. Every tick also retries getting the
-            // application until it succeeds.
-            app.Idling += (_, __) =>
+            // application until it succeeds, and otherwise takes the one the event's sender holds.
+            app.Idling += (sender, __) =>
             {
                 _idlingCount++;
                 TryGetApp(app);
+                if (!_hasApp && sender is UIApplication ua) { _uiApp = ua; _hasApp = true; }
                 var d = Interlocked.Exchange(ref _pendingDispatch, null);
                 if (d != null)
                 {

@@ -90,9 +90,10 @@ namespace RevitAgent.Addin
                 }
                 else if (u1.DotProduct(as_) < 0)
                 {
-                    // For opposite vectors any axis perpendicular to u1 works. Z is used unless u1
-                    // is nearly vertical, where X is used instead.
-                    var perp = Math.Abs(u1.Z) < 0.9 ? XYZ.BasisZ : XYZ.BasisX;
+                    // For opposite vectors any axis perpendicular to u1 works: Z, or X when u1 is
+                    // nearly vertical, less its part along u1 (a sloped u1 is not perpendicular to Z).
+                    var ax = Math.Abs(u1.Z) < 0.9 ? XYZ.BasisZ : XYZ.BasisX;
+                    var perp = (ax - u1 * u1.DotProduct(ax)).Normalize();
                     ElementTransformUtils.RotateElement(doc, id,
                         Line.CreateBound(u, u + perp), Math.PI);
                 }

@@ -84,8 +84,8 @@ public static class NestedFamilyHandlers
                         .Cast<Family>()
                         .ToList();
 
-                    // Holds the names as they are before any rename. Each target below is checked
-                    // only against these.
+                    // Holds the names as they are before any rename, and each target already
+                    // queued. A target that differs from its own old name only in case is free.
                     var existingNames = new HashSet<string>(
                         families.Select(f => f.Name),
                         StringComparer.OrdinalIgnoreCase);
@@ -123,7 +123,7 @@ public static class NestedFamilyHandlers
                             results.Add(row);
                             continue;
                         }
-                        if (existingNames.Contains(nw))
+                        if (existingNames.Contains(nw) && !nw.Equals(old, StringComparison.OrdinalIgnoreCase))
                         {
                             row["status"] = "error";
                             row["error"] = "doelnaam bestaat al in de rfa";
@@ -136,6 +136,7 @@ public static class NestedFamilyHandlers
                         row["status"] = dryRun ? "would_rename" : "pending";
                         results.Add(row);
                         pending.Add((fam, old, nw));
+                        existingNames.Add(nw);
                     }
 
                     if (!dryRun && pending.Count > 0)

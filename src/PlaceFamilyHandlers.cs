@@ -57,6 +57,7 @@ public static class PlaceFamilyHandlers
                 var levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>();
                 Level? level = levelName != null ? levels.FirstOrDefault(l => l.Name == levelName)
                                                   : levels.OrderBy(l => l.Elevation).FirstOrDefault();
+                if (levelName != null && level == null) throw new Exception($"level '{levelName}' niet gevonden");
                 double zMm = level?.Elevation ?? 0;
 
                 var results = new List<Dictionary<string, object?>>();

@@ -13,10 +13,11 @@ namespace RevitAgent.Addin;
 /// target_name. Umgehaengt werden:
 ///   • Schichtmaterialien der Typ-Schichtaufbauten (HostObjAttributes.GetCompoundStructure;
 ///     CompoundStructure.SetMaterialId + SetCompoundStructure)
-///   • beschreibbare ElementId-Parameter aller Element-Typen
-/// Typen, die das Quell-Material nur ueber Element.GetMaterialIds verwenden (weder Schicht
-/// noch Parameter), gelten als unerreichbar; dann bleibt das Quell-Material erhalten,
-/// sonst wird es geloescht.
+///   • beschreibbare ElementId-Parameter aller Element-Typen und Exemplare
+/// Typen, die das Quell-Material nur ueber Element.GetMaterialIds oder schreibgeschuetzte
+/// Parameter verwenden (weder Schicht noch beschreibbarer Parameter), gelten als unerreichbar;
+/// dann bleibt das Quell-Material erhalten, ebenso wenn eine Zeile es als Ziel hat, sonst wird
+/// es geloescht.
 /// Ergebnis: data.results[], pro Zeile
 ///   status: replaced_and_deleted | replaced_kept_source | replaced_delete_failed (Apply)
 ///         | would_replace_and_delete | would_replace_keep_source (Dry)
@@ -149,12 +150,13 @@ public static class ReplaceMaterialHandlers
                     catch (Exception ex) { return Fail("save-first backup failed, aborted: " + ex.Message); }
                 }
 
-                // Walker: every element-type reference to a source material.
+                // Walker: every element-type reference to a source material, and the instances'
+                // material parameters.
                 Action<Transaction?> reassign = tr =>
                 {
-                    foreach (var el in new FilteredElementCollector(doc).WhereElementIsElementType())
+                    foreach (var tEl in new FilteredElementCollector(doc).WhereElementIsElementType()
+                                 .Concat(new FilteredElementCollector(doc).WhereElementIsNotElementType()))
                     {
-                        if (!(el is ElementType tEl)) continue;
                         // 1) compound structure (wall/floor/roof)
                         try
                         {
@@ -215,6 +217,7 @@ public static class ReplaceMaterialHandlers
                         if (!(el is ElementType tEl)) continue;
                         var inCompound = new HashSet<long>();
                         var inParams = new HashSet<long>();
+                        var inGeom = new HashSet<long>();
                         try
                         {
                             var cs = (tEl as HostObjAttributes)?.GetCompoundStructure();
@@ -232,15 +235,15 @@ public static class ReplaceMaterialHandlers
                         {
                             foreach (Parameter prm in tEl.Parameters)
                             {
-                                // This check does not exclude read-only parameters.
+                                // A read-only parameter can't be reassigned, so it counts as a
+                                // geometry reference.
                                 if (prm.StorageType != StorageType.ElementId) continue;
                                 var eid = prm.AsElementId();
                                 if (eid != null && map.ContainsKey(eid.Value))
-                                    inParams.Add(eid.Value);
+                                    (prm.IsReadOnly ? inGeom : inParams).Add(eid.Value);
                             }
                         }
                         catch { }
-                        var inGeom = new HashSet<long>();
                         try
                         {
                             // false leaves paint materials out.
@@ -258,7 +261,7 @@ public static class ReplaceMaterialHandlers
                 };
 
                 // Pass 1: types that reference a source material neither through the compound
-                // structure nor through a material parameter → unreachable (these keep the source alive).
+                // structure nor through a writable material parameter → unreachable (these keep the source alive).
                 Action<long, Element> tallyCompound = (s, t) => { };
                 Action<long, Element> tallyParam = (s, t) => { };
                 Action<long, Element> tallyGeom = (s, t) =>
@@ -284,8 +287,9 @@ public static class ReplaceMaterialHandlers
                     reassign(null);                                     // count-only walk
                     foreach (var kv in rowBySource)
                     {
-                        // A source is deletable only with zero unreachable types.
-                        bool deletable = (int)kv.Value["unreachable_types"] == 0;
+                        // A source is deletable only with zero unreachable types, and when no row
+                        // has it as its target.
+                        bool deletable = (int)kv.Value["unreachable_types"] == 0 && !map.ContainsValue(new ElementId(kv.Key));
                         kv.Value["status"] = deletable ? "would_replace_and_delete" : "would_replace_keep_source";
                     }
                 }
@@ -298,7 +302,7 @@ public static class ReplaceMaterialHandlers
                     reassign(trans);
                     foreach (var kv in rowBySource)
                     {
-                        if ((int)kv.Value["unreachable_types"] == 0)
+                        if ((int)kv.Value["unreachable_types"] == 0 && !map.ContainsValue(new ElementId(kv.Key)))
                         {
                             try
                             {

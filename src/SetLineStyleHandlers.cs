@@ -67,8 +67,10 @@ public static class SetLineStyleHandlers
                         results.Add(ApplyOne(doc, byId, e, dryRun));
                     // Per-field errors are caught inside ApplyOne and do not stop the commit, so
                     // the other edits still land. Only an exception that escapes ApplyOne skips
-                    // the commit and reaches the rollback.
-                    trans?.Commit();
+                    // the commit and reaches the rollback. A commit that is rolled back leaves
+                    // nothing set.
+                    if (trans != null && trans.Commit() != TransactionStatus.Committed)
+                        foreach (var r in results.Where(x => (string?)x["status"] == "set")) { r["status"] = "failed"; r["error"] = "transactie teruggedraaid"; }
                 }
                 catch
                 {
@@ -182,7 +184,7 @@ public static class SetLineStyleHandlers
             long? cid = null;
             if (it.TryGetProperty("category_id", out var c))
             {
-                if (c.ValueKind == JsonValueKind.Number) cid = c.GetInt64();
+                if (c.ValueKind == JsonValueKind.Number && c.TryGetInt64(out var n)) cid = n;
                 else if (c.ValueKind == JsonValueKind.String && long.TryParse(c.GetString(), out var l)) cid = l;
             }
             // Entries with no usable category_id are dropped without a result.
@@ -191,7 +193,7 @@ public static class SetLineStyleHandlers
             int? w = null;
             if (it.TryGetProperty("line_weight", out var wv))
             {
-                if (wv.ValueKind == JsonValueKind.Number) w = wv.GetInt32();
+                if (wv.ValueKind == JsonValueKind.Number && wv.TryGetInt32(out var n)) w = n;
                 else if (wv.ValueKind == JsonValueKind.String && int.TryParse(wv.GetString(), out var i)) w = i;
             }
             string? col = it.TryGetProperty("line_color", out var cv) && cv.ValueKind == JsonValueKind.String ? cv.GetString() : null;

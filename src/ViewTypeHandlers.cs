@@ -195,7 +195,7 @@ namespace RevitAgent.Addin
                         string? vn = e.TryGetProperty("view_name", out var vn2) && vn2.ValueKind == JsonValueKind.String ? vn2.GetString() : null;
                         // view_id must be a JSON number. When present, it takes precedence over
                         // view_name.
-                        int? vid = e.TryGetProperty("view_id", out var vi) && vi.ValueKind == JsonValueKind.Number ? vi.GetInt32() : (int?)null;
+                        int? vid = e.TryGetProperty("view_id", out var vi) && vi.ValueKind == JsonValueKind.Number && vi.TryGetInt32(out var vin) ? vin : (int?)null;
                         explicitAssign.Add((vn, vid, tn.GetString()!));
                     }
 

@@ -6,8 +6,8 @@ namespace RevitAgent.Tests;
 
 /// <summary>Materials and graphics on materials-model.rvt: materials Beton (50), Metselwerk (51),
 /// Isolatie (52), Beton oud (53) and Staal (54); wall types 60 and 61 and floor type 62 with layers
-/// whose LayerId is not their index; Kolom: 300x300 uses Beton oud through its Material parameter,
-/// Ligger: HEA 200 uses Staal only in its geometry; filled region types Zwart vol and Arcering 45;
+/// whose LayerId is not their index; Kolom: 300x300 and its instance (75) use Beton oud through their
+/// Material parameter, Ligger: HEA 200 uses Staal only in its geometry; filled region types Zwart vol and Arcering 45;
 /// line styles Thin (3001), Medium (3002) and Wide Lines (3003).</summary>
 [Collection("revit")]
 public class MaterialsGraphicsTests(RevitFixture f)
@@ -132,11 +132,19 @@ public class MaterialsGraphicsTests(RevitFixture f)
         Assert.Equal("51,52,53 / 52,53", Layers());
 
         var done = f.Ok("replace_material", Req(false))["results"]!;
-        Assert.Equal("replaced_and_deleted|2|1", $"{done[0]!["status"]}|{done[0]!["reassigned_compound"]}|{done[0]!["reassigned_params"]}");
+        Assert.Equal("replaced_and_deleted|2|2", $"{done[0]!["status"]}|{done[0]!["reassigned_compound"]}|{done[0]!["reassigned_params"]}");
         Assert.Equal("replaced_kept_source|Ligger: HEA 200", $"{done[1]!["status"]}|{done[1]!["unreachable_names"]![0]}");
         Assert.Equal("51,52,50 / 52,50", Layers());
-        Assert.Equal(50L, OnDoc(title, d => d.GetElement(new ElementId(71)).get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM).AsElementId().Value));
+        Assert.Equal((50L, 50L), OnDoc(title, d => (d.GetElement(new ElementId(71)).get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM).AsElementId().Value,
+            d.GetElement(new ElementId(75)).get_Parameter(BuiltInParameter.MATERIAL_ID_PARAM).AsElementId().Value)));
         Assert.Equal(new[] { "Beton", "Isolatie", "Metselwerk", "Staal" }, Col(Materials(title), "name"));
+
+        // A chain: Metselwerk is the next row's source and this row's target, so it stays.
+        var chain = f.Ok("replace_material", new { target_document = title, dry_run = false, replacements = new[]
+            { new { source_name = "Isolatie", target_name = "Metselwerk" }, new { source_name = "Metselwerk", target_name = "Beton" } } })["results"]!;
+        Assert.Equal(new[] { "replaced_and_deleted", "replaced_kept_source" }, Col(chain, "status"));
+        Assert.Equal("50,51,50 / 51,50", Layers());
+        Assert.Equal(new[] { "Beton", "Metselwerk", "Staal" }, Col(Materials(title), "name"));
     }
 
     [Fact]

@@ -6,7 +6,8 @@ using Xunit;
 namespace RevitAgent.Tests;
 
 /// <summary>View filters on viewfilters-model.rvt: shared parameters NLRS_Fase (10), NLRS_Fase_v2 (11),
-/// Brandwerendheid (12, integer) and Isolatiedikte (13, length, walls only); filters "Fase nieuw"
+/// Brandwerendheid (12, integer), Isolatiedikte (13, length, walls only) and Brandwerendheid_v2 (14,
+/// integer); filters "Fase nieuw"
 /// (AND), "Sloop of brandwerend" (OR) and "Niet gesloopt" (inverse rule on NLRS_Fase).</summary>
 [Collection("revit")]
 public class ViewFiltersTests(RevitFixture f)
@@ -57,7 +58,7 @@ public class ViewFiltersTests(RevitFixture f)
             {
                 new { name = "Brand en fase", logic = "and", categories = new[] { "Walls", "Doors" }, rules = new object[]
                 {
-                    new { param_name = "Brandwerendheid", value = 60 },
+                    new { param_name = "Brandwerendheid", evaluator = "FilterNumericGreater", value = 30 },
                     new { param_name = "NLRS_Fase", evaluator = "FilterStringBeginsWith", value = "Sl", inverted = true },
                 } },
                 new { name = "Dik of opmerking", logic = "or", categories = new[] { "Walls" }, rules = new object[]
@@ -65,24 +66,27 @@ public class ViewFiltersTests(RevitFixture f)
                     new { param_name = "Isolatiedikte", value = 0.328 },
                     new { param_name = "ALL_MODEL_INSTANCE_COMMENTS", evaluator = "FilterStringEndsWith", value = "wand" },
                 } },
+                new { name = "Op niveau", categories = new[] { "Walls" }, rules = new[] { new { param_name = "WALL_BASE_CONSTRAINT", rule_type = "FilterElementIdRule", value = 2 } } },
             },
         };
         var plan = f.Ok("create_filter", Req(true));
-        Assert.Equal(2, plan["would_create"]!.GetValue<int>());
+        Assert.Equal(3, plan["would_create"]!.GetValue<int>());
         Assert.Equal(3, Filters(title).Count);
 
         var made = f.Ok("create_filter", Req(false));
-        Assert.Equal(2, made["created"]!.GetValue<int>());
+        Assert.Equal(3, made["created"]!.GetValue<int>());
         Assert.All(made["results"]!.AsArray(), r => Assert.True(r!["element_id"]!.GetValue<int>() > 0));
         var all = Filters(title);
         var and = Named(all, "Brand en fase");
         Assert.Equal("and: Walls, Doors", $"{and["logic"]}: {string.Join(", ", Strs(and["categories"]))}");
-        Assert.Equal(new[] { "Brandwerendheid||60|false", "NLRS_Fase|FilterStringBeginsWith|Sl|true" }, Rules(and));
+        Assert.Equal(new[] { "Brandwerendheid|FilterNumericGreater|30|false", "NLRS_Fase|FilterStringBeginsWith|Sl|true" }, Rules(and));
         Assert.Equal("FilterIntegerRule", and["rules"]![0]!["rule_type"]!.ToString());
         var or = Named(all, "Dik of opmerking");
         Assert.Equal("or", or["logic"]!.ToString());
-        Assert.Equal(new[] { "Isolatiedikte||0.328|false", "Comments|FilterStringEndsWith|wand|false" }, Rules(or));
+        Assert.Equal(new[] { "Isolatiedikte|FilterNumericEquals|0.328|false", "Comments|FilterStringEndsWith|wand|false" }, Rules(or));
         Assert.Equal("FilterDoubleRule", or["rules"]![0]!["rule_type"]!.ToString());
+        var byLevel = Named(all, "Op niveau")["rules"]![0]!;
+        Assert.Equal("FilterElementIdRule|FilterNumericEquals|2", $"{byLevel["rule_type"]}|{byLevel["evaluator"]}|{byLevel["value"]}");
     }
 
     [Fact]
@@ -129,36 +133,43 @@ public class ViewFiltersTests(RevitFixture f)
     }
 
     [Fact]
-    public void Repoint_filter_parameter_plans_first_then_rebuilds_rules_on_the_target_and_deletes_the_source()
+    public void Repoint_filter_parameter_plans_first_then_rebuilds_rules_with_their_evaluator_on_the_target_and_deletes_the_source()
     {
         var title = f.OpenCopy("viewfilters-model.rvt");
-        object Req(bool dry) => new { target_document = title, dry_run = dry, delete_source = true, mappings = new[] { new { source = "NLRS_Fase", target = "NLRS_Fase_v2" } } };
+        f.Ok("delete_elements", new { target_document = title, dry_run = false, element_ids = new[] { 51, 52 } });
+        f.Ok("create_filter", new { target_document = title, dry_run = false, filters = new[] { new { name = "Brand groter", categories = new[] { "Walls" },
+            rules = new[] { new { param_name = "Brandwerendheid", evaluator = "FilterNumericGreater", value = 30 } } } } });
+        object Req(bool dry) => new { target_document = title, dry_run = dry, delete_source = true, mappings = new[] { new { source = "NLRS_Fase", target = "NLRS_Fase_v2" }, new { source = "Brandwerendheid", target = "Brandwerendheid_v2" } } };
         var plan = f.Ok("repoint_filter_parameter", Req(true));
         Assert.Equal("would_repoint", plan["results"]![0]!["status"]!.ToString());
         Assert.Equal("NLRS_Fase", Named(Filters(title), "Fase nieuw")["rules"]![0]!["param_name"]!.ToString());
 
         var done = f.Ok("repoint_filter_parameter", Req(false));
-        Assert.Equal(1, done["filters_affected"]!.GetValue<int>());
-        Assert.Equal(new[] { "NLRS_Fase" }, Strs(done["source_params_deleted"]));
+        Assert.Equal(2, done["filters_affected"]!.GetValue<int>());
+        Assert.Equal(new[] { "NLRS_Fase", "Brandwerendheid" }, Strs(done["source_params_deleted"]));
         var rules = Named(Filters(title), "Fase nieuw")["rules"]!.AsArray();
         Assert.Equal((11, "NLRS_Fase_v2", "Nieuw"), (rules[0]!["param_id"]!.GetValue<int>(), rules[0]!["param_name"]!.ToString(), rules[0]!["value"]!.ToString()));
         Assert.Equal("Comments", rules[1]!["param_name"]!.ToString());
+        Assert.Equal(new[] { "Brandwerendheid_v2|FilterNumericGreater|30|false" }, Rules(Named(Filters(title), "Brand groter")));
         Assert.Null(OnDoc(title, d => d.GetElement(new ElementId(10L))));
     }
 
     [Fact]
-    public void Repoint_filter_parameter_leaves_or_filters_and_inverse_rules_for_manual_work_and_reports_unknown_sources()
+    public void Repoint_filter_parameter_leaves_or_filters_and_inverse_rules_for_manual_work_keeps_their_source_and_reports_unknown_sources()
     {
         var title = f.OpenCopy("viewfilters-model.rvt");
         var data = f.Ok("repoint_filter_parameter", new
         {
-            target_document = title, dry_run = false,
+            target_document = title, dry_run = false, delete_source = true,
             mappings = new[] { new { source = "NLRS_Fase", target = "NLRS_Fase_v2" }, new { source = "Bestaat_niet", target = "NLRS_Fase_v2" } },
         });
         Assert.Equal(new[] { "source 'Bestaat_niet' not found as shared parameter" }, Strs(data["resolve_errors"]));
         var skipped = data["results"]!.AsArray().Where(r => r!["status"]!.ToString() == "skipped").ToDictionary(r => r!["filter"]!.ToString(), r => r!["reason"]!.ToString());
         Assert.Equal("complex structure (OR/nested) — manual", skipped["Sloop of brandwerend"]);
         Assert.Equal("inverse rule on source param — manual", skipped["Niet gesloopt"]);
+        Assert.Empty(data["source_params_deleted"]!.AsArray());
+        Assert.Equal("delete_skipped", data["results"]!.AsArray().Single(r => r!["filter"]!.ToString() == "(delete NLRS_Fase)")!["status"]!.ToString());
+        Assert.NotNull(OnDoc(title, d => d.GetElement(new ElementId(10L))));
         var all = Filters(title);
         Assert.Equal("NLRS_Fase", Named(all, "Sloop of brandwerend")["rules"]![0]!["param_name"]!.ToString());
         Assert.Equal("NLRS_Fase", Named(all, "Niet gesloopt")["rules"]![0]!["param_name"]!.ToString());

@@ -137,10 +137,10 @@ public class ViewsTests(RevitFixture f)
             sections = new object[] { new { source_name = "Doorsnede A", source_element_id = 44 }, new { source_name = "Doorsnede A", target_name = "Doorsnede B", source_element_id = 44 } },
             details = new[] { new { source_name = "Detail 1", source_element_id = 45 } },
             drafting = new[] { new { source_name = "Detail aansluiting", source_element_id = 46 } },
-            elevations = new[] { new { source_name = "Aanzicht Oost", source_element_id = 47 } },
+            elevations = new[] { new { source_name = "Aanzicht Oost", target_name = "Aanzicht Oost", source_element_id = 47 }, new { source_name = "Aanzicht Oost", target_name = "Doorsnede A", source_element_id = 47 } },
         };
         var plan = f.Ok("create_views", Req(true));
-        Assert.Equal((7, 2), (plan["would_create"]!.GetValue<int>(), plan["exists"]!.GetValue<int>()));
+        Assert.Equal((7, 3), (plan["would_create"]!.GetValue<int>(), plan["exists"]!.GetValue<int>()));
         Assert.StartsWith("3 sections/details/elevations", plan["results"]!.AsArray().Last()!["error"]!.ToString());
 
         var done = f.Ok("create_views", Req(false));

@@ -44,6 +44,9 @@ namespace Autodesk.Revit.DB
             foreach (var fp in c?.parameters.Where(x => x.instance) ?? [])
                 yield return new Parameter(null, new FamilyParameter(fp).Definition, t?.values.GetValueOrDefault(fp.name), false);
         }
+
+        /// <summary>A family's name is unique in its document.</summary>
+        internal override void SetName(string value) { RefuseTaken(value); base.SetName(value); }
     }
 
     public partial class FamilyInstance

@@ -48,31 +48,65 @@ public partial class FilterStringRule : FilterRule
     internal override bool Matches(Element e) => Find(e) is { } p && evaluator.Evaluate(p.AsString() ?? p.AsValueString() ?? "", ruleString);
 }
 
-/// <summary>Numeric rules: the stand-in makes equals rules only, as the add-in does.</summary>
-public partial class FilterIntegerRule : FilterRule
+/// <summary>Numeric evaluators test the sign of (document value - rule value).</summary>
+public abstract partial class FilterNumericRuleEvaluator
+{
+    internal abstract bool Holds(int comparison);
+}
+public partial class FilterNumericEquals : FilterNumericRuleEvaluator { internal override bool Holds(int c) => c == 0; }
+public partial class FilterNumericGreater : FilterNumericRuleEvaluator { internal override bool Holds(int c) => c > 0; }
+public partial class FilterNumericGreaterOrEqual : FilterNumericRuleEvaluator { internal override bool Holds(int c) => c >= 0; }
+public partial class FilterNumericLess : FilterNumericRuleEvaluator { internal override bool Holds(int c) => c < 0; }
+public partial class FilterNumericLessOrEqual : FilterNumericRuleEvaluator { internal override bool Holds(int c) => c <= 0; }
+
+public abstract partial class FilterableValueProvider
+{
+    internal long param;
+}
+public partial class ParameterValueProvider : FilterableValueProvider
+{
+    public ParameterValueProvider(ElementId parameter) { param = parameter.Value; }
+}
+
+/// <summary>Numeric rules (integer, double, id); a rule without an evaluator of its own (the
+/// factory's, older model files) tests equality.</summary>
+public abstract partial class FilterNumericValueRule : FilterRule
+{
+    internal FilterNumericRuleEvaluator evaluator = new FilterNumericEquals();
+    public FilterNumericRuleEvaluator GetEvaluator() => evaluator;
+}
+
+public partial class FilterIntegerRule : FilterNumericValueRule
 {
     internal int ruleValue;
     internal FilterIntegerRule() { }
+    public FilterIntegerRule(FilterableValueProvider valueProvider, FilterNumericRuleEvaluator evaluator, int ruleValue)
+    { param = valueProvider.param; this.evaluator = evaluator; this.ruleValue = ruleValue; }
     public int RuleValue => ruleValue;
-    internal override bool Matches(Element e) => Find(e) is { StorageType: StorageType.Integer } p && p.AsInteger() == ruleValue;
+    internal override bool Matches(Element e) => Find(e) is { StorageType: StorageType.Integer } p && evaluator.Holds(p.AsInteger().CompareTo(ruleValue));
 }
 
-public partial class FilterDoubleRule : FilterRule
+public partial class FilterDoubleRule : FilterNumericValueRule
 {
     internal double ruleValue;
     internal double epsilon;
     internal FilterDoubleRule() { }
+    public FilterDoubleRule(FilterableValueProvider valueProvider, FilterNumericRuleEvaluator evaluator, double ruleValue, double epsilon)
+    { param = valueProvider.param; this.evaluator = evaluator; this.ruleValue = ruleValue; this.epsilon = epsilon; }
     public double RuleValue => ruleValue;
     public double Epsilon => epsilon;
-    internal override bool Matches(Element e) => Find(e) is { StorageType: StorageType.Double } p && Math.Abs(p.AsDouble() - ruleValue) <= epsilon;
+    internal override bool Matches(Element e) => Find(e) is { StorageType: StorageType.Double } p
+        && evaluator.Holds(Math.Abs(p.AsDouble() - ruleValue) <= epsilon ? 0 : p.AsDouble().CompareTo(ruleValue));
 }
 
-public partial class FilterElementIdRule : FilterRule
+public partial class FilterElementIdRule : FilterNumericValueRule
 {
     internal long ruleValue;
     internal FilterElementIdRule() { }
+    public FilterElementIdRule(FilterableValueProvider valueProvider, FilterNumericRuleEvaluator evaluator, ElementId ruleValue)
+    { param = valueProvider.param; this.evaluator = evaluator; this.ruleValue = ruleValue.Value; }
     public ElementId RuleValue => new(ruleValue);
-    internal override bool Matches(Element e) => Find(e) is { StorageType: StorageType.ElementId } p && p.AsElementId().Value == ruleValue;
+    internal override bool Matches(Element e) => Find(e) is { StorageType: StorageType.ElementId } p && evaluator.Holds(p.AsElementId().Value.CompareTo(ruleValue));
 }
 
 public partial class FilterInverseRule : FilterRule
