@@ -244,6 +244,7 @@ public static class FilterHandlers
                 if (m.ValueKind == JsonValueKind.Object &&
                     m.TryGetProperty("source", out var jsrc) &&
                     m.TryGetProperty("target", out var jtgt) &&
+                    jsrc.ValueKind == JsonValueKind.String && jtgt.ValueKind == JsonValueKind.String &&
                     jsrc.GetString() is { } srcName &&
                     jtgt.GetString() is { } tgtName)
                     mappings.Add((srcName, tgtName));

@@ -125,7 +125,9 @@ public static class ReplaceMaterialHandlers
                         assessed.Add(row);
                         continue;
                     }
-                    // A later row with the same source overwrites the earlier mapping.
+                    // A later row with the same source overwrites the earlier mapping, and its row
+                    // leaves the results.
+                    if (rowBySource.TryGetValue(srcMat.Id.Value, out var earlier)) assessed.Remove(earlier);
                     map[srcMat.Id.Value] = tgtMat.Id;
                     // Counters start as boxed ints so the walkers can increment them by cast.
                     row["reassigned_compound"] = 0;

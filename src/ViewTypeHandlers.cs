@@ -69,7 +69,7 @@ namespace RevitAgent.Addin
                         if (v.IsTemplate) targetTemplates[v.Name] = v.Id;
 
                     // 3) walk target types
-                    var changes = new List<(ViewFamilyType vft, ElementId tplId, string tplName)>();
+                    var changes = new List<(ViewFamilyType vft, ElementId tplId, string tplName, Dictionary<string, object?> row)>();
                     var report = new List<Dictionary<string, object?>>();
                     foreach (ViewFamilyType vft in new FilteredElementCollector(target).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>())
                     {
@@ -104,7 +104,7 @@ namespace RevitAgent.Addin
                         // The status is set before the write happens. A failed write later
                         // overwrites it with "error".
                         row["status"] = dryRun ? "would_link" : "linked";
-                        changes.Add((vft, tplId, templateName));
+                        changes.Add((vft, tplId, templateName, row));
                         report.Add(row);
                     }
 
@@ -123,15 +123,14 @@ namespace RevitAgent.Addin
                         }
                         using var tx = new Transaction(target, "relink type templates");
                         tx.Start();
-                        foreach (var (vft, tplId, tplName) in changes)
+                        foreach (var (vft, tplId, tplName, row) in changes)
                         {
                             // Each write is guarded on its own, so one rejected type leaves the
                             // others in the same transaction to commit.
                             try { vft.DefaultTemplateId = tplId; }
                             catch (Exception ex)
                             {
-                                // per-item error
-                                var row = report.First(r => (string)r["type"]! == vft.Name);
+                                // per-item error, on this type's own row
                                 row["status"] = "error";
                                 row["error"] = ex.Message;
                             }

@@ -27,27 +27,28 @@ public static class WriteHandlers
         // Parse specs: renames:[] (batch) | element_id+new_name (single)
         var specs = new List<RenameSpec>();
         // A renames array takes precedence and any single element_id/new_name alongside it is
-        // ignored. Entries without both keys or with a blank new name are skipped without a row.
+        // ignored. Entries without both keys (a whole-number element_id, a string new_name) or
+        // with a blank new name are skipped without a row.
         if (p != null && p.TryGetValue("renames", out var renames) && renames.ValueKind == JsonValueKind.Array)
         {
             foreach (var r in renames.EnumerateArray())
             {
                 if (r.ValueKind != JsonValueKind.Object ||
-                    !r.TryGetProperty("element_id", out var rid) ||
-                    !r.TryGetProperty("new_name", out var rnm)) continue;
+                    !r.TryGetProperty("element_id", out var rid) || rid.ValueKind != JsonValueKind.Number || !rid.TryGetInt32(out var ridv) ||
+                    !r.TryGetProperty("new_name", out var rnm) || rnm.ValueKind != JsonValueKind.String) continue;
                 var nn = rnm.GetString();
                 if (string.IsNullOrWhiteSpace(nn)) continue;
                 string? exp = r.TryGetProperty("expected_name", out var re) ? re.GetString() : null;
-                specs.Add(new RenameSpec(rid.GetInt32(), nn, exp));
+                specs.Add(new RenameSpec(ridv, nn, exp));
             }
         }
-        else if (p != null && p.TryGetValue("element_id", out var idEl)
-                 && p.TryGetValue("new_name", out var nmEl))
+        else if (p != null && p.TryGetValue("element_id", out var idEl) && idEl.ValueKind == JsonValueKind.Number && idEl.TryGetInt32(out var idv)
+                 && p.TryGetValue("new_name", out var nmEl) && nmEl.ValueKind == JsonValueKind.String)
         {
             var nn = nmEl.GetString();
             string? exp = p.TryGetValue("expected_name", out var ee) ? ee.GetString() : null;
             if (!string.IsNullOrWhiteSpace(nn))
-                specs.Add(new RenameSpec(idEl.GetInt32(), nn, exp));
+                specs.Add(new RenameSpec(idv, nn, exp));
         }
 
         if (specs.Count == 0)
