@@ -271,7 +271,7 @@ public static partial class MepModelHandlers
         try
         {
             // Waits up to 590000 ms for the main thread.
-            var data = MainThreadDispatcher.GetResult<object>(app => new ja { target = target, dryRun = dryRun, runsIn = runsIn }.bbp(app), 590000);
+            var data = MainThreadDispatcher.GetResult<object>(app => new CreateMepRunsCall { target = target, dryRun = dryRun, runsIn = runsIn }.Run(app), 590000);
             return new CommandResponse { Success = true, Data = data };
         }
         catch (Exception e)

@@ -339,15 +339,15 @@ namespace RevitAgent.Addin
 
                         // --- commit per item: instantie + params, daarna read-back
                         var groupNotes = new List<string>();
-                        // iv places the instance in its own transaction and reads it back; a failed
+                        // Plaatsing places the instance in its own transaction and reads it back; a failed
                         // placement or read-back rolls the group back. A parameter that fails to
                         // convert or set is reported in its row and notes but keeps the instance.
-                        var plaatsing = new iv
+                        var plaatsing = new Plaatsing
                         {
-                            bbc = this, fam = fam, sym = sym, level = level, ptXyz = ptXyz, z = z, rot = rot,
+                            handler = this, fam = fam, sym = sym, level = level, ptXyz = ptXyz, z = z, rot = rot,
                             hostId = hostId, instParams = instParams, paramRows = paramRows, fouten = fouten, groupNotes = groupNotes,
                         };
-                        bool ok = RunGroup(doc, $"Plaats {fam.Name} : {sym.Name}", groupNotes, plaatsing.bbg);
+                        bool ok = RunGroup(doc, $"Plaats {fam.Name} : {sym.Name}", groupNotes, plaatsing.PlaatsMetParams);
                         ElementId newId = plaatsing.newId;
                         // Notes from inside the group become item errors, so a successful placement
                         // with a failed parameter ends as geplaatst_met_fouten.
@@ -432,10 +432,10 @@ namespace RevitAgent.Addin
             }
         }
 
-        /// <summary>De velden van één plaatsing (iv in MepModelHandlers.Runs.cs).</summary>
-        private sealed partial class iv
+        /// <summary>De velden van één plaatsing (Plaatsing in MepModelHandlers.Runs.cs).</summary>
+        private sealed partial class Plaatsing
         {
-            internal PlaceFamilyInstancesHandler bbc = null!;
+            internal PlaceFamilyInstancesHandler handler = null!;
             internal Family fam = null!;
             internal FamilySymbol sym = null!;
             internal Level level = null!;

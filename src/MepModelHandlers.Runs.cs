@@ -15,13 +15,13 @@ namespace RevitAgent.Addin
         // Familie-instantie plaatsen, daarna parameters zetten en
         // teruglezen na de commit.
         // ============================================================
-        private sealed partial class iv
+        private sealed partial class Plaatsing
         {
-            internal bool bbg()
+            internal bool PlaatsMetParams()
             {
                 // Placement runs in its own transaction. If it rolls back, the method stops before
                 // any parameter is written.
-                var (ok, melding) = RunTx(bbc.doc, "Plaats " + fam.Name + " : " + sym.Name, PlaatsInstantie, bbc.meldingen);
+                var (ok, melding) = RunTx(handler.doc, "Plaats " + fam.Name + " : " + sym.Name, PlaatsInstantie, handler.meldingen);
                 if (!ok)
                 {
                     fouten.Add("plaatsen teruggerold: " + melding);
@@ -29,7 +29,7 @@ namespace RevitAgent.Addin
                 }
                 // After the commit, this checks that the element still exists as a FamilyInstance.
                 // It does not rely only on RunTx reporting success.
-                if (!(bbc.doc.GetElement(newId) is FamilyInstance))
+                if (!(handler.doc.GetElement(newId) is FamilyInstance))
                 {
                     fouten.Add("read-back: element niet gevonden na commit");
                     return false;
@@ -46,9 +46,9 @@ namespace RevitAgent.Addin
                     // This holds only the parameters whose Set returned true. They are compared
                     // again after the commit.
                     var desired = new Dictionary<string, (string Naam, StorageType Opslag, object Waarde, string Soort)>();
-                    var (paramsOk, paramsMelding) = RunTx(bbc.doc, "Parameters na plaatsing", () =>
+                    var (paramsOk, paramsMelding) = RunTx(handler.doc, "Parameters na plaatsing", () =>
                     {
-                        Element inst = bbc.doc.GetElement(newId);
+                        Element inst = handler.doc.GetElement(newId);
                         foreach (var (naam, value) in instParams)
                         {
                             // Each row starts as "fout" and is raised only on success. A parameter
@@ -72,7 +72,7 @@ namespace RevitAgent.Addin
                             }
                             else
                             {
-                                var (waarde, soort, reden) = ConvertValue(bbc.doc, p, value);
+                                var (waarde, soort, reden) = ConvertValue(handler.doc, p, value);
                                 if (reden != null)
                                 {
                                     row["reden"] = reden;
@@ -108,7 +108,7 @@ namespace RevitAgent.Addin
                                 }
                             }
                         }
-                    }, bbc.meldingen);
+                    }, handler.meldingen);
 
                     // After a rollback, nothing written in this transaction exists. Rows that
                     // looked set are demoted.
@@ -129,7 +129,7 @@ namespace RevitAgent.Addin
                         // The values are read back after the commit, because the stored value can
                         // differ from what Set accepted. Only a match on the stored value counts
                         // as "gezet".
-                        Element inst = bbc.doc.GetElement(newId);
+                        Element inst = handler.doc.GetElement(newId);
                         foreach (var (naam, wens) in desired)
                         {
                             var row = (Dictionary<string, object>)paramRows[naam];
@@ -157,31 +157,31 @@ namespace RevitAgent.Addin
             {
                 // A symbol must be activated before it can be placed. Regenerate makes the
                 // activation take effect before NewFamilyInstance.
-                var symbol = (FamilySymbol)bbc.doc.GetElement(sym.Id);
+                var symbol = (FamilySymbol)handler.doc.GetElement(sym.Id);
                 if (!symbol.IsActive)
                 {
                     symbol.Activate();
-                    bbc.doc.Regenerate();
+                    handler.doc.Regenerate();
                 }
                 if (hostId != null)
                 {
-                    var plane = bbc.doc.GetElement(hostId) as ReferencePlane
+                    var plane = handler.doc.GetElement(hostId) as ReferencePlane
                         ?? throw new InvalidOperationException($"referentievlak {hostId.Value} niet gevonden");
                     // rot is in degrees. The reference direction stays in the XY plane, e.g. rot
                     // 90 gives (0, 1, 0).
                     double rad = rot * Math.PI / 180.0;
                     var dir = new XYZ(Math.Cos(rad), Math.Sin(rad), 0.0);
-                    FamilyInstance inst = bbc.doc.Create.NewFamilyInstance(plane.GetReference(), ptXyz, dir, symbol)
+                    FamilyInstance inst = handler.doc.Create.NewFamilyInstance(plane.GetReference(), ptXyz, dir, symbol)
                         ?? throw new InvalidOperationException("NewFamilyInstance (referentievlak) gaf null");
                     newId = inst.Id;
                     // Regenerate first so Host reflects the new instance. If the host is lost or
                     // differs, the throw means the placement is not accepted.
-                    bbc.doc.Regenerate();
-                    Element host = (bbc.doc.GetElement(newId) as FamilyInstance)?.Host;
+                    handler.doc.Regenerate();
+                    Element host = (handler.doc.GetElement(newId) as FamilyInstance)?.Host;
                     if (host == null || host.Id.Value != hostId.Value)
                         throw new InvalidOperationException("host na Regenerate " +
                             (host == null ? "verloren" : $"is {host.Id.Value}, niet het referentievlak"));
-                    Parameter schedLevel = bbc.doc.GetElement(newId).get_Parameter(BuiltInParameter.INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM);
+                    Parameter schedLevel = handler.doc.GetElement(newId).get_Parameter(BuiltInParameter.INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM);
                     // The schedule level is only written when it differs from the requested level.
                     // A failure here is a note, not an error.
                     if (schedLevel != null && !schedLevel.IsReadOnly && schedLevel.AsElementId().Value != level.Id.Value)
@@ -199,15 +199,15 @@ namespace RevitAgent.Addin
                 }
                 else
                 {
-                    FamilyInstance inst = bbc.doc.Create.NewFamilyInstance(ptXyz, symbol, level, StructuralType.NonStructural)
+                    FamilyInstance inst = handler.doc.Create.NewFamilyInstance(ptXyz, symbol, level, StructuralType.NonStructural)
                         ?? throw new InvalidOperationException("NewFamilyInstance gaf null");
                     newId = inst.Id;
                     // Rotation is about the vertical axis through the insertion point. Near-zero
                     // angles are skipped.
                     if (Math.Abs(rot) > 1e-9)
-                        ElementTransformUtils.RotateElement(bbc.doc, newId,
+                        ElementTransformUtils.RotateElement(handler.doc, newId,
                             Line.CreateBound(ptXyz, ptXyz + XYZ.BasisZ), rot * Math.PI / 180.0);
-                    Parameter elev = ElevationParam(bbc.doc.GetElement(newId));
+                    Parameter elev = ElevationParam(handler.doc.GetElement(newId));
                     // The elevation is written only when it differs by more than EvenwijdigTol. A
                     // Set that returns false aborts the placement.
                     if (elev != null && !elev.IsReadOnly && Math.Abs(elev.AsDouble() - z / MM) > EvenwijdigTol && !elev.Set(z / MM))
@@ -221,15 +221,15 @@ namespace RevitAgent.Addin
         // het level. Per uiteinde een verbindingsplan, bij dry_run alleen
         // het plan.
         // ============================================================
-        private sealed class ja
+        private sealed class CreateMepRunsCall
         {
             public string target;
             public bool dryRun;
             public List<JsonElement> runsIn;
 
-            internal object bbp(UIApplication app)
+            internal object Run(UIApplication app)
             {
-                var ctx = new jb();
+                var ctx = new RunsContext();
                 ctx.doc = HandlerUtil.FindDoc(app, target);
                 if (ctx.doc == null)
                     return Fail("target_document '" + target + "' is niet open");
@@ -250,12 +250,12 @@ namespace RevitAgent.Addin
                 var results = new List<Dictionary<string, object>>();
                 List<Level> levels = Collect<Level>(ctx.doc).ToList();
 
-                // The loop index lives in a shared jc object so that objects created per run can
+                // The loop index lives in a shared RunLoop object so that objects created per run can
                 // read the current index.
-                var loop = new jc { bce = ctx };
+                var loop = new RunLoop { ctx = ctx };
                 for (loop.i = 0; loop.i < runsIn.Count; loop.i++)
                 {
-                    var run = new jd { bcf = loop };
+                    var run = new RunItem { loop = loop };
                     JsonElement runIn = runsIn[loop.i];
                     run.fouten = new List<string>();
                     run.rnotes = new List<string>();
@@ -346,7 +346,7 @@ namespace RevitAgent.Addin
                         run.segIds = new List<ElementId>();
                         run.fitIds = new List<ElementId>();
                         var groepFouten = new List<string>();
-                        bool ok = RunGroup(ctx.doc, $"MEP-run {loop.i} ({run.spec.Kind})", groepFouten, run.bci);
+                        bool ok = RunGroup(ctx.doc, $"MEP-run {loop.i} ({run.spec.Kind})", groepFouten, run.Bouw);
                         foreach (string melding in groepFouten)
                             run.fouten.Add(melding);
                         if (!ok)
@@ -357,8 +357,8 @@ namespace RevitAgent.Addin
 
                         // Only elements that still exist after the commit are kept. The count
                         // check further down reports any that are missing.
-                        List<MEPCurve> segs = run.segIds.Select(ctx.bcb).Where(m => m != null).Cast<MEPCurve>().ToList();
-                        List<ElementId> fits = run.fitIds.Where(ctx.bcc).ToList();
+                        List<MEPCurve> segs = run.segIds.Select(ctx.AlsSegment).Where(m => m != null).ToList();
+                        List<ElementId> fits = run.fitIds.Where(ctx.Bestaat).ToList();
                         ((List<long>)row["segment_ids"]).AddRange(segs.Select(c => c.Id.Value));
                         ((List<long>)row["fitting_ids"]).AddRange(fits.Select(id => id.Value));
                         double totaal = segs.Sum(m => ((LocationCurve)m.Location).Curve.Length);
@@ -370,7 +370,7 @@ namespace RevitAgent.Addin
                         {
                             // The first nSeg created ids are paired, in order, with the requested
                             // diameters. A non-pipe reads as null and is reported as "?".
-                            List<double?> gelezen = run.segIds.Take(run.nSeg).Select(ctx.bcd).ToList();
+                            List<double?> gelezen = run.segIds.Take(run.nSeg).Select(ctx.DiameterMm).ToList();
                             row["segment_diameters_gelezen_mm"] = gelezen;
                             for (int k = 0; k < gelezen.Count; k++)
                             {
@@ -379,7 +379,7 @@ namespace RevitAgent.Addin
                                 if (gelezen[k] == null || Math.Abs(gelezen[k].Value - R(run.spec.SegDiam[k] * MM)) > 0.5)
                                     run.fouten.Add($"read-back: segment {k} heeft diameter {gelezen[k]?.ToString() ?? "?"} mm, gevraagd {R(run.spec.SegDiam[k] * MM)}");
                             }
-                            row["verloop_ids"] = run.verloopBij.OrderBy(v => v).Select(run.bck).ToList();
+                            row["verloop_ids"] = run.verloopBij.OrderBy(v => v).Select(run.FitId).ToList();
                         }
 
                         if (segs.Count != run.segIds.Count || fits.Count != run.fitIds.Count)
@@ -411,47 +411,43 @@ namespace RevitAgent.Addin
             }
         }
 
-        private sealed class jb
+        private sealed class RunsContext
         {
             public Document doc;
             public List<string> meldingen;
-            public Func<ElementId, bool> bbq;
-            public Func<ElementId, bool> bbr;
-            public Func<ElementId, bool> bbs;
-            public Func<ElementId, bool> bbt;
 
-            internal bool bbx(ElementId id)
+            internal bool SegOntbreekt(ElementId id)
             {
                 // True for anything that is not an MEPCurve, including an id with no element.
                 return !(doc.GetElement(id) is MEPCurve);
             }
 
-            internal bool bby(ElementId id)
+            internal bool FitOntbreekt(ElementId id)
             {
                 return doc.GetElement(id) == null;
             }
 
-            internal bool bbz(ElementId id)
+            internal bool SegBehouden(ElementId id)
             {
                 return doc.GetElement(id) != null;
             }
 
-            internal bool bca(ElementId id)
+            internal bool FitBehouden(ElementId id)
             {
                 return doc.GetElement(id) != null;
             }
 
-            internal MEPCurve bcb(ElementId id)
+            internal MEPCurve AlsSegment(ElementId id)
             {
                 return doc.GetElement(id) as MEPCurve;
             }
 
-            internal bool bcc(ElementId id)
+            internal bool Bestaat(ElementId id)
             {
                 return doc.GetElement(id) != null;
             }
 
-            internal double? bcd(ElementId id)
+            internal double? DiameterMm(ElementId id)
             {
                 // Returns null for non-pipe elements, so ducts and missing ids give no diameter.
                 var pipe = doc.GetElement(id) as Pipe;
@@ -461,13 +457,13 @@ namespace RevitAgent.Addin
             }
         }
 
-        private sealed class jc
+        private sealed class RunLoop
         {
             public int i;
-            public jb bce;
+            public RunsContext ctx;
         }
 
-        private sealed partial class jd
+        private sealed partial class RunItem
         {
             public List<string> fouten;
             public List<string> rnotes;
@@ -478,28 +474,27 @@ namespace RevitAgent.Addin
             public HashSet<int> verloopBij;
             public Dictionary<string, object> conns;
             public bool hasElbow;
-            public jc bcf;
-            public Action bcg;
+            public RunLoop loop;
 
-            public RunState bcj;
+            public RunState state;
 
-            /// <summary>Bouwt de run via RunState.Bouw met de filters van jb; de ids komen terug in segIds/fitIds.</summary>
-            internal bool bci()
+            /// <summary>Bouwt de run via RunState.Bouw met de filters van RunsContext; de ids komen terug in segIds/fitIds.</summary>
+            internal bool Bouw()
             {
-                var b = bcf.bce;
-                bcj = new RunState
+                var b = loop.ctx;
+                state = new RunState
                 {
-                    doc = b.doc, meldingen = b.meldingen, runNr = bcf.i, spec = spec, nSeg = nSeg, hasElbow = hasElbow,
+                    doc = b.doc, meldingen = b.meldingen, runNr = loop.i, spec = spec, nSeg = nSeg, hasElbow = hasElbow,
                     verloopBij = verloopBij, conns = conns, fouten = fouten, rnotes = rnotes,
-                    segOntbreekt = b.bbx, fitOntbreekt = b.bby, segBehouden = b.bbz, fitBehouden = b.bca,
+                    segOntbreekt = b.SegOntbreekt, fitOntbreekt = b.FitOntbreekt, segBehouden = b.SegBehouden, fitBehouden = b.FitBehouden,
                 };
-                bool ok = bcj.Bouw();
-                segIds = bcj.segIds;
-                fitIds = bcj.fitIds;
+                bool ok = state.Bouw();
+                segIds = state.segIds;
+                fitIds = state.fitIds;
                 return ok;
             }
 
-            internal long? bck(int k) => bcj.FitId(k);
+            internal long? FitId(int k) => state.FitId(k);
 
             internal double[] PuntMm(XYZ q)
             {

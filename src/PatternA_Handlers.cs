@@ -408,7 +408,7 @@ namespace RevitAgent.Addin
         /// <summary>
         /// These use the same factors and rounding as the local conversions in GetBasePointDetail.
         /// </summary>
-        internal static double ul(double ft) => Math.Round(ft * 304.8, 1);
-        internal static double um(double rad) => Math.Round(rad * 180.0 / Math.PI, 4);
+        internal static double FtToMm(double ft) => Math.Round(ft * 304.8, 1);
+        internal static double RadToDeg(double rad) => Math.Round(rad * 180.0 / Math.PI, 4);
     }
 }
