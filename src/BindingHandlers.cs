@@ -66,8 +66,8 @@ namespace RevitAgent.Addin
                         if (!proj.TryGetValue(src, out var srcPe)) { rec["status"] = "error"; rec["error"] = "source param not found"; results.Add(rec); continue; }
                         if (!proj.TryGetValue(tgt, out var tgtPe)) { rec["status"] = "error"; rec["error"] = "target param not found"; results.Add(rec); continue; }
 
-                        var srcDefRaw = ((ParameterElement)srcPe).GetDefinition();
-                        var tgtDefRaw = ((ParameterElement)tgtPe).GetDefinition();
+                        var srcDefRaw = srcPe.GetDefinition();
+                        var tgtDefRaw = tgtPe.GetDefinition();
                         var srcBinding = bMap[srcDefRaw] as ElementBinding;
                         var tgtBinding = bMap[tgtDefRaw] as ElementBinding;
 

@@ -181,7 +181,7 @@ namespace RevitAgent.Addin
                         // allowed margin, fail the item instead of being clamped.
                         double s = (place - a).DotProduct(dir);
                         double len = wl.Length;
-                        if (s < -0.0032808398950131233 || s > len + Tol)
+                        if (s < -Tol || s > len + Tol)
                         {
                             fouten.Add($"punt ligt buiten de wand ({R(s * MM)} mm langs de as, lengte {R(len * MM)} mm)");
                             continue;

@@ -141,7 +141,7 @@ public static partial class MepModelHandlers
                 double dot = d1.DotProduct(d2);
                 // Zelfde diameter op beide kanten → aansluitende spans vormen één rechte doorloop:
                 // samenvoegen tot één segment.
-                if (dot > 1.0 - 1e-5 && Math.Abs(mergedD[mergedD.Count - 1] - segDiam) < 1e-9)
+                if (dot > 1.0 - ParTol && Math.Abs(mergedD[mergedD.Count - 1] - segDiam) < 1e-9)
                 {
                     // The through point is replaced by the farther one, and mergedD keeps the
                     // diameter already recorded, which is equal anyway.
@@ -150,7 +150,7 @@ public static partial class MepModelHandlers
                 }
                 // A reversal of direction would need a 180° fitting, so the whole run is rejected
                 // instead of being drawn.
-                if (dot < -1.0 + 1e-5)
+                if (dot < -1.0 + ParTol)
                 { fouten.Add($"richting keert om bij punt ({R(merged[merged.Count - 1].X * MM)}, {R(merged[merged.Count - 1].Y * MM)}); dat kan niet met een bocht"); return null; }
             }
             merged.Add(pnt); mergedD.Add(segDiam);
@@ -174,7 +174,7 @@ public static partial class MepModelHandlers
                 var dot = (merged[k + 1] - merged[k]).Normalize().DotProduct((merged[k + 2] - merged[k + 1]).Normalize());
                 // A direction change at a diameter change would need a fitting that is both elbow
                 // and reducer, so it is rejected.
-                if (dot <= 1.0 - 1e-5)
+                if (dot <= 1.0 - ParTol)
                 { fouten.Add($"diameter wisselt ({R(mergedD[k] * MM)} → {R(mergedD[k + 1] * MM)}) in een bocht bij punt {k + 1}; een verloop kan alleen op een recht doorgaand punt (zet een tussenpunt op het rechte stuk)"); return null; }
             }
         }
@@ -203,7 +203,7 @@ public static partial class MepModelHandlers
         {
             var d1 = merged[k + 1] - merged[k];
             var d2 = merged[k + 2] - merged[k + 1];
-            if (d1.Normalize().DotProduct(d2.Normalize()) <= 1.0 - 1e-5) bends++;
+            if (d1.Normalize().DotProduct(d2.Normalize()) <= 1.0 - ParTol) bends++;
         }
         // An Elbows rule is checked only when at least one bend exists, so a straight run passes
         // without one.

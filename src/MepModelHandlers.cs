@@ -345,17 +345,17 @@ namespace RevitAgent.Addin
             }
             var inst = new Dictionary<string, object>
             {
-                ["id"] = ((Element)w).Id.Value,
+                ["id"] = w.Id.Value,
             };
             // Each field is read in its own try, so one bad parameter leaves only that key out.
-            try { inst["type"] = ((Element)w.WallType)?.Name; } catch { }
-            try { inst["level"] = (doc.GetElement(((Element)w).LevelId) as Level)?.Name; }
+            try { inst["type"] = w.WallType?.Name; } catch { }
+            try { inst["level"] = (doc.GetElement(w.LevelId) as Level)?.Name; }
             catch { }
             inst["base_offset_mm"] = Rd(BuiltInParameter.WALL_BASE_OFFSET);
             try
             {
                 ElementId topId =
-                    ((Element)w).get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE)?.AsElementId();
+                    w.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE)?.AsElementId();
                 // When WALL_HEIGHT_TYPE holds InvalidElementId, top_level is null and the height
                 // comes from hoogte_mm.
                 inst["top_level"] = topId == null || topId == ElementId.InvalidElementId
@@ -367,12 +367,12 @@ namespace RevitAgent.Addin
             try
             {
                 // If this read throws, location_line is left out.
-                inst["location_line"] = ((WallLocationLine)((Element)w)
+                inst["location_line"] = ((WallLocationLine)w
                     .get_Parameter(BuiltInParameter.WALL_KEY_REF_PARAM).AsInteger()).ToString();
             }
             catch { }
             // Only the integer 1 counts as room bounding.
-            try { inst["room_bounding"] = ((Element)w)
+            try { inst["room_bounding"] = w
                 .get_Parameter(BuiltInParameter.WALL_ATTR_ROOM_BOUNDING)?.AsInteger() == 1; }
             catch { }
             try { inst["structural"] = w.StructuralUsage.ToString(); } catch { }
@@ -380,7 +380,7 @@ namespace RevitAgent.Addin
             try { inst["dikte_mm"] = R(w.Width * MM); } catch { }
             // Coordinates and length are reported only for straight walls. Arc walls get no start,
             // end or length.
-            if (((Element)w).Location is LocationCurve lc && lc.Curve is Line line)
+            if (w.Location is LocationCurve lc && lc.Curve is Line line)
             {
                 inst["start_mm"] = Mm3(line.GetEndPoint(0));
                 inst["end_mm"] = Mm3(line.GetEndPoint(1));
@@ -484,7 +484,7 @@ namespace RevitAgent.Addin
             // only.
             return new Dictionary<string, object>
             {
-                ["id"] = ((Element)o).Id.Value,
+                ["id"] = o.Id.Value,
                 ["base_level"] = NameOf(doc, ParamId(o, BuiltInParameter.WALL_BASE_CONSTRAINT)),
                 ["top_level"] = NameOf(doc, ParamId(o, BuiltInParameter.WALL_HEIGHT_TYPE)),
                 ["base_offset_mm"] = Len(BuiltInParameter.WALL_BASE_OFFSET, "Base Offset"),

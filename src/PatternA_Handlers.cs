@@ -350,7 +350,7 @@ namespace RevitAgent.Addin
 
             var owner = PatternA_Handlers.ResolveDocumentOwner(doc);
             // builtin_category is null when the base point has no category.
-            var builtCat = el.Category?.Id.Value != null ? ((BuiltInCategory)(long)RevitIdUtil.Fid(el.Category!.Id)).ToString() : (string?)null;
+            var builtCat = el.Category?.Id.Value != null ? ((BuiltInCategory)RevitIdUtil.Fid(el.Category!.Id)).ToString() : (string?)null;
 
             // All imperial → metric conversions
             double FtToMm(double ft) => Math.Round(ft * 304.8, 1);

@@ -113,7 +113,7 @@ public static class PatternB_Handlers
         var owner = Owner(doc);
         var outL = new List<Dictionary<string, object?>>();
         var collector = new FilteredElementCollector(doc).OfClass(typeof(TextNoteType));
-        foreach (Element elem in collector.Cast<Element>())
+        foreach (Element elem in collector)
         {
             // The collector is already filtered by class. This check also binds the typed variable
             // used below.

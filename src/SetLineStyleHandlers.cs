@@ -127,7 +127,7 @@ public static class SetLineStyleHandlers
             planned["line_color"] = new Dictionary<string, object?> { ["current"] = curC, ["new"] = e.LineColor };
             // Parsing runs in dry runs too, so a dry run also catches malformed colours.
             if (rgb == null) failures.Add("line_color: '" + e.LineColor + "' is geen 'R,G,B' (bv 0,0,0)");
-            else if (!dryRun) { try { cat.LineColor = new Color((byte)rgb[0], (byte)rgb[1], (byte)rgb[2]); } catch (Exception ex) { failures.Add("line_color: " + ex.Message); } }
+            else if (!dryRun) { try { cat.LineColor = new Color(rgb[0], rgb[1], rgb[2]); } catch (Exception ex) { failures.Add("line_color: " + ex.Message); } }
         }
         if (!string.IsNullOrWhiteSpace(e.LinePattern))
         {

@@ -359,7 +359,7 @@ public static class WriteHandlers
                     if (!handled.Contains(s.ElementId))
                         results.Add(DRow(s.ElementId, null, "not_found", null, null));
 
-                var resultData = new Dictionary<string, object?>
+                return new Dictionary<string, object?>
                 {
                     ["dry_run"] = dryRun,
                     ["save_first"] = saveFirst,
@@ -373,7 +373,6 @@ public static class WriteHandlers
                         .Sum(r => (int)(r["cascade_count"] ?? 0)),
                     ["results"] = results
                 };
-                return resultData;
             }, 180000);
 
             return new CommandResponse { Success = true, Data = result };
