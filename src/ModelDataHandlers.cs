@@ -9,16 +9,16 @@ using Autodesk.Revit.UI;
 namespace RevitAgent.Addin;
 
 /// <summary>Informatie-stroom in/uit Revit.
-/// 609 schrijft shared-parameter-bindingen en parameterwaarden (bulk, dry_run-eerst,
-/// read-back-controle); 610 leest die data uit (gefilterde parametertabel met grenzen)
+/// Schrijft shared-parameter-bindingen en parameterwaarden (bulk, dry_run-eerst,
+/// read-back-controle); leest die data uit (gefilterde parametertabel met grenzen)
 /// en levert het binding-overzicht.</summary>
 public static class ModelDataHandlers
 {
     private static Dictionary<string, ForgeTypeId>? _groupsByName;
 
-    // ──────────────────────────────── 609 handlers ────────────────────────────────
+    // ──────────────────────────────── schrijf-handlers ────────────────────────────────
 
-    /// <summary>609 · bind-shared-parameters — koppelt shared parameters aan categorieën
+    /// <summary>bind-shared-parameters — koppelt shared parameters aan categorieën
     /// (instantie of type) via document.ParameterBindings, met ReInsert om een bestaande
     /// binding uit te breiden i.p.v. te falen. Idempotent: een al bestaande binding zonder
     /// alle gevraagde categorieën wordt uitgebreid (per parameter 1 transactie); een al gelijke
@@ -381,7 +381,7 @@ public static class ModelDataHandlers
         catch { return g.TypeId; }
     }
 
-    /// <summary>609 · set-parameter-values-bulk — zet waarden op instance of type per element.
+    /// <summary>set-parameter-values-bulk — zet waarden op instance of type per element.
     /// Schrijf-matrix: storage string (tekst), integer (incl. ja/nee, bool-waarden),
     /// double (unit-bewust: field_value zoals in de UI). Harde grenzen per edit: element
     /// bestaat, parameter bestaat, niet read-only, niet aan een modelgroeplid zonder
@@ -509,7 +509,7 @@ public static class ModelDataHandlers
 
                 // 4) schrijven in batches, read-back als controle
                 var written = 0; var batches = 0;
-                var notes = new List<string>();
+                var failureMeldingen = new List<string>();
                 if (!dryRun)
                 {
                     // One transaction per batch. A failed batch does not undo batches committed
@@ -533,7 +533,7 @@ public static class ModelDataHandlers
                                 }
                                 catch (Exception ex) { setFailed.Add(c); Fout(c.Edit.ElementId, c.ParamLabel, "exception bij Set: " + ex.Message); }
                             }
-                        }, notes);
+                        }, failureMeldingen);
                         if (batchErr is not null) meldingen.Add($"batch {batches}: {batchErr}");
                         foreach (var c in batch)
                         {
@@ -562,7 +562,7 @@ public static class ModelDataHandlers
                     ["type_dubbel_samengevoegd"] = mergedDouble, ["batches"] = batches,
                     ["fouten"] = fouten.Take(200).ToList(), ["fouten_totaal"] = fouten.Count,
                     ["per_param"] = perParam, ["voorbeeld"] = dryRun ? previews : null,
-                    ["failure_meldingen"] = notes.Take(100).ToList(), ["notes"] = meldingen
+                    ["failure_meldingen"] = failureMeldingen.Take(100).ToList(), ["notes"] = meldingen
                 };
             }, timeoutMs: 590_000);
             return new CommandResponse { Success = true, Data = result };
@@ -786,9 +786,9 @@ public static class ModelDataHandlers
 
     private static string Raw(JsonElement v) => v.ValueKind == JsonValueKind.String ? (v.GetString() ?? "") : v.GetRawText();
 
-    // ──────────────────────────────── 610 handlers ────────────────────────────────
+    // ──────────────────────────────── lees-handlers ────────────────────────────────
 
-    /// <summary>610 · read-parameter-values — read-only: leest waarden van instantie óf type
+    /// <summary>read-parameter-values — read-only: leest waarden van instantie óf type
     /// binnen grenzen (categories of element_ids, limit default 5000; include_all gecapt op 500),
     /// per waarde een object met bron instance of type. Type-lookups binnen één aanroep
     /// gecachet per type. De summary telt per parameter over de hele selectie
@@ -951,7 +951,7 @@ public static class ModelDataHandlers
                 StorageType.String => par.AsString(),
                 StorageType.Integer => par.HasValue ? par.AsInteger() : null,
                 StorageType.Double => par.HasValue ? par.AsDouble() : null,
-                StorageType.ElementId => (long?)par.AsElementId()?.Value,
+                StorageType.ElementId => par.AsElementId()?.Value,
                 _ => null
             };
             // AsValueString gives the formatted value with units. ElementId parameters without one
@@ -995,7 +995,7 @@ public static class ModelDataHandlers
         catch { return null; }
     }
 
-    /// <summary>610 · read-binding-overview — alle bindingen van een document: shared (met GUID)
+    /// <summary>read-binding-overview — alle bindingen van een document: shared (met GUID)
     /// of projectparameter, categorieen (met BuiltInCategory), instance/type, groep en
     /// varies-across-groups. Read-only.</summary>
     public static CommandResponse ListParameterBindings(CommandRequest request)

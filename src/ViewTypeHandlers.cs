@@ -114,7 +114,7 @@ namespace RevitAgent.Addin
                     // is changed, so the whole call fails with no partial edits.
                     if (!dryRun && changes.Count > 0)
                     {
-                        // HARDENING: no backups and no undo - offer to save the
+                        // No backups and no undo - offer to save the
                         // target first so the pre-change state is on disk.
                         if (saveFirst)
                         {
@@ -293,7 +293,7 @@ namespace RevitAgent.Addin
                     // aborts the call with nothing modified.
                     if (!dryRun && assignPlan.Count > 0)
                     {
-                        // no backups and no undo - optionally save first (HARDENING)
+                        // no backups and no undo - optionally save first
                         if (saveFirst)
                         {
                             try { target.Save(); savedDoc = target.Title; }
