@@ -186,15 +186,15 @@ public static class IfcExportViewHandlers
 
                         // The flag is true when a non-template 3D view with this name already
                         // exists. That view is then reused and reported as updated.
-                        bool isNew = existing.TryGetValue(viewName, out var v3);
+                        bool alreadyExists = existing.TryGetValue(viewName, out var v3);
                         if (dryRun)
                         {
-                            row["status"] = isNew ? "would_update" : "would_create";
+                            row["status"] = alreadyExists ? "would_update" : "would_create";
                             continue;
                         }
 
                         var view = v3 ?? View3D.CreateIsometric(doc, type3d.Id);
-                        if (!isNew) view.Name = viewName;
+                        if (!alreadyExists) view.Name = viewName;
                         // View template uitzetten: Revit weigert anders handmatige
                         // categorievisibiliteit ("Categories cannot be modified").
                         if (view.ViewTemplateId != ElementId.InvalidElementId)
@@ -250,7 +250,7 @@ public static class IfcExportViewHandlers
                             if (hideIds.Count > 0) view.HideElements(hideIds);
                             row["verborgen_op_familie"] = hideIds.Count;
                         }
-                        row["status"] = isNew ? "updated" : "created";
+                        row["status"] = alreadyExists ? "updated" : "created";
                         row["view_id"] = view.Id.Value;
                         row["categorieen_zichtbaar"] = shown;
                         row["categorieen_verborgen"] = hidden;

@@ -172,8 +172,8 @@ public static class MaterialHandlers
                 if (id == ElementId.InvalidElementId) notes.Add($"{sleutel}: vulpatroon '{naam}' niet gevonden");
                 else zet(id);
             }
-            var kleurWaardeKleur = Kleur(HandlerUtil.Str(p, kleurSleutel));
-            if (kleurWaardeKleur != null) zetKleur(kleurWaardeKleur);
+            var patroonKleur = Kleur(HandlerUtil.Str(p, kleurSleutel));
+            if (patroonKleur != null) zetKleur(patroonKleur);
         }
     }
 

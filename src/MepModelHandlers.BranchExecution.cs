@@ -221,9 +221,9 @@ public static partial class MepModelHandlers
         var rechtP = (Pipe)doc.GetElement(verlengEnd);
         // The plan's system type wins, and the extended pipe's own system type is used only when
         // none was given.
-        var nieuweDoorsnede = pl.SystemTypeId != ElementId.InvalidElementId
+        var systeemType = pl.SystemTypeId != ElementId.InvalidElementId
             ? pl.SystemTypeId : ParamId(rechtP, BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM);
-        var bochtStuk = bouw.NewPipe(pl.P, pl.Q, nieuweDoorsnede, rechtP.Diameter);
+        var bochtStuk = bouw.NewPipe(pl.P, pl.Q, systeemType, rechtP.Diameter);
         nieuweSeg.Add(bochtStuk.Id);
         doc.Regenerate();
         nieuweFit.Add(bouw.Elbow(bouw.ConnectorOf(verlengEnd, pl.P), bouw.ConnectorOf(bochtStuk.Id, pl.P)).Id);

@@ -259,8 +259,8 @@ public static partial class MepModelHandlers
             if (afs < minFit)
             {
                 // Wat zit er al aan dat uiteinde?
-                var inpoor = kant2 == "begin" ? ConnectorAt(mainPipe, ml.GetEndPoint(0)) : ConnectorAt(mainPipe, ml.GetEndPoint(1));
-                var wie = inpoor != null && inpoor.IsConnected ? RefOwners(inpoor).ToList() : new List<long>();
+                var eindConnector = kant2 == "begin" ? ConnectorAt(mainPipe, ml.GetEndPoint(0)) : ConnectorAt(mainPipe, ml.GetEndPoint(1));
+                var wie = eindConnector != null && eindConnector.IsConnected ? RefOwners(eindConnector).ToList() : new List<long>();
                 fouten.Add($"aansluitpunt ligt {R(afs * MM)} mm van het {kant2} van hoofdleiding {mainPipe.Id.Value} (minimaal {R(minFit * MM)} mm)" +
                            (wie.Count > 0 ? $"; daar zit {string.Join(", ", wie)}" : ""));
             }

@@ -33,7 +33,7 @@ public static partial class MepModelHandlers
             ds.Context = "cap_open_ends";
             var notities = new List<string>();
             var meldingen = new List<string>();
-            var geval = new List<Dictionary<string, object?>>();
+            var resultaten = new List<Dictionary<string, object?>>();
 
             PipeType? capType = null;
             var o = new List<string>();
@@ -56,7 +56,7 @@ public static partial class MepModelHandlers
                     {
                         // The index is the item's position in the result list, so failed lookups
                         // and processed elements share one numbering.
-                        geval.Add(new Dictionary<string, object?> { ["index"] = geval.Count, ["element_id"] = v, ["status"] = "fout", ["fouten"] = new List<string> { "niet gevonden" } });
+                        resultaten.Add(new Dictionary<string, object?> { ["index"] = resultaten.Count, ["element_id"] = v, ["status"] = "fout", ["fouten"] = new List<string> { "niet gevonden" } });
                         continue;
                     }
                     elements.Add(found);
@@ -90,7 +90,7 @@ public static partial class MepModelHandlers
                         }
                         try
                         {
-                            if (((MEPCurve)pipe).MEPSystem?.Name == sysName)
+                            if (pipe.MEPSystem?.Name == sysName)
                             {
                                 return true;
                             }
@@ -101,7 +101,7 @@ public static partial class MepModelHandlers
                         }
                         return false;
                     }
-                    foreach (Connector c in AllConnectors((Element)e))
+                    foreach (Connector c in AllConnectors(e))
                     {
                         try
                         {
@@ -127,7 +127,7 @@ public static partial class MepModelHandlers
                 var fouten = new List<string>();
                 var item = new Dictionary<string, object?>
                 {
-                    ["index"] = geval.Count, ["element_id"] = e.Id.Value,
+                    ["index"] = resultaten.Count, ["element_id"] = e.Id.Value,
                     ["categorie"] = e.Category?.Name, ["status"] = "fout", ["fouten"] = fouten,
                 };
                 var open = EndConnectors(e).Where(c => !c.IsConnected).ToList();
@@ -138,20 +138,20 @@ public static partial class MepModelHandlers
                     if (ids.Count > 0)
                     {
                         item["status"] = "geen_open_einden";
-                        geval.Add(item);
+                        resultaten.Add(item);
                     }
                     continue;
                 }
 
                 // The open ends are filtered by the box here. If none lie inside, the element is
                 // left out of the result, even when it was named in element_ids.
-                var perOpen = open.Where(c => InBox(c.Origin)).ToList();
+                var openInBox = open.Where(c => InBox(c.Origin)).ToList();
 
-                if (perOpen.Count == 0)
+                if (openInBox.Count == 0)
                 {
                     continue;
                 }
-                geval.Add(item);
+                resultaten.Add(item);
                 item["open_einden"] = open.Select(c => new Dictionary<string, object?>
                 {
                     ["index"] = c.Id,
@@ -162,10 +162,10 @@ public static partial class MepModelHandlers
 
                 // PlaceCapOnOpenEnds caps every open end of the element, so capping only the ends
                 // inside the box is impossible. A partly outside element is skipped whole.
-                if (open.Count > perOpen.Count)
+                if (open.Count > openInBox.Count)
                 {
                     item["status"] = "deels_buiten_box";
-                    fouten.Add($"{open.Count - perOpen.Count} van de {open.Count} open einden liggen buiten within_bbox; PlaceCapOnOpenEnds dopt alle einden af, dus overgeslagen");
+                    fouten.Add($"{open.Count - openInBox.Count} van de {open.Count} open einden liggen buiten within_bbox; PlaceCapOnOpenEnds dopt alle einden af, dus overgeslagen");
                     continue;
                 }
                 // Fittings and accessories only get this far when named in element_ids. They are
@@ -299,11 +299,11 @@ public static partial class MepModelHandlers
             }
             notities.Add("PlaceCapOnOpenEnds dopt alle open leidingeinden van een element af, met het Caps-onderdeel van cap_pipe_type (default het eigen leidingtype)");
 
-            var env = Envelope(doc, dryRun, geval.Count, geval, meldingen, notities);
+            var env = Envelope(doc, dryRun, resultaten.Count, resultaten, meldingen, notities);
             env.Remove("element_ids");
             // The top-level cap_ids gathers the caps of all committed items. Items without cap_ids
             // add nothing.
-            env["cap_ids"] = geval.Where(g => (string?)g["status"] is "afgedopt" or "afgedopt_met_fouten" or "gedeeltelijk")
+            env["cap_ids"] = resultaten.Where(g => (string?)g["status"] is "afgedopt" or "afgedopt_met_fouten" or "gedeeltelijk")
                 .SelectMany(g => (IEnumerable<long>?)g["cap_ids"] ?? new List<long>()).ToList();
             ds.WriteTo(env);
             return env;

@@ -27,8 +27,8 @@ public static partial class MepModelHandlers
         if (conIn.Count == 0)
             return Err("connections:[{branch_id, main_id, branch_end?, mode?, extend?}] is verplicht");
         // A missing or non-numeric value falls back to 150 mm; zero is allowed.
-        double minFitMm = p != null && p.TryGetValue("min_fitting_distance_mm", out var mindij)
-            ? NumEl(mindij) ?? 150d : 150d;
+        double minFitMm = p != null && p.TryGetValue("min_fitting_distance_mm", out var minFitEl)
+            ? NumEl(minFitEl) ?? 150d : 150d;
         if (minFitMm < 0) return Err("min_fitting_distance_mm moet >= 0 zijn");
 
         try
@@ -49,7 +49,7 @@ public static partial class MepModelHandlers
                 var allMsgs = new List<string>();
                 var results = new List<Dictionary<string, object?>>();
                 var familie = new Dictionary<long, HashSet<long>>();
-                var samenhang = new List<(HashSet<long> fam, XYZ Q, int i)>();
+                var eerdere = new List<(HashSet<long> fam, XYZ Q, int i)>();
 
                 int nTap = 0, nTee = 0, nWye = 0;
                 for (int i = 0; i < conIn.Count; i++)
@@ -79,21 +79,21 @@ public static partial class MepModelHandlers
                         // Connections are compared only when their mains share the same family set
                         // instance, found by reference rather than by content.
                         var fam = Familie(familie, plan.MainId!.Value);
-                        foreach (var kruis in samenhang)
+                        foreach (var eerder in eerdere)
                         {
-                            if (!ReferenceEquals(kruis.fam, fam)) continue;
+                            if (!ReferenceEquals(eerder.fam, fam)) continue;
                             // The spacing is measured along the plan direction D, so points beside
                             // each other across the pipe do not count as close.
-                            if (Math.Abs((kruis.Q - plan.Q).DotProduct(plan.D)) >= minFitMm / MM) continue;
+                            if (Math.Abs((eerder.Q - plan.Q).DotProduct(plan.D)) >= minFitMm / MM) continue;
                             // A warning is given only when the straight-line distance is also
                             // under 1.0 internal unit.
-                            if (kruis.Q.DistanceTo(plan.Q) < 1.0)
-                                waarschuwingen.Add($"ligt {R(Math.Abs((kruis.Q - plan.Q).DotProduct(plan.D)) * MM)} mm van het aansluitpunt van verbinding #{kruis.i} in deze aanroep" + (dryRun ? " (bij uitvoeren wordt deze geweigerd)" : ""));
+                            if (eerder.Q.DistanceTo(plan.Q) < 1.0)
+                                waarschuwingen.Add($"ligt {R(Math.Abs((eerder.Q - plan.Q).DotProduct(plan.D)) * MM)} mm van het aansluitpunt van verbinding #{eerder.i} in deze aanroep" + (dryRun ? " (bij uitvoeren wordt deze geweigerd)" : ""));
                         }
                         // This is added after the check so a connection is never compared with
                         // itself, and in dry run too, so planned points still warn against each
                         // other.
-                        samenhang.Add((fam, plan.Q, i));
+                        eerdere.Add((fam, plan.Q, i));
 
                         if (dryRun)
                         {

@@ -77,7 +77,7 @@ public static partial class MepModelHandlers
 
                 // Every return path below calls WriteTo before the scope is disposed, so
                 // intercepted dialogs end up in the result.
-                using var serveerruimte = new DialogSwallowScope(app) { Context = "duplicate_mep_type" };
+                using var dialogs = new DialogSwallowScope(app) { Context = "duplicate_mep_type" };
                 var fouten = new List<string>();
                 var meldingen = new List<string>();
                 var notes = new List<string>();
@@ -112,7 +112,7 @@ public static partial class MepModelHandlers
                     resultaat["beschikbaar"] = bron.Count == 0
                         ? all.Select(t => t.GetType().Name + ": " + t.Name).OrderBy(x => x).Take(60).ToList()
                         : null;
-                    serveerruimte.WriteTo(resultaat);
+                    dialogs.WriteTo(resultaat);
                     return resultaat;
                 }
 
@@ -155,7 +155,7 @@ public static partial class MepModelHandlers
                     }
 
                     resultaat["failure_meldingen"] = meldingen;
-                    serveerruimte.WriteTo(resultaat);
+                    dialogs.WriteTo(resultaat);
                     return resultaat;
                 }
 
@@ -168,7 +168,7 @@ public static partial class MepModelHandlers
                     }
 
                     notes.Add("dry_run: niets gewijzigd");
-                    serveerruimte.WriteTo(resultaat);
+                    dialogs.WriteTo(resultaat);
                     return resultaat;
                 }
 
@@ -227,7 +227,7 @@ public static partial class MepModelHandlers
                 {
                     resultaat["status"] = "fout";
                     resultaat["failure_meldingen"] = meldingen;
-                    serveerruimte.WriteTo(resultaat);
+                    dialogs.WriteTo(resultaat);
                     return resultaat;
                 }
 
@@ -259,7 +259,7 @@ public static partial class MepModelHandlers
 
                 resultaat["status"] = fouten.Count == 0 ? "gemaakt" : "gemaakt_met_fouten";
                 resultaat["failure_meldingen"] = meldingen;
-                serveerruimte.WriteTo(resultaat);
+                dialogs.WriteTo(resultaat);
                 return resultaat;
             }, 300000);
             return new CommandResponse { Success = true, Data = result };
@@ -457,7 +457,7 @@ public static partial class MepModelHandlers
         }
 
         // Read-back uit het element ná commit.
-        var elware = doc.GetElement(typeId)!;
+        var typeElement = doc.GetElement(typeId)!;
         foreach (var kv in desired)
         {
             var naam = kv.Key;
@@ -466,12 +466,12 @@ public static partial class MepModelHandlers
             var rj = (Dictionary<string, object?>)paramRows[naam]!;
             // This must mirror the lookup chain used when writing, or a parameter that was set
             // would read back as missing.
-            var post = elware.LookupParameter(naam) ??
-                       (naam == "Assembly Code" ? elware.LookupParameter("Assemblagecode") : null) ??
+            var post = typeElement.LookupParameter(naam) ??
+                       (naam == "Assembly Code" ? typeElement.LookupParameter("Assemblagecode") : null) ??
                        ((naam is "Description" or "Beschrijving")
-                           ? elware.get_Parameter(BuiltInParameter.ALL_MODEL_DESCRIPTION)
+                           ? typeElement.get_Parameter(BuiltInParameter.ALL_MODEL_DESCRIPTION)
                            : null) ??
-                       (naam == "Type Comments" ? elware.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_COMMENTS) : null);
+                       (naam == "Type Comments" ? typeElement.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_COMMENTS) : null);
             rj["gelezen"] = post is null ? (object?)null : DisplayValue(post);
             // A parameter that cannot be found after commit counts as a mismatch.
             if (post is not null && Equal(post, st, wv))

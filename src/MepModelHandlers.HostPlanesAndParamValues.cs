@@ -151,8 +151,8 @@ public static partial class MepModelHandlers
                 // error.
                 if (v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i)) return (i, null, null);
                 if (v.ValueKind == JsonValueKind.String
-                    && int.TryParse((v.GetString() ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var seek))
-                    return (seek, null, null);
+                    && int.TryParse((v.GetString() ?? "").Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed))
+                    return (parsed, null, null);
                 if (v.ValueKind == JsonValueKind.True) return (1, null, null);
                 if (v.ValueKind == JsonValueKind.False) return (0, null, null);
                 return (null, null, $"'{Raw(v)}' is geen geheel getal");

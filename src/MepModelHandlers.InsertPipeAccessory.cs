@@ -25,7 +25,7 @@ public static partial class MepModelHandlers
         // The context is renamed per item below, so any swallowed dialog can be traced to the item
         // that caused it.
         using var scope = new DialogSwallowScope(app) { Context = "insert_pipe_accessory" };
-        var first = new List<string>();
+        var notes = new List<string>();
         var meldingen = new List<string>();
         var resultaten = new List<Dictionary<string, object?>>();
         // Symbols are collected once and shared by all items.
@@ -338,11 +338,11 @@ public static partial class MepModelHandlers
 
         if (dryRun)
         {
-            first.Add("dry_run: niets gewijzigd; zou_plaatsen is het plan (projectiepunt, afstanden getoetst)");
+            notes.Add("dry_run: niets gewijzigd; zou_plaatsen is het plan (projectiepunt, afstanden getoetst)");
         }
-        first.Add("point_mm in mm, interne coördinaten, z absoluut; het punt wordt op de hartlijn van de leiding geprojecteerd");
-        first.Add("de leiding wordt geknipt: het tweede deel krijgt een nieuw id (pipe_ids_na); toets of Comments/markers van de leiding op beide delen staan");
-        var env = Envelope(doc, dryRun, items.Count, resultaten, meldingen, first);
+        notes.Add("point_mm in mm, interne coördinaten, z absoluut; het punt wordt op de hartlijn van de leiding geprojecteerd");
+        notes.Add("de leiding wordt geknipt: het tweede deel krijgt een nieuw id (pipe_ids_na); toets of Comments/markers van de leiding op beide delen staan");
+        var env = Envelope(doc, dryRun, items.Count, resultaten, meldingen, notes);
         scope.WriteTo(env);
         return env;
     }

@@ -184,7 +184,7 @@ public static partial class MepModelHandlers
 
             // The scope collects dialogs during the run. Its context is renamed per item so that
             // each captured dialog points to its item.
-            using var schermutsen = new DialogSwallowScope(app) { Context = "create_walls" };
+            using var dialogs = new DialogSwallowScope(app) { Context = "create_walls" };
             var shortCurveTol = app.Application.ShortCurveTolerance;
             var warnings = new List<string>();
             var meldingen = new List<string>();
@@ -201,7 +201,7 @@ public static partial class MepModelHandlers
                 // leaves that status. It changes only on a recognised, planned or created wall.
                 var rij = new Dictionary<string, object?> { ["index"] = i, ["status"] = "fout", ["element_id"] = null, ["fouten"] = fouten };
                 rijen.Add(rij);
-                schermutsen.Context = $"create_walls #{i}";
+                dialogs.Context = $"create_walls #{i}";
                 try
                 {
                     if (it.ValueKind != JsonValueKind.Object)
@@ -407,7 +407,7 @@ public static partial class MepModelHandlers
                         var (gelukt, melding) = RunTx(doc, $"Wand {wt.Name}", () =>
                         {
                             // Zonder opgegeven hoogte minimaal 10 mm.
-                            var hoogte = hMm.HasValue ? hMm.Value / MM : Math.Max(top!.Elevation + (topOff / MM) - z0, 10 / 304.8);
+                            var hoogte = hMm.HasValue ? hMm.Value / MM : Math.Max(top!.Elevation + (topOff / MM) - z0, 10 / MM);
                             var w = Wall.Create(doc, line, wt.Id, lvl.Id, hoogte, baseOff / MM, flip, structural)
                                     ?? throw new InvalidOperationException("Wall.Create gaf null");
                             newId = w.Id;
@@ -592,7 +592,7 @@ public static partial class MepModelHandlers
             warnings.Add("overlap met een bestaande wand geeft een Revit-warning (in failure_meldingen), geen fout");
             var envelope = Envelope(doc, dryRun, items.Count, rijen, meldingen, warnings);
             // Captured dialogs are added to the envelope before it is returned.
-            schermutsen.WriteTo(envelope);
+            dialogs.WriteTo(envelope);
             return envelope;
         }
     }

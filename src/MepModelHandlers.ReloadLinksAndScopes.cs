@@ -77,14 +77,14 @@ public static partial class MepModelHandlers
                 gevonden.Add(match);
                 var isNested = false;
                 try { isNested = t.IsNestedLink; } catch { }
-                var vondstBron = new List<string>();
+                var fouten = new List<string>();
                 // Status starts as "fout" and only a confirmed load overwrites it, so every early
                 // exit reports an error. The fouten list is shared by reference, so later Adds
                 // show up in r.
                 var r = new Dictionary<string, object?>
                 {
                     ["index"] = idx++, ["naam"] = naam, ["type_id"] = t.Id.Value, ["status"] = "fout",
-                    ["fouten"] = vondstBron,
+                    ["fouten"] = fouten,
                 };
                 results.Add(r);
                 // With a name filter a nested link stays in the report as an error; without one it
@@ -92,7 +92,7 @@ public static partial class MepModelHandlers
                 // gaps, e.g. 0, 2, 3.
                 if (isNested)
                 {
-                    if (wanted.Count > 0) vondstBron.Add("geneste link: herlaad het model dat hem bevat");
+                    if (wanted.Count > 0) fouten.Add("geneste link: herlaad het model dat hem bevat");
                     else results.Remove(r);
                     continue;
                 }
@@ -124,12 +124,12 @@ public static partial class MepModelHandlers
                     if (res != null && res.LoadResult == LinkLoadResultType.LinkLoaded && isLoadedNow)
                         r["status"] = wasLoaded ? "herladen" : "geladen";
                     else
-                        vondstBron.Add("laden mislukt: " + (res?.LoadResult.ToString() ?? "geen resultaat"));
+                        fouten.Add("laden mislukt: " + (res?.LoadResult.ToString() ?? "geen resultaat"));
                 }
                 catch (Exception ex)
                 {
                     // The inner exception's message is preferred when one is present.
-                    vondstBron.Add(ex.InnerException?.Message ?? ex.Message);
+                    fouten.Add(ex.InnerException?.Message ?? ex.Message);
                 }
             }
             // Filter entries that matched no link name or document title, compared

@@ -24,7 +24,7 @@ public static partial class MepModelHandlers
         var meldingen = new List<string>();
         using var dialogs = new DialogSwallowScope(uiapp) { Context = "create_shaft_opening" };
         // Korte-lijntolerantie van Revit (interne eenheden): kortere zijden worden afgewezen.
-        double korteLijnMm = uiapp.Application.ShortCurveTolerance;
+        double korteLijnTol = uiapp.Application.ShortCurveTolerance;
 
         var resultaat = new List<Dictionary<string, object?>>();
         var levels = Collect<Level>(doc).ToList();
@@ -40,8 +40,7 @@ public static partial class MepModelHandlers
             resultaat.Add(rij);
             // This is the same scope object, not a copy. Changing Context makes swallowed dialogs
             // report the current item.
-            var dialogsItem = dialogs;
-            dialogsItem.Context = $"create_shaft_opening #{i}";
+            dialogs.Context = $"create_shaft_opening #{i}";
             // Exceptions are caught per item, so one bad item does not stop the rest.
             try
             {
@@ -90,7 +89,7 @@ public static partial class MepModelHandlers
                 { fouten.Add("boundary_mm heeft minstens drie verschillende punten nodig"); continue; }
                 // Zijden die niet langer zijn dan de korte-lijntolerantie weigert Revit.
                 for (int k = 0; k < pts.Count; k++)
-                    if (pts[k].DistanceTo(pts[(k + 1) % pts.Count]) <= korteLijnMm)
+                    if (pts[k].DistanceTo(pts[(k + 1) % pts.Count]) <= korteLijnTol)
                         fouten.Add($"zijde {k} is korter dan de korte-lijntolerantie");
                 // Shoelace sum: somX2 is twice the signed area in square internal units, so the
                 // sign depends on winding and only its absolute value is used. Example: a 1000 ×
@@ -202,17 +201,17 @@ public static partial class MepModelHandlers
                 foreach (var x in groupNotes) fouten.Add(x);
                 // Checked again after the group, because a failed group may have rolled the new
                 // opening back.
-                if (!ok || doc.GetElement(newId) is not Opening opmaak)
+                if (!ok || doc.GetElement(newId) is not Opening sparing)
                 { rij["status"] = "fout"; continue; }
                 rij["element_id"] = newId.Value;
-                var gelezen = ReadShaft(doc, opmaak);
+                var gelezen = ReadShaft(doc, sparing);
                 rij["sparing"] = gelezen;
                 // Read-back van offsets en hoekpunten.
                 if (gelezen["base_offset_mm"] is double gb && Math.Abs(gb - baseOffMm) > 0.5)
                     fouten.Add("read-back: base offset wijkt af");
                 if (gelezen["top_offset_mm"] is double gt && Math.Abs(gt - topOffMm) > 0.5)
                     fouten.Add("read-back: top offset wijkt af");
-                if (!SameCorners(OpeningCorners(opmaak), pts))
+                if (!SameCorners(OpeningCorners(sparing), pts))
                     fouten.Add("read-back: hoekpunten wijken af");
                 rij["status"] = fouten.Count == 0 ? "gemaakt" : "gemaakt_met_fouten";
             }

@@ -32,11 +32,11 @@ namespace RevitAgent.Addin
         private static Dictionary<string, object> CompoundDetail<T>(Document doc, long elementId, string owner)
             where T : HostObjAttributes
         {
-            var point = BasePatternHandlers.GetElementOrThrow<T>(doc, elementId);
+            var hostType = BasePatternHandlers.GetElementOrThrow<T>(doc, elementId);
             return BasePatternHandlers.Detail<T>(doc, elementId, owner,
                 el => BasePatternHandlers.DumpParameters(el),
                 pattern: "D",
-                relationships: CompoundMaterialRels((HostObjAttributes)(object)point));
+                relationships: CompoundMaterialRels(hostType));
         }
 
         /// <summary>

@@ -62,7 +62,7 @@ namespace RevitAgent.Addin
                 {
                     // The family name is filled only when the element casts to ElementType and is
                     // null otherwise.
-                    var family = e as ElementType;
+                    var elementType = e as ElementType;
                     return BasePatternHandlers.ToStub(
                         elementId: RevitIdUtil.Fid(e.Id),
                         revitClass: e.GetType().Name,
@@ -72,7 +72,7 @@ namespace RevitAgent.Addin
                         owner: owner,
                         pattern: "G",
                         categoryName: BasePatternHandlers.SafeCategoryName(e),
-                        familyName: family != null ? family.FamilyName : null,
+                        familyName: elementType != null ? elementType.FamilyName : null,
                         assemblyCode: BasePatternHandlers.SafeAssemblyCode(e),
                         supplier: BasePatternHandlers.SafeSupplier(e),
                         includeDescriptionModel: false);

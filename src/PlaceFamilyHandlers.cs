@@ -58,12 +58,12 @@ public static class PlaceFamilyHandlers
                 Level? level = levelName != null ? levels.FirstOrDefault(l => l.Name == levelName)
                                                   : levels.OrderBy(l => l.Elevation).FirstOrDefault();
                 if (levelName != null && level == null) throw new Exception($"level '{levelName}' niet gevonden");
-                double zMm = level?.Elevation ?? 0;
+                double zFt = level?.Elevation ?? 0;
 
                 var results = new List<Dictionary<string, object?>>();
                 var pts = new List<XYZ>();
                 for (int j = 0; j < rows; j++) for (int i = 0; i < cols; i++)
-                    pts.Add(new XYZ((origin[0] + i * spacing[0]) / MM, (origin[1] + j * spacing[1]) / MM, zMm));
+                    pts.Add(new XYZ((origin[0] + i * spacing[0]) / MM, (origin[1] + j * spacing[1]) / MM, zFt));
 
                 if (dryRun)
                 {

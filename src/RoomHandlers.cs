@@ -90,14 +90,12 @@ public static class RoomHandlers
                         ["notes"] = new List<string> { $"in fase {phase.Name} bestaat al een room met nummer {number}; niets gewijzigd" },
                     };
 
-                var pt0 = pt[0]!.Value / MM;
-                var pt1 = pt[1]!.Value / MM;
                 // The point sits one foot above the level, so IsPointInRoom tests it inside the
                 // room's height and not on its floor plane.
-                var punt = new XYZ(pt0, pt1, level.Elevation + 1.0);
+                var punt = new XYZ(pt[0]!.Value / MM, pt[1]!.Value / MM, level.Elevation + 1.0);
                 var meldingen = new List<string>();
                 var notities = new List<string>();
-                var oorlog = new StilleFailures(meldingen);
+                var preprocessor = new StilleFailures(meldingen);
 
                 Dictionary<string, object?>? gemaakt = null;
                 var vrije = new List<Dictionary<string, object>>();
@@ -107,7 +105,7 @@ public static class RoomHandlers
                     var opts = tx.GetFailureHandlingOptions();
                     // Warnings are logged and removed, and any error makes Revit roll the commit
                     // back.
-                    opts.SetFailuresPreprocessor(oorlog);
+                    opts.SetFailuresPreprocessor(preprocessor);
                     // Clearing failures and turning off modal handling keeps Revit from showing
                     // dialogs.
                     opts.SetClearAfterRollback(true);
