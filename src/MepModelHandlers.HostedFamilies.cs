@@ -162,8 +162,8 @@ namespace RevitAgent.Addin
                     // z is optional and counts from the level elevation. Without it the point sits
                     // on the level. For point_mm [1000, 2000, 900], Z is the level elevation plus
                     // 900 mm.
-                    double? hoger3 = pt.Length == 3 ? pt[2] : (double?)0;
-                    var place = new XYZ(pt[0] / MM, pt[1] / MM, level.Elevation + hoger3!.Value / MM);
+                    double? zMm = pt.Length == 3 ? pt[2] : (double?)0;
+                    var place = new XYZ(pt[0] / MM, pt[1] / MM, level.Elevation + zMm!.Value / MM);
 
                     // host als wand: punt op de wandas projecteren (wanden kunnen
                     // schuin staan), vlakkeuze optioneel. Andere hosts: punt
